@@ -31,7 +31,7 @@ public sealed class PipeServer : IDisposable
             {
                 // Many instances are allowed so a new one can wait while earlier bots stay
                 // connected.
-                pipe = NamedPipeServerStreamAcl.Create("CylaRel.Manager.v1", PipeDirection.InOut,
+                pipe = NamedPipeServerStreamAcl.Create("OneBot.Manager.v1", PipeDirection.InOut,
                     NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous,
                     0, 0, security);
                 await pipe.WaitForConnectionAsync(token).ConfigureAwait(false);

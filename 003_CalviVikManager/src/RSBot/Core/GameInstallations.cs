@@ -104,7 +104,7 @@ public static class GameInstallations
     /// <summary>
     /// Set to "1" by the process manager on the clients it starts.
     /// </summary>
-    public const string ManagedVariable = "CYLAREL_MANAGED";
+    public const string ManagedVariable = "ONEBOT_MANAGED";
 
     public const string IdKey = "RSBot.Game.InstallId";
     public const string GatewayKey = "RSBot.Game.GatewayName";
