@@ -1,0 +1,103 @@
+using System.Globalization;
+using RSBot.Core;
+using RSBot.Core.Client.ReferenceObjects;
+using RSBot.Core.Components;
+using RSBot.Core.Objects;
+using RSBot.Core.Objects.Spawn;
+
+namespace RSBot.BattleOfInfinity;
+
+/// <summary>The way to the Arena Manager of the town chosen in the manager.</summary>
+internal static class BoiTravel
+{
+    /// <summary>Range of the arrival; the engines check the same 15 after travel.</summary>
+    private const double ArriveRange = 15;
+
+    /// <summary>A walk that comes no closer for this long has stopped.</summary>
+    private static readonly TimeSpan StuckAfter = TimeSpan.FromSeconds(30);
+
+    /// <summary>Reads the town point the manager sends: world X and Y, "x,y" in the invariant
+    /// culture.</summary>
+    public static bool TryParse(string? meet, out Position town)
+    {
+        town = default;
+        var parts = (meet ?? string.Empty).Split(',');
+        if (parts.Length != 2
+            || !float.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var x)
+            || !float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var y))
+            return false;
+        town = new Position(x, y, default);
+        return true;
+    }
+
+    /// <summary>The Arena Manager in sight that stands at the town point, with the character
+    /// within the range of both; null otherwise.</summary>
+    public static SpawnedNpc? ChosenManager(Position town, double range) =>
+        SpawnManager.TryGetEntity<SpawnedNpc>(n => IsArenaManager(n)
+            && n.Position.DistanceTo(town) <= range && n.DistanceToPlayer <= range, out var manager)
+            ? manager
+            : null;
+
+    /// <summary>World X and Y as the manager writes a town point.</summary>
+    public static string Format(Position position) =>
+        string.Create(CultureInfo.InvariantCulture, $"{position.X:0.#},{position.Y:0.#}");
+
+    /// <summary>Every town has an Arena Manager (the manager lists the towns by his spawn
+    /// points), so the character is in a town while one is in sight.</summary>
+    public static bool IsInTown() =>
+        Game.Player != null && SpawnManager.TryGetEntity<SpawnedNpc>(IsArenaManager, out _);
+
+    /// <summary>Walks to the Arena Manager of the town point; null once he is within reach,
+    /// otherwise the reason.</summary>
+    public static async Task<string?> GoToArenaManagerAsync(Position town, Action<string> setMessage, CancellationToken token)
+    {
+        if (PointWalk.Start(town.X, town.Y) is { } error)
+            return $"cannot walk to the Arena Manager at {Format(town)}: {error}";
+        setMessage($"walking to the Arena Manager at {Format(town)}");
+        try
+        {
+            var closest = double.MaxValue;
+            var closer = DateTime.UtcNow;
+            while (true)
+            {
+                await Task.Delay(1000, token);
+                var player = Game.Player;
+                if (player == null)
+                    return "out of the game on the way to the Arena Manager";
+                if (player.State.LifeState == LifeState.Dead)
+                    return "died on the way to the Arena Manager";
+                if (ChosenManager(town, ArriveRange) != null)
+                    return null;
+                var distance = player.Position.DistanceTo(town);
+                if (distance < closest - 1)
+                {
+                    closest = distance;
+                    closer = DateTime.UtcNow;
+                }
+                else if (DateTime.UtcNow - closer > StuckAfter)
+                    return distance <= ArriveRange
+                        ? $"no Arena Manager at {Format(town)}"
+                        : $"the walk to the Arena Manager stopped at {Format(player.Position)}";
+            }
+        }
+        finally
+        {
+            // Also on cancel, so a stopped run leaves the character standing.
+            PointWalk.Stop();
+        }
+    }
+
+    /// <summary>The point at the given distance from the target, on the character's side.</summary>
+    public static Position Near(Position target, double distance)
+    {
+        var from = Game.Player.Position;
+        var length = from.DistanceTo(target);
+        if (length <= distance)
+            return from;
+        var part = (float)(distance / length);
+        return new Position(target.X + (from.X - target.X) * part, target.Y + (from.Y - target.Y) * part, default);
+    }
+
+    private static bool IsArenaManager(SpawnedNpc npc) =>
+        ((RefObjCommon?)npc.Record)?.CodeName == BoiData.ArenaManager;
+}
