@@ -1,0 +1,76 @@
+using System.Globalization;
+using RSBot.BattleOfInfinity;
+
+namespace Program.Tests;
+
+/// <summary>The Battle of Infinity and Styria runs through their Api classes on the host stand-in,
+/// out of the game.</summary>
+public class BoiTests
+{
+    [Fact]
+    public async Task ABoiRunStartsReportsItsModeAndStops()
+    {
+        Assert.Equal("invalid_argument", BoiApi.Start("mode=duo\nremaining=1"));
+        Assert.Equal("invalid_argument", BoiApi.Start(null));
+        Assert.False(BoiApi.Active);
+
+        Assert.Null(BoiApi.Start("mode=party\nremaining=1\nmeet=6386,1106"));
+        Assert.True(BoiApi.Active);
+        // Out of the game the loop waits for it.
+        await Until(() => BoiApi.GetStatus().State == "Waiting");
+        var status = BoiApi.GetStatus();
+        Assert.True(status.Active);
+        Assert.Equal("party", status.Mode);
+        Assert.False(status.Inside);
+
+        Assert.Null(BoiApi.Stop("now"));
+        Assert.False(BoiApi.Active);
+        Assert.Equal("Idle", BoiApi.GetStatus().State);
+    }
+
+    [Fact]
+    public async Task AStyriaStepStartsReportsItselfAndStops()
+    {
+        Assert.Equal("invalid_argument", StyriaApi.Start("step=fight"));
+        Assert.False(StyriaApi.Active);
+
+        Assert.Null(StyriaApi.Start("step=hold\nmeet=6386,1106"));
+        Assert.True(StyriaApi.Active);
+        await Until(() => StyriaApi.GetStatus().State == "Holding");
+        Assert.Equal("hold", StyriaApi.GetStatus().Step);
+
+        Assert.Null(StyriaApi.Stop(string.Empty));
+        var status = StyriaApi.GetStatus();
+        Assert.False(status.Active);
+        Assert.Equal("Idle", status.State);
+        Assert.Equal("not_in_game", StyriaApi.JobSuit(true));
+    }
+
+    [Fact]
+    public void ATownPointIsReadInTheInvariantCultureAndABadOneIsRefused()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.True(BoiTravel.TryParse("-120.5,1106", out var town));
+            Assert.Equal(-120.5f, town.X);
+            Assert.Equal(1106f, town.Y);
+            Assert.Equal("-120.5,1106", BoiTravel.Format(town));
+            Assert.False(BoiTravel.TryParse("", out _));
+            Assert.False(BoiTravel.TryParse("120,5,1106", out _));
+            Assert.False(BoiTravel.TryParse("x,1106", out _));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    private static async Task Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 50 && !condition(); i++)
+            await Task.Delay(100);
+        Assert.True(condition());
+    }
+}
