@@ -1,0 +1,20 @@
+// Stands in for the host bot. No game client is started here: "start-client" only marks it as
+// running.
+namespace RSBot.Core.Components.Command;
+
+/// <summary>The bot's command-line commands.</summary>
+public static class CLIManager
+{
+    public static void Execute(string command, string[] args)
+    {
+        switch (command)
+        {
+            case "start-client":
+                ClientManager.IsRunning = true;
+                break;
+            default:
+                Log.Warn($"[CLI] unknown command {command}");
+                break;
+        }
+    }
+}
