@@ -8,13 +8,8 @@ namespace RSBot.HolyWaterTemple;
 internal static class Area
 {
     /// <summary>
-    /// World X and Y of the position. The temple's floors are dungeon regions (region id with
-    /// 0x8000 set): a dungeon has no place on the field's sector grid, so its offsets (tenths of
-    /// a game unit) are its own plane. Any other region is on the field, where the host's X and Y
-    /// already are world coordinates.
+    /// World X and Y of the position, in metres: the host's X and Y, not the region offsets the
+    /// Training area and the packets take.
     /// </summary>
-    public static (double X, double Y) WorldOf(Position position) =>
-        (position.Region.Id & 0x8000) != 0
-            ? (position.XOffset / 10d, position.YOffset / 10d)
-            : (position.X, position.Y);
+    public static (double X, double Y) WorldOf(Position position) => (position.X, position.Y);
 }
