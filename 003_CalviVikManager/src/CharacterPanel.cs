@@ -1322,7 +1322,7 @@ public sealed class CharacterPanel : UserControl
         Entry.Profile = SelectedProfileName;
         Entry.Profiles = Entry.AllProfiles();
         Entry.Group = _group.SelectedValue as string ?? string.Empty;
-        Entry.LaunchMode = _startClient.IsChecked == true ? LaunchMode.Default : LaunchMode.Clientless;
+        Entry.LaunchMode = _startClient.IsChecked == true ? LaunchMode.Client : LaunchMode.Clientless;
         Entry.GoClientless = _goClientless.IsChecked == true;
         // Text that does not parse becomes 0, and negative numbers are clamped to 0.
         Entry.GoClientlessDelay = int.TryParse(_goClientlessDelay.Text.Trim(), out var delay)

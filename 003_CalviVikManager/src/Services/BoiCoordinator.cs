@@ -262,7 +262,7 @@ public sealed class BoiCoordinator
 
         Progress.Running = true;
         Progress.Paused = false;
-        if (Progress.Phase == BoiPhase.None)
+        if (Progress.Phase == BoiPhase.Switching)
         {
             Progress.PhaseStarted = DateTime.UtcNow;
         }

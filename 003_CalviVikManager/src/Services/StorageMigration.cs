@@ -26,7 +26,7 @@ public static class StorageMigration
         if (inConfig.Count == 0 && inFolders.Count == 0) return null;
 
         var notes = new List<string>();
-        var running = Process.GetProcessesByName("CylaRel").Length + Process.GetProcessesByName("VaroshBot").Length + Process.GetProcessesByName("CalviVik").Length;
+        var running = Process.GetProcessesByName("OneBot").Length + Process.GetProcessesByName("VaroshBot").Length + Process.GetProcessesByName("CalviVik").Length;
         if (running > 0)
         {
             notes.Add(Loc.Get("MigBotsOpen"));

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Threading;
 using CalviVik.Manager.Localization;
 using CalviVik.Manager.Models;
-using CalviVik.Manager.Persistence;
 using CalviVik.Manager.Protocol;
 
 namespace CalviVik.Manager.Services

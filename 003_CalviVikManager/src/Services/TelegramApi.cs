@@ -43,7 +43,13 @@ public static class TelegramApi
         return m.Success ? m.Value : stripped;
     }
 
-    private static string Url(string token, string method) => $"https://api.telegram.org/bot{token}/{method}";
+    /// <summary>
+    /// The Bot API address; the TELEGRAM_API_URL environment variable points it at another server
+    /// (a local one for tests).
+    /// </summary>
+    private static string ApiAddress => Environment.GetEnvironmentVariable("TELEGRAM_API_URL") ?? "https://api.telegram.org";
+
+    private static string Url(string token, string method) => $"{ApiAddress}/bot{token}/{method}";
 
     /// <summary>POSTs sendMessage. Returns (null, 0) on success, else (reason token, retryAfterSeconds).</summary>
     public static async Task<(string? Error, int RetryAfterSeconds)> SendMessageAsync(

@@ -135,7 +135,7 @@ public sealed class TelegramNotifier : IDisposable
                         await Task.Delay(TimeSpan.FromSeconds(Math.Min(retryAfter, 60)), token)
                             .ConfigureAwait(false);
                         reason = (await TelegramApi.SendMessageAsync(botToken, chatId, text, token)
-                            .ConfigureAwait(false)).reason;
+                            .ConfigureAwait(false)).Error;
                     }
 
                     if (reason is not null)

@@ -81,7 +81,7 @@ public sealed class TelegramConfig
   public long ControllerId => AuthorizedUserId != 0 ? AuthorizedUserId : (ChatId > 0 ? ChatId : 0);
 
   /// <summary>События чата 13–20 бывают общими — им нужен список персонажей.</summary>
-  public static bool IsChat(TelegramEvent kind) => kind is >= TelegramEvent.ChatPublic and <= TelegramEvent.ChatSpecial;
+  public static bool IsChat(TelegramEvent kind) => kind is >= TelegramEvent.ChatPrivate and <= TelegramEvent.UniqueKilled;
 
   /// <summary>Событие включено: то, что настроено, иначе значение по умолчанию.</summary>
   public bool IsOn(TelegramEvent kind) => Events.TryGetValue(kind, out var on) ? on : Defaults.TryGetValue(kind, out var fallback) && fallback;

@@ -187,7 +187,7 @@ public sealed class TelegramWatcher
         {
             var entry = instance.Entry;
 
-            if (kind == BotExitKind.ClosedByUser)
+            if (kind == BotExitKind.ByUser)
             {
                 _dropped.Remove(entry.Id);
                 _closedByUser[entry.Id] = DateTime.UtcNow;
