@@ -1,0 +1,157 @@
+using System.IO.Pipes;
+using CalviVik.Manager.Localization;
+using CalviVik.Manager.Models;
+using CalviVik.Manager.Protocol;
+using CalviVik.Manager.Services;
+
+namespace Program.Tests;
+
+/// <summary>
+/// BotManager as the main window runs it: connections handed over as PipeServer.Accepted does,
+/// the bot's side played over the pipe the bot dials.
+/// </summary>
+public sealed class BotManagerTests
+{
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
+
+    private readonly ManagerConfig _config = new()
+    {
+        Characters =
+        {
+            new CharacterEntry { Nick = "Ann", Profile = "Alpha" },
+            new CharacterEntry { Nick = "Bob", Profile = "Beta" },
+        },
+    };
+
+    private CharacterEntry Ann => _config.Characters[0];
+    private CharacterEntry Bob => _config.Characters[1];
+
+    /// <summary>Connects a bot and sends its hello; the manager's end is handed to BotManager.</summary>
+    private static async Task<(MessageChannel Bot, BotConnection Connection)> ConnectAsync(BotManager bots, string profile, string character)
+    {
+        var server = new NamedPipeServerStream("OneBot.Manager.v1", PipeDirection.InOut, 1,
+            PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        var client = new NamedPipeClientStream(".", "OneBot.Manager.v1", PipeDirection.InOut, PipeOptions.Asynchronous);
+        await Task.WhenAll(server.WaitForConnectionAsync(), client.ConnectAsync(5000));
+        var connection = new BotConnection(server);
+        bots.Accept(connection);
+        _ = connection.RunAsync();
+        var bot = new MessageChannel(client);
+        await bot.WriteAsync(new ManagerMessage
+        {
+            Type = "hello", ProcessId = Environment.ProcessId, Profile = profile, Character = character,
+        }, CancellationToken.None);
+        return (bot, connection);
+    }
+
+    private static async Task Until(Func<bool> done)
+    {
+        var end = DateTime.UtcNow + Wait;
+        while (!done())
+        {
+            Assert.True(DateTime.UtcNow < end, "timed out");
+            await Task.Delay(20);
+        }
+    }
+
+    [Fact]
+    public async Task HelloIsMatchedToTheEntryOfItsProfileAndCharacter()
+    {
+        var bots = new BotManager(_config, () => { });
+        var (bot, connection) = await ConnectAsync(bots, "beta", "Bob");
+        using var _ = bot;
+        using var __ = connection;
+
+        await Until(() => bots.Get(Bob).IsConnected);
+        Assert.False(bots.Get(Ann).IsConnected);
+        Assert.Equal(Environment.ProcessId, bots.Get(Bob).Process.Id);
+        Assert.True(bots.Get(Bob).Watched);
+    }
+
+    [Fact]
+    public async Task StatusReachesTheInstanceButTheGoodbyeOnlyUnwatches()
+    {
+        var bots = new BotManager(_config, () => { });
+        var updates = new List<(BotInstance Instance, BotStatus? Previous, BotStatus Current)>();
+        bots.StatusUpdated += (i, p, c) => { lock (updates) updates.Add((i, p, c)); };
+        var (bot, connection) = await ConnectAsync(bots, "Beta", "Bob");
+        using var _ = bot;
+        using var __ = connection;
+        await Until(() => bots.Get(Bob).IsConnected);
+
+        await bot.WriteAsync(new ManagerMessage { Type = "status", Status = new BotStatus { InGame = true, Location = "Jangan" } }, CancellationToken.None);
+        await Until(() => updates.Count == 1);
+        var bob = bots.Get(Bob);
+        Assert.Same(bob, updates[0].Instance);
+        Assert.Null(updates[0].Previous);
+        Assert.Same(updates[0].Current, bob.Status);
+        Assert.Equal("Jangan", bob.Status.Location);
+        Assert.False(bob.IsUnresponsive);
+
+        await bot.WriteAsync(new ManagerMessage { Type = "status", Status = new BotStatus { Closing = true, StayClosed = true } }, CancellationToken.None);
+        await Until(() => !bob.Watched);
+        Assert.Single(updates);
+        Assert.Equal("Jangan", bob.Status.Location);
+    }
+
+    [Fact]
+    public async Task RawErrorOfTheBotComesBackAsItsLocKey()
+    {
+        var bots = new BotManager(_config, () => { });
+        var (bot, connection) = await ConnectAsync(bots, "Beta", "Bob");
+        using var _ = bot;
+        using var __ = connection;
+        await Until(() => bots.Get(Bob).IsConnected);
+
+        var answered = Task.Run(async () =>
+        {
+            var command = await bot.ReadAsync(CancellationToken.None);
+            await bot.WriteAsync(new ManagerMessage
+            {
+                Type = "result", CommandId = command!.CommandId, Command = command.Command, Error = "not_in_game",
+            }, CancellationToken.None);
+        });
+        Assert.Equal("Err_not_in_game", await bots.SendAsync(Bob, "bot.start"));
+        await answered;
+    }
+
+    /// <summary>
+    /// The bot is the program in the manager's folder; here one that closes at once stands in
+    /// for a bot that keeps crashing.
+    /// </summary>
+    [Fact]
+    public async Task CrashingWatchedBotIsStartedAgainUntilTheFourthExitWithinTwoMinutes()
+    {
+        var exe = Path.Combine(AppContext.BaseDirectory, "OneBot.exe");
+        File.WriteAllText(exe, "#!/bin/sh\nexit 1\n");
+        if (!OperatingSystem.IsWindows())
+            File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        try
+        {
+            var gamma = new CharacterEntry { Nick = "Cem", Profile = "Gamma", LimitRestarts = true };
+            _config.Characters.Add(gamma);
+            var bots = new BotManager(_config, () => { });
+            var exits = new List<BotExitKind>();
+            var messages = new List<string>();
+            bots.BotExited += (_, _, kind) => { lock (exits) exits.Add(kind); };
+            bots.Message += text => { lock (messages) messages.Add(text); };
+
+            await bots.StartAsync(gamma);
+            await Until(() => exits.Count == 4);
+            var instance = bots.Get(gamma);
+            await Until(() => !instance.Watched);
+            // The restart that would follow a fourth exit comes after two seconds.
+            await Task.Delay(3000);
+
+            Assert.Equal(4, exits.Count);
+            Assert.All(exits, kind => Assert.Equal(BotExitKind.Unexpected, kind));
+            Assert.Equal(3, messages.Count(m => m == Loc.Format("AutoRestarting", "Cem")));
+            Assert.Contains(Loc.Format("AutoRestartPaused", "Cem"), messages);
+            Assert.False(instance.IsRunning);
+        }
+        finally
+        {
+            File.Delete(exe);
+        }
+    }
+}
