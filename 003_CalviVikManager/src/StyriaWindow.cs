@@ -1,0 +1,592 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Threading;
+using CalviVik.Manager.Localization;
+using CalviVik.Manager.Models;
+using CalviVik.Manager.Services;
+using CalviVik.Manager.ViewModels;
+
+namespace CalviVik.Manager;
+
+/// <summary>Styria Clash — the characters' day, the scores, the schedule setup and the log.</summary>
+internal sealed class StyriaWindow : UserControl
+{
+    private readonly StyriaCoordinator _styria;
+    private readonly BotManager _bots;
+    private readonly Func<IEnumerable<CharacterEntry>> _entries;
+    private readonly Func<IEnumerable<string>> _groups;
+
+    private readonly TextBlock _summary = new()
+    {
+        FontSize = 15,
+        FontWeight = FontWeights.SemiBold,
+        Margin = new Thickness(0, 0, 0, 8)
+    };
+    private readonly TextBlock _detail = new() { Margin = new Thickness(0, 0, 0, 4) };
+    private readonly TextBlock _score = new() { Margin = new Thickness(0, 0, 0, 8) };
+    private readonly ListView _list = new()
+    {
+        BorderThickness = new Thickness(0),
+        Background = Brushes.Transparent
+    };
+    private readonly StackPanel _setup = new();
+    private readonly TextBlock _locked = new()
+    {
+        TextWrapping = TextWrapping.Wrap,
+        Margin = new Thickness(4, 8, 4, 0)
+    };
+    private readonly Button _start, _stop;
+    private readonly AutomationLogView<StyriaLogEntry> _log;
+
+    // The town list needs the game data; loaded once, on the first visit to the setup tab.
+    private List<ArenaTown>? _towns;
+    private string? _townsError;
+
+    private readonly DispatcherTimer _timer;
+    private bool _setupOpened;
+
+    /// <summary>
+    /// The window hosting this control owns the dialogs.
+    /// </summary>
+    private Window Host => Window.GetWindow(this)!;
+
+    public StyriaWindow(StyriaCoordinator styria, BotManager bots, Func<IEnumerable<CharacterEntry>> entries,
+        Func<IEnumerable<string>> groups)
+    {
+        _styria = styria;
+        _bots = bots;
+        _entries = entries;
+        _groups = groups;
+
+        // Start says why it refused; Stop asks first.
+        _start = MakeButton("StyStart", primary: true, () =>
+        {
+            if (_styria.Start() is { } error)
+                Dialogs.Message(Host, error, MessageBoxButton.OK, MessageBoxImage.Warning);
+        });
+        _stop = MakeButton("StyStop", primary: false, () =>
+        {
+            if (Dialogs.Message(Host, Loc.Get("StyStopConfirm"), MessageBoxButton.YesNo) == MessageBoxResult.Yes)
+                _styria.Stop();
+        });
+
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 10) };
+        buttons.Children.Add(_start);
+        buttons.Children.Add(_stop);
+
+        BuildList();
+        _locked.Text = Loc.Get("StySetupLocked");
+        _locked.SetResourceReference(TextBlock.ForegroundProperty, "MutedBrush");
+
+        // Every nick of the chosen characters and of the log lines, so a character no longer
+        // chosen can still be filtered on.
+        _log = new AutomationLogView<StyriaLogEntry>(_styria.Log,
+            () => _styria.Characters().Select(e => e.Nick).Concat(_styria.Log.Entries.Select(e => e.Nick))
+                .Where(n => n.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToList(),
+            "StyLogClearConfirm", () => Host);
+
+        var tabs = new TabControl { Background = Brushes.Transparent };
+        tabs.Items.Add(new TabItem { Header = Loc.Get("StyTabProgress"), Content = _list });
+        var logTab = new TabItem { Header = Loc.Get("StyTabLog"), Content = _log.Element };
+        tabs.Items.Add(logTab);
+        var setupPage = new DockPanel();
+        DockPanel.SetDock(_locked, Dock.Top);
+        setupPage.Children.Add(_locked);
+        setupPage.Children.Add(new ScrollViewer { Content = _setup, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        var setupTab = new TabItem { Header = Loc.Get("StyTabSetup"), Content = setupPage };
+        tabs.Items.Add(setupTab);
+
+        tabs.SelectionChanged += (_, e) =>
+        {
+            // SelectionChanged bubbles up from the combo boxes inside the tabs; only the tab
+            // control's own selection counts.
+            if (e.Source != tabs)
+                return;
+            if (tabs.SelectedItem == logTab)
+                _log.UpdateCharacters();
+            // The setup page is built once its tab is first opened.
+            if (tabs.SelectedItem == setupTab && !_setupOpened)
+            {
+                _setupOpened = true;
+                BuildSetup();
+            }
+        };
+
+        var all = new DockPanel { Margin = new Thickness(14) };
+        foreach (var element in new UIElement[] { _summary, buttons, _detail, _score })
+        {
+            DockPanel.SetDock(element, Dock.Top);
+            all.Children.Add(element);
+        }
+        all.Children.Add(tabs);
+        Content = all;
+
+        _styria.Changed += Refresh;
+        // The bots' statuses and the time left change without Changed; a refresh every second
+        // follows them.
+        _timer = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Normal,
+            (_, _) => Refresh(), Dispatcher);
+        _timer.Start();
+        Refresh();
+    }
+
+    /// <summary>Called when the tab closes.</summary>
+    public void Detach()
+    {
+        _timer.Stop();
+        _styria.Changed -= Refresh;
+        _log.Detach();
+    }
+
+    private Button MakeButton(string key, bool primary, Action click)
+    {
+        var button = new Button
+        {
+            Content = Loc.Get(key),
+            MinWidth = 90,
+            Margin = new Thickness(0, 0, 8, 0),
+            Style = (Style)Application.Current.FindResource(primary ? "PrimaryButton" : "FlatButton")
+        };
+        button.Click += (_, _) => click();
+        return button;
+    }
+
+    // ── Progress ────────────────────────────────────────────────────────────
+
+    /// <summary>
+    /// One chosen character. A record, so rows compare by value and an unchanged row is left alone.
+    /// </summary>
+    private sealed record Row
+    {
+        public required string Character { get; init; }
+        public required string Account { get; init; }
+        public required string Styria { get; init; }
+        public required string Bot { get; init; }
+        public required string JobSuit { get; init; }
+    }
+
+    private void BuildList()
+    {
+        var view = new GridView();
+        void Column(string key, string path, double width) => view.Columns.Add(new GridViewColumn
+        {
+            Header = Loc.Get(key), Width = width, DisplayMemberBinding = new Binding(path)
+        });
+
+        Column("StyColCharacter", nameof(Row.Character), 140);
+        Column("StyColAccount", nameof(Row.Account), 120);
+        Column("StyColStyria", nameof(Row.Styria), 260);
+        Column("StyColBot", nameof(Row.Bot), 130);
+        Column("StyColJobSuit", nameof(Row.JobSuit), 120);
+        _list.View = view;
+    }
+
+    /// <summary>Today's Styria is under way: its settings are being read.</summary>
+    private bool DayRunning => _styria.Progress.Running &&
+                               _styria.Progress.Phase is not (StyriaPhase.Idle or StyriaPhase.Done);
+
+    private void Refresh()
+    {
+        var running = _styria.Progress.Running;
+        _summary.Text = Loc.Get(running ? "StyStatusRunning" : "StyStatusIdle");
+        _detail.Text = running ? _styria.StatusText : string.Empty;
+
+        // The last score, with the time left while a battle reports one.
+        var score = _styria.Progress.Score;
+        var parts = new List<string>();
+        if (score != null)
+        {
+            parts.Add(Loc.Format("StyScoreHunter", score.Hunter));
+            parts.Add(Loc.Format("StyScoreThief", score.Thief));
+        }
+        if (_styria.RemainingSeconds >= 0)
+            parts.Add(Loc.Format("StyScoreRemaining", TimeSpan.FromSeconds(_styria.RemainingSeconds).ToString(@"mm\:ss")));
+        _score.Text = string.Join("   ", parts);
+        _score.Visibility = parts.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+
+        _start.IsEnabled = !running;
+        _stop.IsEnabled = running;
+        _setup.IsEnabled = !DayRunning;
+        _locked.Visibility = DayRunning ? Visibility.Visible : Visibility.Collapsed;
+
+        var rows = new List<Row>();
+        foreach (var entry in _styria.Characters())
+        {
+            var state = _styria.StateOf(entry);
+            var styria = state == null ? string.Empty : Loc.Get("StyChar" + state.State);
+            if (state != null && !string.IsNullOrEmpty(state.Note))
+                styria += " · " + state.Note;
+            var bot = _bots.Get(entry);
+            rows.Add(new Row
+            {
+                Character = entry.Nick,
+                Account = entry.Username,
+                Styria = styria,
+                Bot = bot.IsRunning ? new CharacterViewModel(bot).ConnectionText : Loc.Get("BotClosed"),
+                JobSuit = JobSuitText(entry)
+            });
+        }
+        // Only what changed is replaced, so the list keeps its scroll position on every refresh.
+        ListRows.Set(_list, rows);
+    }
+
+    /// <summary>The job suit as the bot reports it in game, else as it was last seen.</summary>
+    private string JobSuitText(CharacterEntry entry)
+    {
+        var bot = _bots.Get(entry);
+        var suit = bot.IsConnected && bot.Status?.InGame == true ? bot.Status.Styria?.JobSuit : null;
+        if (string.IsNullOrEmpty(suit))
+            suit = _styria.LastJobSuit(entry)?.State;
+        return string.IsNullOrEmpty(suit) ? string.Empty : Loc.Get("StySuit" + suit);
+    }
+
+    // ── Setup ───────────────────────────────────────────────────────────────
+
+    private StyriaConfig Config => _styria.Config;
+
+    private void ResetSetupDefaults()
+    {
+        if (Dialogs.Message(Host, Loc.Get("StyDefaultsConfirm"), MessageBoxButton.YesNo,
+                MessageBoxImage.Question) != MessageBoxResult.Yes)
+            return;
+
+        // The characters, their profiles, the group and the detailed log stay.
+        var defaults = new StyriaConfig();
+        Config.Days = defaults.Days;
+        Config.PrepareTime = defaults.PrepareTime;
+        Config.RegisterTime = defaults.RegisterTime;
+        Config.BattleTime = defaults.BattleTime;
+        Config.EnterWaitMinutes = defaults.EnterWaitMinutes;
+        Config.RegisterTries = defaults.RegisterTries;
+        Config.RegisterIntervalSeconds = defaults.RegisterIntervalSeconds;
+        Config.After = defaults.After;
+        Config.ReopenSwitchedOut = defaults.ReopenSwitchedOut;
+        Config.UnequipSuit = defaults.UnequipSuit;
+        Config.Busy = defaults.Busy;
+        Config.NotEntered = defaults.NotEntered;
+        // Saved before the town lookup, so the reset options are kept even when no matching town
+        // is found.
+        _styria.Save();
+
+        if (_towns is not { Count: > 0 })
+            _towns = _styria.LoadTowns(out _townsError);
+        if (_towns.FirstOrDefault(t =>
+                t.Name.Contains("Donwhang", StringComparison.OrdinalIgnoreCase) ||
+                t.Code.Contains("Donwhang", StringComparison.OrdinalIgnoreCase)) is { } town)
+            _styria.SetTown(town);
+        else
+            Dialogs.Message(Host, Loc.Get("BoiDefaultTownMissing"), MessageBoxButton.OK, MessageBoxImage.Warning);
+
+        // Rebuilt so the boxes show the reset values.
+        BuildSetup();
+    }
+
+    private void BuildSetup()
+    {
+        if (!_setupOpened)
+            return;
+        // Each build starts from an empty page; the old controls and their handlers go with it.
+        _setup.Children.Clear();
+        _setup.Margin = new Thickness(4, 8, 4, 8);
+
+        // The defaults button sits at the right, with the explanation taking the remaining width.
+        var defaults = new Button
+        {
+            Content = Loc.Get("BoiDefaults"),
+            Style = (Style)Application.Current.FindResource("PrimaryButton"),
+            MinWidth = 90,
+            VerticalAlignment = VerticalAlignment.Top,
+            Margin = new Thickness(12, 0, 0, 0)
+        };
+        defaults.Click += (_, _) => ResetSetupDefaults();
+        var header = new DockPanel();
+        DockPanel.SetDock(defaults, Dock.Right);
+        header.Children.Add(defaults);
+        header.Children.Add(new TextBlock { Text = Loc.Get("StySetupHint"), TextWrapping = TextWrapping.Wrap });
+        _setup.Children.Add(header);
+
+        BuildCharacters();
+        BuildTown();
+
+        Heading("StyDays");
+        var days = new WrapPanel();
+        // Monday first, as the game's week.
+        foreach (var d in new[] { DayOfWeek.Monday, DayOfWeek.Tuesday, DayOfWeek.Wednesday, DayOfWeek.Thursday,
+                     DayOfWeek.Friday, DayOfWeek.Saturday, DayOfWeek.Sunday })
+        {
+            var day = d;
+            var box = new CheckBox
+            {
+                Content = Loc.Get("StyDay" + day), IsChecked = Config.Days.Contains(day),
+                Margin = new Thickness(0, 2, 16, 2)
+            };
+            void Set()
+            {
+                Config.Days.RemoveAll(x => x == day);
+                if (box.IsChecked == true)
+                    Config.Days.Add(day);
+                _styria.Save();
+            }
+            box.Checked += (_, _) => Set();
+            box.Unchecked += (_, _) => Set();
+            days.Children.Add(box);
+        }
+        _setup.Children.Add(days);
+
+        Heading("StyTimes");
+        Muted(Loc.Get("StyTurkishTime"));
+        Time("StyPrepareTime", Config.PrepareTime, v => Config.PrepareTime = v);
+        Time("StyRegisterTime", Config.RegisterTime, v => Config.RegisterTime = v);
+        Time("StyBattleTime", Config.BattleTime, v => Config.BattleTime = v);
+        Number("StyEnterWait", Config.EnterWaitMinutes, 0, 60, "StyMinutes", v => Config.EnterWaitMinutes = v);
+
+        // The coordinator sends 1 to 20 tries, 5 to 600 seconds apart.
+        Heading("StyRegistration");
+        Number("StyRegisterTries", Config.RegisterTries, 1, 20, null, v => Config.RegisterTries = v);
+        Number("StyRegisterInterval", Config.RegisterIntervalSeconds, 5, 600, "HwtSeconds",
+            v => Config.RegisterIntervalSeconds = v);
+
+        Heading("StyAfter");
+        Choice(Config.After, v => Config.After = v,
+            ("StyAfterTraining", StyriaAfter.Training),
+            ("StyAfterLogout", StyriaAfter.Logout),
+            ("StyAfterTown", StyriaAfter.Town));
+        Check("StyUnequip", Config.UnequipSuit, v => Config.UnequipSuit = v, "StyUnequipHint");
+        Check("StyReopen", Config.ReopenSwitchedOut, v => Config.ReopenSwitchedOut = v, "StyReopenHint");
+
+        Heading("StyBusy");
+        Choice(Config.Busy, v => Config.Busy = v,
+            ("StyBusySkipCharacters", StyriaBusy.SkipCharacters),
+            ("StyBusySkipDay", StyriaBusy.SkipDay));
+
+        Heading("StyNotEntered");
+        Choice(Config.NotEntered, v => Config.NotEntered = v,
+            ("StyNotEnteredWaitOthers", StyriaNotEntered.WaitOthers),
+            ("StyNotEnteredImmediately", StyriaNotEntered.Immediately));
+
+        Check("StyDebug", Config.DebugLog, v => Config.DebugLog = v, top: 16);
+
+        Heading("ProfTitle");
+        _setup.Children.Add(ProfileTableView.Build(_styria.Characters(), "ProfColStyria",
+            _styria.StyriaProfile, (entry, profile) => { AutomationProfiles.Choose(Config.Profiles, entry, profile); _styria.Save(); },
+            _styria.TrainingProfile, (entry, profile) => { AutomationProfiles.Choose(Config.TrainingProfiles, entry, profile); _styria.Save(); },
+            DayRunning));
+    }
+
+    /// <summary>
+    /// The group whose characters are offered and the characters chosen from it, one per account.
+    /// </summary>
+    private void BuildCharacters()
+    {
+        Heading("StyCharacters");
+        var group = Config.Group ?? string.Empty;
+        var groupRow = LabelRow("HwtGroupLabel");
+        // "" stands for the characters in no group.
+        var groups = new[] { new KeyValuePair<string, string>("", Loc.Get("HwtNoGroup")) }
+            .Concat(_groups().Where(g => g.Length > 0).Select(g => new KeyValuePair<string, string>(g, g))).ToList();
+        var groupBox = new ComboBox
+        {
+            ItemsSource = groups,
+            DisplayMemberPath = "Value",
+            SelectedValuePath = "Key",
+            SelectedValue = group,
+            MinWidth = 200
+        };
+        groupBox.SelectionChanged += (_, _) =>
+        {
+            if (groupBox.SelectedValue is not string picked || picked == group)
+                return;
+            Config.Group = picked;
+            _styria.Save();
+            Dispatcher.BeginInvoke(BuildSetup);
+        };
+        groupRow.Children.Add(groupBox);
+
+        // The chosen characters first, so one from another group can still be taken out, then the
+        // rest of the group.
+        var chosen = _styria.Characters();
+        var offered = chosen.Concat(_entries().Where(e => (e.Group ?? string.Empty) == group && chosen.All(c => c.Id != e.Id)))
+            .ToList();
+        var panel = new WrapPanel { Margin = new Thickness(0, 4, 0, 4) };
+        foreach (var entry in offered)
+        {
+            var character = entry;
+            var box = new CheckBox
+            {
+                Content = $"{character.Nick} ({character.Username})",
+                IsChecked = Config.CharacterIds.Contains(character.Id),
+                Margin = new Thickness(0, 2, 16, 2),
+                MinWidth = 170
+            };
+            box.Checked += (_, _) =>
+            {
+                var key = BoiCoordinator.AccountKey(character);
+                if (_styria.Characters().FirstOrDefault(c => c.Id != character.Id &&
+                        string.Equals(BoiCoordinator.AccountKey(c), key, StringComparison.OrdinalIgnoreCase)) is { } other)
+                    Dialogs.Message(Host, Loc.Format("StySameAccount", other.Nick, character.Username),
+                        MessageBoxButton.OK, MessageBoxImage.Warning);
+                else if (!Config.CharacterIds.Contains(character.Id))
+                    Config.CharacterIds.Add(character.Id);
+                _styria.Save();
+                Dispatcher.BeginInvoke(BuildSetup);
+            };
+            box.Unchecked += (_, _) =>
+            {
+                Config.CharacterIds.Remove(character.Id);
+                _styria.Save();
+                Dispatcher.BeginInvoke(BuildSetup);
+            };
+            panel.Children.Add(box);
+        }
+        _setup.Children.Add(panel);
+    }
+
+    private void BuildTown()
+    {
+        Heading("StyTown");
+        // Loaded once; an empty list (no character yet, no game data) is tried again on the next build.
+        if (_towns is not { Count: > 0 })
+            _towns = _styria.LoadTowns(out _townsError);
+        var row = LabelRow("StyTownLabel");
+        // SelectedItem is set before SelectionChanged is attached, so showing the saved town
+        // neither calls SetTown nor saves.
+        var townBox = new ComboBox
+        {
+            ItemsSource = _towns,
+            MinWidth = 200,
+            SelectedItem = _towns.FirstOrDefault(t => t.Region == Config.TownRegion && t.Point == Config.TownPoint)
+        };
+        townBox.SelectionChanged += (_, _) =>
+        {
+            if (townBox.SelectedItem is ArenaTown town)
+                _styria.SetTown(town);
+        };
+        row.Children.Add(townBox);
+
+        // A load error, then no town chosen, then a chosen town that is not in the loaded list.
+        var note = _townsError ?? (string.IsNullOrEmpty(Config.TownPoint)
+            ? Loc.Get("StyErrNoTown")
+            : townBox.SelectedItem == null
+                ? Loc.Format("BoiTownMissing", Config.TownName)
+                : null);
+        if (note != null)
+            Muted(note);
+    }
+
+    // ── Small controls ──────────────────────────────────────────────────────
+
+    private void Heading(string key) => _setup.Children.Add(new TextBlock
+    {
+        Text = Loc.Get(key), FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 16, 0, 4)
+    });
+
+    private void Muted(string text)
+    {
+        var block = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap };
+        block.SetResourceReference(TextBlock.ForegroundProperty, "MutedBrush");
+        _setup.Children.Add(block);
+    }
+
+    /// <summary>A labelled row added to the page; the caller puts the control into it.</summary>
+    private StackPanel LabelRow(string key)
+    {
+        var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 4) };
+        row.Children.Add(new TextBlock
+        {
+            Text = Loc.Get(key), VerticalAlignment = VerticalAlignment.Center, MinWidth = 120,
+            Margin = new Thickness(0, 0, 10, 0)
+        });
+        _setup.Children.Add(row);
+        return row;
+    }
+
+    /// <summary>A check box, with the text of hintKey as its tooltip when it has one.</summary>
+    private void Check(string key, bool value, Action<bool> set, string? hintKey = null, double top = 4)
+    {
+        var box = new CheckBox
+        {
+            Content = Loc.Get(key), IsChecked = value, Margin = new Thickness(0, top, 0, 0),
+            ToolTip = hintKey == null ? null : Loc.Get(hintKey)
+        };
+        // Both events read IsChecked, so either one saves the box's current state.
+        box.Checked += (_, _) => { set(box.IsChecked == true); _styria.Save(); };
+        box.Unchecked += (_, _) => { set(box.IsChecked == true); _styria.Save(); };
+        _setup.Children.Add(box);
+    }
+
+    /// <summary>One radio button per choice; they share a panel, which makes them one group.</summary>
+    private void Choice<T>(T value, Action<T> set, params (string Key, T Value)[] choices) where T : struct, Enum
+    {
+        var panel = new StackPanel();
+        foreach (var (key, choice) in choices)
+        {
+            var radio = new RadioButton
+            {
+                Content = Loc.Get(key), IsChecked = value.Equals(choice), Margin = new Thickness(0, 3, 0, 0)
+            };
+            radio.Checked += (_, _) => { set(choice); _styria.Save(); };
+            panel.Children.Add(radio);
+        }
+        _setup.Children.Add(panel);
+    }
+
+    /// <summary>An edit box committed on leaving it or on Enter; the key's "Hint" text is its tooltip.</summary>
+    private StackPanel Field(string key, string value, double width, Func<string, string?> commit)
+    {
+        var row = LabelRow(key);
+        row.ToolTip = Loc.Get(key + "Hint");
+        var box = new TextBox { Text = value, Width = width };
+        void Commit()
+        {
+            // The box always ends up showing the saved value, so unusable input simply reverts.
+            if (commit(box.Text.Trim()) is { } saved)
+            {
+                value = saved;
+                _styria.Save();
+            }
+            box.Text = value;
+        }
+        box.LostFocus += (_, _) => Commit();
+        box.KeyDown += (_, e) =>
+        {
+            if (e.Key == Key.Enter)
+                Commit();
+        };
+        row.Children.Add(BoiWindow.InputFrame(box));
+        return row;
+    }
+
+    /// <summary>A time of day, kept as hh:mm.</summary>
+    private void Time(string key, string value, Action<string> set) =>
+        Field(key, value, 60, text =>
+        {
+            if (!StyriaCoordinator.TryTime(text, out var time))
+                return null;
+            var normalized = time.ToString(@"hh\:mm");
+            set(normalized);
+            return normalized;
+        });
+
+    /// <summary>A whole number in its range, with its unit when it has one.</summary>
+    private void Number(string key, int value, int min, int max, string? unitKey, Action<int> set)
+    {
+        var row = Field(key, value.ToString(), 50, text =>
+        {
+            if (!int.TryParse(text, out var parsed))
+                return null;
+            // An out-of-range value is coerced into the option's range rather than rejected.
+            var clamped = Math.Clamp(parsed, min, max);
+            set(clamped);
+            return clamped.ToString();
+        });
+        if (unitKey != null)
+            row.Children.Add(new TextBlock { Text = Loc.Get(unitKey), VerticalAlignment = VerticalAlignment.Center,
+                Margin = new Thickness(6, 0, 0, 0) });
+    }
+}
