@@ -47,6 +47,8 @@ internal sealed class HwtWindow : UserControl
 
     private readonly DispatcherTimer _timer;
     private bool _setupOpened;
+    /// <summary>Whether the setup page was last built locked; the profile table is rebuilt when this changes.</summary>
+    private bool _setupLocked;
 
     /// <summary>
     /// The window hosting this control owns the dialogs.
@@ -198,13 +200,16 @@ internal sealed class HwtWindow : UserControl
     {
         var running = _hwt.Progress.Running;
         _summary.Text = Loc.Get(running ? "HwtStatusRunning" : "HwtStatusIdle");
-        _detail.Text = _hwt.StatusText;
+        // A stopped run's status says the same as the summary; it is shown only when it says more.
+        _detail.Text = _hwt.StatusText == _summary.Text ? string.Empty : _hwt.StatusText;
 
         _start.IsEnabled = !running;
         _stop.IsEnabled = running;
         // The settings are read by every tick of a run, so they change only while it is stopped.
         _setup.IsEnabled = !running;
         _locked.Visibility = running ? Visibility.Visible : Visibility.Collapsed;
+        if (_setupOpened && _setupLocked != running)
+            BuildSetup();
 
         var leader = _hwt.Leader();
         var rows = new List<Row>();
@@ -248,6 +253,7 @@ internal sealed class HwtWindow : UserControl
         // Each build starts from an empty page; the old controls and their handlers go with it.
         _setup.Children.Clear();
         _setup.Margin = new Thickness(4, 8, 4, 8);
+        _setupLocked = _hwt.Progress.Running;
         _setup.Children.Add(new TextBlock { Text = Loc.Get("HwtSetupHint"), TextWrapping = TextWrapping.Wrap });
 
         BuildParty();
@@ -285,7 +291,7 @@ internal sealed class HwtWindow : UserControl
         _setup.Children.Add(ProfileTableView.Build(_hwt.Party(), "ProfColHwt",
             _hwt.HwtProfile, (entry, profile) => { AutomationProfiles.Choose(Config.Profiles, entry, profile); _hwt.Save(); },
             _hwt.TrainingProfile, (entry, profile) => { AutomationProfiles.Choose(Config.TrainingProfiles, entry, profile); _hwt.Save(); },
-            _hwt.Progress.Running));
+            _setupLocked));
     }
 
     /// <summary>

@@ -50,6 +50,8 @@ internal sealed class StyriaWindow : UserControl
 
     private readonly DispatcherTimer _timer;
     private bool _setupOpened;
+    /// <summary>Whether the setup page was last built locked; the profile table is rebuilt when this changes.</summary>
+    private bool _setupLocked;
 
     /// <summary>
     /// The window hosting this control owns the dialogs.
@@ -206,7 +208,7 @@ internal sealed class StyriaWindow : UserControl
             parts.Add(Loc.Format("StyScoreThief", score.Thief));
         }
         if (_styria.RemainingSeconds >= 0)
-            parts.Add(Loc.Format("StyScoreRemaining", TimeSpan.FromSeconds(_styria.RemainingSeconds).ToString(@"mm\:ss")));
+            parts.Add(Loc.Format("StyScoreRemaining", $"{_styria.RemainingSeconds / 60}:{_styria.RemainingSeconds % 60:00}"));
         _score.Text = string.Join("   ", parts);
         _score.Visibility = parts.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
 
@@ -214,6 +216,8 @@ internal sealed class StyriaWindow : UserControl
         _stop.IsEnabled = running;
         _setup.IsEnabled = !DayRunning;
         _locked.Visibility = DayRunning ? Visibility.Visible : Visibility.Collapsed;
+        if (_setupOpened && _setupLocked != DayRunning)
+            BuildSetup();
 
         var rows = new List<Row>();
         foreach (var entry in _styria.Characters())
@@ -294,6 +298,7 @@ internal sealed class StyriaWindow : UserControl
         // Each build starts from an empty page; the old controls and their handlers go with it.
         _setup.Children.Clear();
         _setup.Margin = new Thickness(4, 8, 4, 8);
+        _setupLocked = DayRunning;
 
         // The defaults button sits at the right, with the explanation taking the remaining width.
         var defaults = new Button
@@ -376,7 +381,7 @@ internal sealed class StyriaWindow : UserControl
         _setup.Children.Add(ProfileTableView.Build(_styria.Characters(), "ProfColStyria",
             _styria.StyriaProfile, (entry, profile) => { AutomationProfiles.Choose(Config.Profiles, entry, profile); _styria.Save(); },
             _styria.TrainingProfile, (entry, profile) => { AutomationProfiles.Choose(Config.TrainingProfiles, entry, profile); _styria.Save(); },
-            DayRunning));
+            _setupLocked));
     }
 
     /// <summary>
