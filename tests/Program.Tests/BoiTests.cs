@@ -1,12 +1,20 @@
 using System.Globalization;
 using RSBot.BattleOfInfinity;
+using RSBot.Core;
 
 namespace Program.Tests;
 
 /// <summary>The Battle of Infinity and Styria runs through their Api classes on the host stand-in,
 /// out of the game.</summary>
+[Collection("Host")]
 public class BoiTests
 {
+    public BoiTests()
+    {
+        Game.Ready = false;
+        Game.Player = null;
+    }
+
     [Fact]
     public async Task ABoiRunStartsReportsItsModeAndStops()
     {
