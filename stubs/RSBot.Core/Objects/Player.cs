@@ -10,6 +10,9 @@ public class Player
 
     public string Name { get; set; } = string.Empty;
 
+    /// <summary>The character's id in the game world, as other entities are known by theirs.</summary>
+    public uint UniqueId { get; set; }
+
     public byte Level { get; set; }
 
     public long Experience { get; set; }
