@@ -1,5 +1,5 @@
-// Stands in for the host bot. The values live in memory for the life of the process; there is no
-// settings file to write them to.
+// Stands in for the host bot. The values live in memory for the life of the process: Save writes
+// no settings file.
 using System.Globalization;
 
 namespace RSBot.Core;

@@ -16,7 +16,7 @@ public class AwaitCallback
         ResponseOpcode = responseOpcode;
     }
 
-    public ushort ResponseOpcode { get; }
+    internal ushort ResponseOpcode { get; }
 
     /// <summary>True once a matching answer came.</summary>
     public bool IsCompleted => _answered.IsSet;

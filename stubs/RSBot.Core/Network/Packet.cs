@@ -50,10 +50,6 @@ public class Packet
 
     public uint ReadUInt() => Read<uint>();
 
-    public int ReadInt() => Read<int>();
-
-    public float ReadFloat() => Read<float>();
-
     public string ReadString()
     {
         var length = ReadUShort();

@@ -57,7 +57,10 @@ public class InventoryItem
         return true;
     }
 
-    /// <summary>Uses a reverse return scroll to a way (2, 3, or 7 with a place id).</summary>
+    /// <summary>
+    /// Uses a reverse return scroll to a way (2, 3, or 7 with a place id). The scroll is used up;
+    /// with no game here, the character stays where it is.
+    /// </summary>
     public bool UseTo(byte world, int place) => Use();
 }
 

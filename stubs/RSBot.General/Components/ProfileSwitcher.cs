@@ -17,8 +17,8 @@ public static class ProfileSwitcher
     {
         var character = ProfileManager.CurrentCharacter;
         var owned = character == null ? [] : ProfileManager.GetProfilesOf(character);
-        return owned.FirstOrDefault(p => p.EndsWith(ProfileManager.DefaultProfile, StringComparison.OrdinalIgnoreCase) &&
-                                         p.Length == character!.Length + 1 + ProfileManager.DefaultProfile.Length)
+        // Each owned profile is the character's key, a separator, then the profile's own name.
+        return owned.FirstOrDefault(p => string.Equals(p[(character!.Length + 1)..], ProfileManager.DefaultProfile, StringComparison.OrdinalIgnoreCase))
                ?? owned.FirstOrDefault()
                ?? ProfileManager.DefaultProfile;
     }
