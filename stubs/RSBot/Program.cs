@@ -14,7 +14,7 @@ for (var i = 0; i + 1 < args.Length; i += 2)
 ProfileManager.SelectedProfile = options.GetValueOrDefault("profile", ProfileManager.DefaultProfile);
 ProfileManager.SelectedCharacter = options.GetValueOrDefault("character");
 var launch = options.GetValueOrDefault("launch", "client");
-// Clientless plays without the game client; "none" starts no client either.
+// Only the clientless mode plays without the game client.
 Game.Clientless = launch == "clientless";
 Log.Notify($"[OneBot] profile {ProfileManager.SelectedProfile}, character {ProfileManager.SelectedCharacter}, launch {launch}");
 
