@@ -27,7 +27,8 @@ public sealed class BotManagerTests
     private CharacterEntry Bob => _config.Characters[1];
 
     /// <summary>Connects a bot and sends its hello; the manager's end is handed to BotManager.</summary>
-    private static async Task<(MessageChannel Bot, BotConnection Connection)> ConnectAsync(BotManager bots, string profile, string character)
+    private static async Task<(MessageChannel Bot, BotConnection Connection)> ConnectAsync(
+        BotManager bots, string profile, string character, int processId = 0)
     {
         var server = new NamedPipeServerStream("OneBot.Manager.v1", PipeDirection.InOut, 1,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
@@ -39,7 +40,8 @@ public sealed class BotManagerTests
         var bot = new MessageChannel(client);
         await bot.WriteAsync(new ManagerMessage
         {
-            Type = "hello", ProcessId = Environment.ProcessId, Profile = profile, Character = character,
+            Type = "hello", ProcessId = processId == 0 ? Environment.ProcessId : processId,
+            Profile = profile, Character = character,
         }, CancellationToken.None);
         return (bot, connection);
     }
@@ -116,42 +118,68 @@ public sealed class BotManagerTests
     }
 
     /// <summary>
-    /// The bot is the program in the manager's folder; here one that closes at once stands in
-    /// for a bot that keeps crashing.
+    /// The bot is the program in the manager's folder; a script under its name stands in for it
+    /// here, and is removed when the test ends.
     /// </summary>
-    [Fact]
-    public async Task CrashingWatchedBotIsStartedAgainUntilTheFourthExitWithinTwoMinutes()
+    private static IDisposable BotProgram(string script)
     {
         var exe = Path.Combine(AppContext.BaseDirectory, "OneBot.exe");
-        File.WriteAllText(exe, "#!/bin/sh\nexit 1\n");
+        File.WriteAllText(exe, "#!/bin/sh\n" + script + "\n");
         if (!OperatingSystem.IsWindows())
             File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        return new Removal(exe);
+    }
+
+    private sealed record Removal(string File) : IDisposable
+    {
+        public void Dispose() => System.IO.File.Delete(File);
+    }
+
+    [Fact]
+    public async Task HelloOfAStartedBotIsMatchedByItsProcessBeforeItsProfile()
+    {
+        using var program = BotProgram("exec sleep 30");
+        var bots = new BotManager(_config, () => { });
+        await bots.StartAsync(Ann);
+        var ann = bots.Get(Ann);
         try
         {
-            var gamma = new CharacterEntry { Nick = "Cem", Profile = "Gamma", LimitRestarts = true };
-            _config.Characters.Add(gamma);
-            var bots = new BotManager(_config, () => { });
-            var exits = new List<BotExitKind>();
-            var messages = new List<string>();
-            bots.BotExited += (_, _, kind) => { lock (exits) exits.Add(kind); };
-            bots.Message += text => { lock (messages) messages.Add(text); };
-
-            await bots.StartAsync(gamma);
-            await Until(() => exits.Count == 4);
-            var instance = bots.Get(gamma);
-            await Until(() => !instance.Watched);
-            // The restart that would follow a fourth exit comes after two seconds.
-            await Task.Delay(3000);
-
-            Assert.Equal(4, exits.Count);
-            Assert.All(exits, kind => Assert.Equal(BotExitKind.Unexpected, kind));
-            Assert.Equal(3, messages.Count(m => m == Loc.Format("AutoRestarting", "Cem")));
-            Assert.Contains(Loc.Format("AutoRestartPaused", "Cem"), messages);
-            Assert.False(instance.IsRunning);
+            Assert.True(ann.IsRunning);
+            var (bot, connection) = await ConnectAsync(bots, "Switched", "Ann", ann.Process.Id);
+            using var _ = bot;
+            using var __ = connection;
+            await Until(() => ann.IsConnected);
+            Assert.Equal("Switched", ann.BotProfile);
         }
         finally
         {
-            File.Delete(exe);
+            ann.Process.Kill();
         }
+    }
+
+    [Fact]
+    public async Task CrashingWatchedBotIsStartedAgainUntilTheFourthExitWithinTwoMinutes()
+    {
+        using var program = BotProgram("exit 1");
+        var gamma = new CharacterEntry { Nick = "Cem", Profile = "Gamma", LimitRestarts = true };
+        _config.Characters.Add(gamma);
+        var bots = new BotManager(_config, () => { });
+        var exits = new List<BotExitKind>();
+        var messages = new List<string>();
+        bots.BotExited += (_, _, kind) => { lock (exits) exits.Add(kind); };
+        bots.Message += text => { lock (messages) messages.Add(text); };
+
+        await bots.StartAsync(gamma);
+        await Until(() => exits.Count == 4);
+        var instance = bots.Get(gamma);
+        await Until(() => !instance.Watched);
+        // The restart that would follow a fourth exit comes after two seconds.
+        await Task.Delay(3000);
+
+        Assert.Equal(4, exits.Count);
+        Assert.All(exits, kind => Assert.Equal(BotExitKind.Unexpected, kind));
+        Assert.Equal(3, messages.Count(m => m == Loc.Format("AutoRestarting", "Cem")));
+        Assert.Contains(Loc.Format("AutoRestartPaused", "Cem"), messages);
+        Assert.False(instance.IsRunning);
     }
 }
