@@ -24,7 +24,7 @@ public sealed class App : Application
         base.OnStartup(e);
         var config = ConfigStore.Load(out var recovered);
         // The config's language, else the one the bot was set to.
-        Loc.Initialize(string.IsNullOrWhiteSpace(config.Language) ? ConfigStore.ReadBotLanguage() : config.Language);
+        Loc.Initialize(string.IsNullOrWhiteSpace(config.Language) ? ConfigStore.ReadBotLanguage() ?? string.Empty : config.Language);
 
         _single = new Mutex(true, "OneBot.Manager.Single", out var first);
         if (!first)

@@ -24,7 +24,7 @@ internal sealed partial class MainWindow
             ConfigStore.Save(_config);
         };
         // The language names are shown in their own language; the texts follow at the next start.
-        var language = Sub(Loc.Get("LanguageLabel"), [Language("English", "en", !Loc.IsTurkish), Language("Türkçe", "tr", Loc.IsTurkish)]);
+        var language = Sub(Loc.Get("LanguageLabel"), [LanguageItem("English", "en", !Loc.IsTurkish), LanguageItem("Türkçe", "tr", Loc.IsTurkish)]);
 
         var menu = new Menu { Background = Brushes.Transparent, Padding = new Thickness(4, 2, 4, 2) };
         menu.SetResourceReference(ForegroundProperty, "TextBrush");
@@ -36,7 +36,7 @@ internal sealed partial class MainWindow
         return menu;
     }
 
-    private MenuItem Language(string name, string code, bool current)
+    private MenuItem LanguageItem(string name, string code, bool current)
     {
         var item = Item(name, () =>
         {
