@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 using Microsoft.Win32;
 using CalviVik.Manager.Localization;
 using CalviVik.Manager.Models;
@@ -26,8 +25,8 @@ internal sealed partial class MainWindow
         // The language names are shown in their own language; the texts follow at the next start.
         var language = Sub(Loc.Get("LanguageLabel"), [LanguageItem("English", "en", !Loc.IsTurkish), LanguageItem("Türkçe", "tr", Loc.IsTurkish)]);
 
-        var menu = new Menu { Background = Brushes.Transparent, Padding = new Thickness(4, 2, 4, 2) };
-        menu.SetResourceReference(ForegroundProperty, "TextBrush");
+        // The menu keeps the system's colours: its drop-downs are drawn in them whatever the theme.
+        var menu = new Menu { Padding = new Thickness(4, 2, 4, 2) };
         menu.Items.Add(Item(Loc.Get("AutomationsMenu"), OpenAutomations));
         menu.Items.Add(Item(Loc.Get("TgMenu"), () => new TelegramWindow(this, _notifier!, _config.Characters, _remote).ShowDialog()));
         menu.Items.Add(Item(Loc.Get("Import"), Import));
