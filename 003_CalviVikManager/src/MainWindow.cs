@@ -118,7 +118,7 @@ internal sealed partial class MainWindow : Window, ICharacterPanelHost
         root.Children.Add(columns);
         Content = root;
 
-        _bots.Changed += _ => RefreshRows();
+        _bots.Changed += RefreshRow;
         _bots.Message += ShowMessage;
         // The rows also age without a report: unresponsive bots, premium time left.
         _timer = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Normal, (_, _) => RefreshRows(), Dispatcher);
@@ -206,7 +206,7 @@ internal sealed partial class MainWindow : Window, ICharacterPanelHost
         _bots.Shutdown();
         _boi?.Log.Flush();
         _config.ListColumns = _view.Columns
-            .Select((column, i) => new ColumnSetting { Key = Columns[i].Key, Width = column.ActualWidth })
+            .Select((column, i) => new ColumnSetting { Key = Columns[i].Key, Width = column.Width })
             .ToList();
         ConfigStore.Save(_config);
         _pipe?.Dispose();
@@ -363,6 +363,17 @@ internal sealed partial class MainWindow : Window, ICharacterPanelHost
         connection.SetBinding(TextBlock.TextProperty, new Binding(nameof(CharacterViewModel.ConnectionText)) { Source = row });
         connection.SetBinding(TextBlock.ForegroundProperty, new Binding(nameof(CharacterViewModel.ConnectionBrush)) { Source = row });
         return new StackPanel { Orientation = Orientation.Horizontal, Children = { dot, nick, connection } };
+    }
+
+    /// <summary>One bot changed: its row, the groups' counts and its open panel.</summary>
+    private void RefreshRow(BotInstance instance)
+    {
+        if (_rows.TryGetValue(instance.Entry.Id, out var row))
+            row.RefreshAll();
+        foreach (var group in _groups)
+            group.RefreshAll();
+        if (_panel is { IsNew: false } && _panel.Entry.Id == instance.Entry.Id)
+            _panel.Refresh();
     }
 
     private void RefreshRows()
