@@ -155,14 +155,16 @@ internal sealed partial class MainWindow
         }
 
         // New characters are linked to their game installation as at the start.
-        if (added.Count > 0)
-            problems.AddRange(GameFolders.Migrate(_config) ?? []);
+        var linked = added.Count > 0 ? GameFolders.Migrate(_config) : null;
         ConfigStore.Save(_config);
         AutomationProfiles.EnsureMade(added);
         Rebuild();
-        var done = Loc.Format("ImportDone", added.Count, updated, left);
-        Dialogs.Message(this, problems.Count == 0 ? done : done + "\n\n" + Loc.Get("ImportErrors") + "\n" + string.Join("\n", problems),
-            icon: problems.Count == 0 ? MessageBoxImage.Information : MessageBoxImage.Warning);
+        var report = Loc.Format("ImportDone", added.Count, updated, left);
+        if (problems.Count > 0)
+            report += "\n\n" + Loc.Get("ImportErrors") + "\n" + string.Join("\n", problems);
+        if (linked is { Count: > 0 })
+            report += "\n\n" + Loc.Get("InstallMigrationTitle") + "\n" + string.Join("\n", linked);
+        Dialogs.Message(this, report, icon: problems.Count == 0 ? MessageBoxImage.Information : MessageBoxImage.Warning);
     }
 
     /// <summary>The backup's settings, passwords and group; the profiles, game folder and gateway stay.</summary>

@@ -120,7 +120,8 @@ internal sealed partial class MainWindow : Window, ICharacterPanelHost
 
         _bots.Changed += RefreshRow;
         _bots.Message += ShowMessage;
-        // The rows also age without a report: unresponsive bots, premium time left.
+        // The rows also age without a report: unresponsive bots, premium time left. This
+        // constructor starts the timer.
         _timer = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Normal, (_, _) => RefreshRows(), Dispatcher);
         // Minimising hides the window to the tray; the tray icon opens it again.
         StateChanged += (_, _) =>
@@ -173,7 +174,6 @@ internal sealed partial class MainWindow : Window, ICharacterPanelHost
         _pipe = new PipeServer();
         _pipe.Accepted += _bots.Accept;
         _pipe.Start();
-        _timer.Start();
     }
 
     /// <summary>In an automation that runs now: its own stops are not the user's.</summary>
