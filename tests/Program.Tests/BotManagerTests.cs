@@ -10,6 +10,7 @@ namespace Program.Tests;
 /// BotManager as the main window runs it: connections handed over as PipeServer.Accepted does,
 /// the bot's side played over the pipe the bot dials.
 /// </summary>
+[Collection("Host")]
 public sealed class BotManagerTests
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
@@ -30,8 +31,7 @@ public sealed class BotManagerTests
     private static async Task<(MessageChannel Bot, BotConnection Connection)> ConnectAsync(
         BotManager bots, string profile, string character, int processId = 0)
     {
-        var server = new NamedPipeServerStream("OneBot.Manager.v1", PipeDirection.InOut, 1,
-            PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        var server = Server();
         var client = new NamedPipeClientStream(".", "OneBot.Manager.v1", PipeDirection.InOut, PipeOptions.Asynchronous);
         await Task.WhenAll(server.WaitForConnectionAsync(), client.ConnectAsync(5000));
         var connection = new BotConnection(server);
@@ -45,6 +45,10 @@ public sealed class BotManagerTests
         }, CancellationToken.None);
         return (bot, connection);
     }
+
+    /// <summary>The manager's end of the pipe, made as PipeServer makes it (ACLs aside).</summary>
+    private static NamedPipeServerStream Server() => new("OneBot.Manager.v1", PipeDirection.InOut,
+        NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
     private static async Task Until(Func<bool> done)
     {
@@ -133,6 +137,37 @@ public sealed class BotManagerTests
     private sealed record Removal(string File) : IDisposable
     {
         public void Dispose() => System.IO.File.Delete(File);
+    }
+
+    [Fact]
+    public async Task TheHostProgramStartedForAnEntrySaysHelloOverThePipeAndIsMatchedToIt()
+    {
+        // The host stand-in is built beside the tests; the manager starts it under its Windows name.
+        var exe = Path.Combine(AppContext.BaseDirectory, "OneBot.exe");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "OneBot"), exe, overwrite: true);
+        using var program = new Removal(exe);
+        using var server = Server();
+        var bots = new BotManager(_config, () => { });
+        await bots.StartAsync(Bob);
+        var bob = bots.Get(Bob);
+        try
+        {
+            using var timeout = new CancellationTokenSource(Wait);
+            await server.WaitForConnectionAsync(timeout.Token);
+            using var connection = new BotConnection(server);
+            bots.Accept(connection);
+            _ = connection.RunAsync();
+
+            await Until(() => bob.IsConnected);
+            Assert.Same(connection, bob.Connection);
+            Assert.Equal(bob.Process.Id, connection.ProcessId);
+            Assert.Equal(("Beta", "Bob"), (connection.Profile, connection.Character));
+        }
+        finally
+        {
+            bots.Unwatch(Bob);
+            bob.Process.Kill(entireProcessTree: true);
+        }
     }
 
     [Fact]
