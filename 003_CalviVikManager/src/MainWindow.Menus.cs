@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 using Microsoft.Win32;
 using CalviVik.Manager.Localization;
 using CalviVik.Manager.Models;
@@ -24,10 +23,10 @@ internal sealed partial class MainWindow
             ConfigStore.Save(_config);
         };
         // The language names are shown in their own language; the texts follow at the next start.
-        var language = Sub(Loc.Get("LanguageLabel"), [Language("English", "en", !Loc.IsTurkish), Language("Türkçe", "tr", Loc.IsTurkish)]);
+        var language = Sub(Loc.Get("LanguageLabel"), [LanguageItem("English", "en", !Loc.IsTurkish), LanguageItem("Türkçe", "tr", Loc.IsTurkish)]);
 
-        var menu = new Menu { Background = Brushes.Transparent, Padding = new Thickness(4, 2, 4, 2) };
-        menu.SetResourceReference(ForegroundProperty, "TextBrush");
+        // The menu keeps the system's colours: its drop-downs are drawn in them whatever the theme.
+        var menu = new Menu { Padding = new Thickness(4, 2, 4, 2) };
         menu.Items.Add(Item(Loc.Get("AutomationsMenu"), OpenAutomations));
         menu.Items.Add(Item(Loc.Get("TgMenu"), () => new TelegramWindow(this, _notifier!, _config.Characters, _remote).ShowDialog()));
         menu.Items.Add(Item(Loc.Get("Import"), Import));
@@ -36,7 +35,7 @@ internal sealed partial class MainWindow
         return menu;
     }
 
-    private MenuItem Language(string name, string code, bool current)
+    private MenuItem LanguageItem(string name, string code, bool current)
     {
         var item = Item(name, () =>
         {
@@ -156,14 +155,16 @@ internal sealed partial class MainWindow
         }
 
         // New characters are linked to their game installation as at the start.
-        if (added.Count > 0)
-            problems.AddRange(GameFolders.Migrate(_config) ?? []);
+        var linked = added.Count > 0 ? GameFolders.Migrate(_config) : null;
         ConfigStore.Save(_config);
         AutomationProfiles.EnsureMade(added);
         Rebuild();
-        var done = Loc.Format("ImportDone", added.Count, updated, left);
-        Dialogs.Message(this, problems.Count == 0 ? done : done + "\n\n" + Loc.Get("ImportErrors") + "\n" + string.Join("\n", problems),
-            icon: problems.Count == 0 ? MessageBoxImage.Information : MessageBoxImage.Warning);
+        var report = Loc.Format("ImportDone", added.Count, updated, left);
+        if (problems.Count > 0)
+            report += "\n\n" + Loc.Get("ImportErrors") + "\n" + string.Join("\n", problems);
+        if (linked is { Count: > 0 })
+            report += "\n\n" + Loc.Get("InstallMigrationTitle") + "\n" + string.Join("\n", linked);
+        Dialogs.Message(this, report, icon: problems.Count == 0 ? MessageBoxImage.Information : MessageBoxImage.Warning);
     }
 
     /// <summary>The backup's settings, passwords and group; the profiles, game folder and gateway stay.</summary>

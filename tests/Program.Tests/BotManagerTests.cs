@@ -10,6 +10,7 @@ namespace Program.Tests;
 /// BotManager as the main window runs it: connections handed over as PipeServer.Accepted does,
 /// the bot's side played over the pipe the bot dials.
 /// </summary>
+[Collection("Host")]
 public sealed class BotManagerTests
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
@@ -27,10 +28,10 @@ public sealed class BotManagerTests
     private CharacterEntry Bob => _config.Characters[1];
 
     /// <summary>Connects a bot and sends its hello; the manager's end is handed to BotManager.</summary>
-    private static async Task<(MessageChannel Bot, BotConnection Connection)> ConnectAsync(BotManager bots, string profile, string character)
+    private static async Task<(MessageChannel Bot, BotConnection Connection)> ConnectAsync(
+        BotManager bots, string profile, string character, int processId = 0)
     {
-        var server = new NamedPipeServerStream("OneBot.Manager.v1", PipeDirection.InOut, 1,
-            PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        var server = Server();
         var client = new NamedPipeClientStream(".", "OneBot.Manager.v1", PipeDirection.InOut, PipeOptions.Asynchronous);
         await Task.WhenAll(server.WaitForConnectionAsync(), client.ConnectAsync(5000));
         var connection = new BotConnection(server);
@@ -39,10 +40,15 @@ public sealed class BotManagerTests
         var bot = new MessageChannel(client);
         await bot.WriteAsync(new ManagerMessage
         {
-            Type = "hello", ProcessId = Environment.ProcessId, Profile = profile, Character = character,
+            Type = "hello", ProcessId = processId == 0 ? Environment.ProcessId : processId,
+            Profile = profile, Character = character,
         }, CancellationToken.None);
         return (bot, connection);
     }
+
+    /// <summary>The manager's end of the pipe, made as PipeServer makes it (ACLs aside).</summary>
+    private static NamedPipeServerStream Server() => new("OneBot.Manager.v1", PipeDirection.InOut,
+        NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
     private static async Task Until(Func<bool> done)
     {
@@ -116,42 +122,99 @@ public sealed class BotManagerTests
     }
 
     /// <summary>
-    /// The bot is the program in the manager's folder; here one that closes at once stands in
-    /// for a bot that keeps crashing.
+    /// The bot is the program in the manager's folder; a script under its name stands in for it
+    /// here, and is removed when the test ends.
     /// </summary>
-    [Fact]
-    public async Task CrashingWatchedBotIsStartedAgainUntilTheFourthExitWithinTwoMinutes()
+    private static IDisposable BotProgram(string script)
     {
         var exe = Path.Combine(AppContext.BaseDirectory, "OneBot.exe");
-        File.WriteAllText(exe, "#!/bin/sh\nexit 1\n");
+        File.WriteAllText(exe, "#!/bin/sh\n" + script + "\n");
         if (!OperatingSystem.IsWindows())
             File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        return new Removal(exe);
+    }
+
+    private sealed record Removal(string File) : IDisposable
+    {
+        public void Dispose() => System.IO.File.Delete(File);
+    }
+
+    [Fact]
+    public async Task TheHostProgramStartedForAnEntrySaysHelloOverThePipeAndIsMatchedToIt()
+    {
+        // The host stand-in is built beside the tests; the manager starts it under its Windows name.
+        var exe = Path.Combine(AppContext.BaseDirectory, "OneBot.exe");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "OneBot"), exe, overwrite: true);
+        using var program = new Removal(exe);
+        using var server = Server();
+        var bots = new BotManager(_config, () => { });
+        await bots.StartAsync(Bob);
+        var bob = bots.Get(Bob);
         try
         {
-            var gamma = new CharacterEntry { Nick = "Cem", Profile = "Gamma", LimitRestarts = true };
-            _config.Characters.Add(gamma);
-            var bots = new BotManager(_config, () => { });
-            var exits = new List<BotExitKind>();
-            var messages = new List<string>();
-            bots.BotExited += (_, _, kind) => { lock (exits) exits.Add(kind); };
-            bots.Message += text => { lock (messages) messages.Add(text); };
+            using var timeout = new CancellationTokenSource(Wait);
+            await server.WaitForConnectionAsync(timeout.Token);
+            using var connection = new BotConnection(server);
+            bots.Accept(connection);
+            _ = connection.RunAsync();
 
-            await bots.StartAsync(gamma);
-            await Until(() => exits.Count == 4);
-            var instance = bots.Get(gamma);
-            await Until(() => !instance.Watched);
-            // The restart that would follow a fourth exit comes after two seconds.
-            await Task.Delay(3000);
-
-            Assert.Equal(4, exits.Count);
-            Assert.All(exits, kind => Assert.Equal(BotExitKind.Unexpected, kind));
-            Assert.Equal(3, messages.Count(m => m == Loc.Format("AutoRestarting", "Cem")));
-            Assert.Contains(Loc.Format("AutoRestartPaused", "Cem"), messages);
-            Assert.False(instance.IsRunning);
+            await Until(() => bob.IsConnected);
+            Assert.Same(connection, bob.Connection);
+            Assert.Equal(bob.Process.Id, connection.ProcessId);
+            Assert.Equal(("Beta", "Bob"), (connection.Profile, connection.Character));
         }
         finally
         {
-            File.Delete(exe);
+            bots.Unwatch(Bob);
+            bob.Process.Kill(entireProcessTree: true);
         }
+    }
+
+    [Fact]
+    public async Task HelloOfAStartedBotIsMatchedByItsProcessBeforeItsProfile()
+    {
+        using var program = BotProgram("exec sleep 30");
+        var bots = new BotManager(_config, () => { });
+        await bots.StartAsync(Ann);
+        var ann = bots.Get(Ann);
+        try
+        {
+            Assert.True(ann.IsRunning);
+            var (bot, connection) = await ConnectAsync(bots, "Switched", "Ann", ann.Process.Id);
+            using var _ = bot;
+            using var __ = connection;
+            await Until(() => ann.IsConnected);
+            Assert.Equal("Switched", ann.BotProfile);
+        }
+        finally
+        {
+            ann.Process.Kill();
+        }
+    }
+
+    [Fact]
+    public async Task CrashingWatchedBotIsStartedAgainUntilTheFourthExitWithinTwoMinutes()
+    {
+        using var program = BotProgram("exit 1");
+        var gamma = new CharacterEntry { Nick = "Cem", Profile = "Gamma", LimitRestarts = true };
+        _config.Characters.Add(gamma);
+        var bots = new BotManager(_config, () => { });
+        var exits = new List<BotExitKind>();
+        var messages = new List<string>();
+        bots.BotExited += (_, _, kind) => { lock (exits) exits.Add(kind); };
+        bots.Message += text => { lock (messages) messages.Add(text); };
+
+        await bots.StartAsync(gamma);
+        await Until(() => exits.Count == 4);
+        var instance = bots.Get(gamma);
+        await Until(() => !instance.Watched);
+        // The restart that would follow a fourth exit comes after two seconds.
+        await Task.Delay(3000);
+
+        Assert.Equal(4, exits.Count);
+        Assert.All(exits, kind => Assert.Equal(BotExitKind.Unexpected, kind));
+        Assert.Equal(3, messages.Count(m => m == Loc.Format("AutoRestarting", "Cem")));
+        Assert.Contains(Loc.Format("AutoRestartPaused", "Cem"), messages);
+        Assert.False(instance.IsRunning);
     }
 }
