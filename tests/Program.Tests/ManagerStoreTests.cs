@@ -4,6 +4,10 @@ using CalviVik.Manager.Models;
 using CalviVik.Manager.Services;
 using RSBot.Core;
 
+// The migration tests wait while a process named OneBot runs, and the host tests start OneBot
+// beside the same User folder: the collections take turns.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Program.Tests;
 
 /// <summary>
