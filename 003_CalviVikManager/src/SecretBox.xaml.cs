@@ -5,7 +5,7 @@ using System.Windows.Controls.Primitives;
 namespace CalviVik.Manager;
 
 /// <summary>A password field with an eye toggle that reveals the text.</summary>
-public sealed partial class SecretBox : DockPanel
+public sealed class SecretBox : DockPanel
 {
     private readonly PasswordBox _hidden;
     private readonly TextBox _shown;

@@ -7,7 +7,7 @@ using CalviVik.Manager.Localization;
 namespace CalviVik.Manager;
 
 /// <summary>The character panel: each value is a label and a value pair, laid out in two columns.</summary>
-public sealed partial class StatsView : ScrollViewer
+public sealed class StatsView : ScrollViewer
 {
     /// <summary>Label texts of the table; a leading '#' marks a bar row.</summary>
     private static readonly string[] LeftRows =
