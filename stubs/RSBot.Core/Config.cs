@@ -13,9 +13,9 @@ public static class PlayerConfig
 
     public static void Set<T>(string key, T value) => Store.Set(key, value);
 
-    public static void SetArray<T>(string key, IEnumerable<T> values) => Store.SetArray(key, values);
+    public static void SetArray(string key, IEnumerable<string> values) => Store.SetArray(key, values);
 
-    internal static T[] GetArray<T>(string key) => Store.GetArray<T>(key);
+    internal static string[] GetArray(string key) => Store.GetArray(key);
 
     /// <summary>Keeps the values; with nothing on disk, neither form writes anything.</summary>
     public static void Save(bool immediately = false)
@@ -56,9 +56,9 @@ internal sealed class ConfigStore
         // Text that does not read as the type gives the default, like a missing key.
         try
         {
-            return (T)Parse(text, typeof(T));
+            return (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
         }
-        catch (Exception ex) when (ex is FormatException or InvalidCastException or OverflowException or ArgumentException)
+        catch (Exception ex) when (ex is FormatException or OverflowException)
         {
             return defaultValue;
         }
@@ -72,20 +72,7 @@ internal sealed class ConfigStore
     }
 
     /// <summary>The items are kept comma separated; an empty list clears the key's items.</summary>
-    public void SetArray<T>(string key, IEnumerable<T> values) =>
-        Set(key, string.Join(",", values.Select(v => Convert.ToString(v, CultureInfo.InvariantCulture))));
+    public void SetArray(string key, IEnumerable<string> values) => Set(key, string.Join(",", values));
 
-    public T[] GetArray<T>(string key) =>
-        Get(key, string.Empty)
-            .Split(',', StringSplitOptions.RemoveEmptyEntries)
-            .Select(item => (T)Parse(item, typeof(T)))
-            .ToArray();
-
-    private static object Parse(string text, Type type)
-    {
-        type = Nullable.GetUnderlyingType(type) ?? type;
-        return type.IsEnum
-            ? Enum.Parse(type, text, true)
-            : Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
-    }
+    public string[] GetArray(string key) => Get(key, string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries);
 }

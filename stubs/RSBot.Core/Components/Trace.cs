@@ -42,5 +42,5 @@ public static class TraceOptions
     public static int AttackMode => PlayerConfig.Get("RSBot.Training.Follow.AttackMode", 0);
 
     /// <summary>The players whose party commands are followed.</summary>
-    public static string[] Leaders => PlayerConfig.GetArray<string>("RSBot.Party.Commands.PlayersList");
+    public static string[] Leaders => PlayerConfig.GetArray("RSBot.Party.Commands.PlayersList");
 }

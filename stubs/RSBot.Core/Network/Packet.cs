@@ -1,19 +1,18 @@
 // Stands in for the host bot.
 using System.Runtime.InteropServices;
-using System.Text;
 
 namespace RSBot.Core.Network;
 
 /// <summary>
-/// A game packet: an opcode and its fields, little-endian; a string is its ushort length followed
-/// by its ASCII bytes. Fields are written in turn and read back in the same order.
+/// A game packet: an opcode and its fields, little-endian. Fields are written in turn and read
+/// back in the same order.
 /// </summary>
 public class Packet
 {
     private readonly List<byte> _data;
     private int _readPosition;
 
-    /// <summary>A new packet; the game's security layer encrypts it when <c>encrypted</c> is set.</summary>
+    /// <summary>A new packet; no security layer runs here, so <c>encrypted</c> changes nothing.</summary>
     public Packet(ushort opcode, bool encrypted = false)
         : this(opcode, Array.Empty<byte>())
     {
@@ -33,33 +32,11 @@ public class Packet
     /// <summary>The same packet, to be read from its start.</summary>
     internal Packet Copy() => new(Opcode, GetBytes());
 
-    public T Read<T>() where T : unmanaged
-    {
-        var size = Marshal.SizeOf<T>();
-        if (_readPosition + size > _data.Count)
-            throw new EndOfStreamException($"packet 0x{Opcode:X4} has no {typeof(T).Name} at {_readPosition}");
-
-        var value = MemoryMarshal.Read<T>(CollectionsMarshal.AsSpan(_data).Slice(_readPosition, size));
-        _readPosition += size;
-        return value;
-    }
-
     public byte ReadByte() => Read<byte>();
 
     public ushort ReadUShort() => Read<ushort>();
 
     public uint ReadUInt() => Read<uint>();
-
-    public string ReadString()
-    {
-        var length = ReadUShort();
-        if (_readPosition + length > _data.Count)
-            throw new EndOfStreamException($"packet 0x{Opcode:X4} has no string of {length} at {_readPosition}");
-
-        var text = Encoding.ASCII.GetString(CollectionsMarshal.AsSpan(_data).Slice(_readPosition, length));
-        _readPosition += length;
-        return text;
-    }
 
     public void WriteByte(byte value) => Write(value);
 
@@ -71,10 +48,15 @@ public class Packet
 
     public void WriteFloat(float value) => Write(value);
 
-    public void WriteString(string value)
+    private T Read<T>() where T : unmanaged
     {
-        WriteUShort((ushort)value.Length);
-        _data.AddRange(Encoding.ASCII.GetBytes(value));
+        var size = Marshal.SizeOf<T>();
+        if (_readPosition + size > _data.Count)
+            throw new EndOfStreamException($"packet 0x{Opcode:X4} has no {typeof(T).Name} at {_readPosition}");
+
+        var value = MemoryMarshal.Read<T>(CollectionsMarshal.AsSpan(_data).Slice(_readPosition, size));
+        _readPosition += size;
+        return value;
     }
 
     // MemoryMarshal keeps the machine's byte order, which is little-endian on every platform .NET
