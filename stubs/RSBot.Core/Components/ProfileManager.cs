@@ -8,8 +8,7 @@ namespace RSBot.Core.Components;
 
 /// <summary>
 /// The bot's profiles: "User/Profiles.rs" lists them ("RSBot.Profiles", separated by '|'),
-/// "Default" always among them, and a structured profile is a folder four levels below "Profiles"
-/// that holds settings.rs.
+/// "Default" always among them, and the structured profiles that ProfilePaths finds on disk.
 /// </summary>
 public static class ProfileManager
 {
@@ -31,17 +30,8 @@ public static class ProfileManager
     public static void ReloadProfiles() => _profiles = ReadProfiles();
 
     /// <summary>The profiles the character owns: those named with its prefix, "key." or "key/".</summary>
-    public static string[] GetProfilesOf(string character)
-    {
-        var prefix = character + (character.Contains('/') ? '/' : '.');
-        return _profiles.Where(p => p.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)).ToArray();
-    }
-
-    /// <summary>The settings file of a profile: User/{profile}.rs, or settings.rs in a structured profile's folder.</summary>
-    internal static string SettingsFile(string profile) =>
-        profile.Contains('/')
-            ? Path.Combine([ProfilesDirectory, .. profile.Split('/', StringSplitOptions.RemoveEmptyEntries), "settings.rs"])
-            : Path.Combine(UserDirectory, profile + ".rs");
+    public static string[] GetProfilesOf(string character) =>
+        _profiles.Where(p => p.StartsWith(ProfilePaths.Prefix(character), StringComparison.OrdinalIgnoreCase)).ToArray();
 
     /// <summary>Reads a settings file's "key{value}" lines; the first of a repeated key counts.</summary>
     internal static Dictionary<string, string> ReadSettings(string file)
@@ -61,27 +51,15 @@ public static class ProfileManager
         return values;
     }
 
-    private static string UserDirectory => Path.Combine(AppContext.BaseDirectory, "User");
-
-    private static string ProfilesDirectory => Path.Combine(AppContext.BaseDirectory, "Profiles");
-
     private static List<string> ReadProfiles()
     {
-        var profiles = ReadSettings(Path.Combine(UserDirectory, "Profiles.rs")).TryGetValue("RSBot.Profiles", out var list)
+        var profiles = ReadSettings(Path.Combine(ProfilePaths.UserDirectory, "Profiles.rs")).TryGetValue("RSBot.Profiles", out var list)
             ? list.Split('|', StringSplitOptions.RemoveEmptyEntries).ToList()
             : new List<string>();
         if (!profiles.Contains(DefaultProfile))
             profiles.Insert(0, DefaultProfile);
 
-        // Folders starting with '_' (the template) are no profiles.
-        if (Directory.Exists(ProfilesDirectory))
-            profiles.AddRange(Directory.EnumerateFiles(ProfilesDirectory, "settings.rs", SearchOption.AllDirectories)
-                .Select(file => Path.GetRelativePath(ProfilesDirectory, Path.GetDirectoryName(file)!).Split(Path.DirectorySeparatorChar))
-                .Where(steps => steps.Length == 4 && !steps.Any(step => step.StartsWith('_')))
-                .Select(steps => string.Join('/', steps))
-                .Where(id => !profiles.Contains(id, StringComparer.OrdinalIgnoreCase))
-                .ToArray());
-
+        profiles.AddRange(ProfilePaths.Discover().Where(id => !profiles.Contains(id, StringComparer.OrdinalIgnoreCase)).ToArray());
         return profiles;
     }
 }

@@ -1,4 +1,5 @@
 // Stands in for the host bot.
+using RSBot.Core;
 using RSBot.Core.Components;
 
 namespace RSBot.General.Components;
@@ -24,5 +25,5 @@ public static class ProfileSwitcher
     }
 
     private static string? ClientTypeOf(string profile) =>
-        ProfileManager.ReadSettings(ProfileManager.SettingsFile(profile)).GetValueOrDefault("RSBot.Game.ClientType");
+        ProfileManager.ReadSettings(ProfilePaths.SettingsFile(profile)).GetValueOrDefault("RSBot.Game.ClientType");
 }
