@@ -7,14 +7,7 @@ public static class CLIManager
 {
     public static void Execute(string command, string[] args)
     {
-        switch (command)
-        {
-            case "start-client":
-                ClientManager.IsRunning = true;
-                break;
-            default:
-                Log.Warn($"[CLI] unknown command {command}");
-                break;
-        }
+        if (command == "start-client")
+            ClientManager.IsRunning = true;
     }
 }
