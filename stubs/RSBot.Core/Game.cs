@@ -12,7 +12,7 @@ public static class Game
     public static Player? Player { get; set; }
 
     /// <summary>The character's party; it has no members while the character is in none.</summary>
-    public static Party Party { get; set; } = new();
+    public static Party Party { get; } = new();
 
     /// <summary>True once the character is in game and its data is loaded.</summary>
     public static bool Ready { get; set; }
@@ -25,5 +25,5 @@ public static class Game
     /// <summary>The party invitation waiting for an answer, or null.</summary>
     public static AcceptanceRequest? AcceptanceRequest { get; set; }
 
-    public static ReferenceManager ReferenceManager { get; set; } = new();
+    public static ReferenceManager ReferenceManager { get; } = new();
 }

@@ -6,5 +6,5 @@ public static class Kernel
 {
     public static Bot Bot { get; set; } = new();
 
-    public static Proxy Proxy { get; set; } = new();
+    public static Proxy Proxy { get; } = new();
 }

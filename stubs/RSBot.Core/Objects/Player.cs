@@ -44,9 +44,9 @@ public class Player
 
     public State State { get; } = new();
 
-    public Inventory Inventory { get; set; } = new();
+    public Inventory Inventory { get; } = new();
 
-    public Skills? Skills { get; set; } = new();
+    public Skills Skills { get; } = new();
 
     /// <summary>The ride, or null when on foot.</summary>
     public Vehicle? Vehicle { get; set; }
