@@ -62,11 +62,7 @@ public class PartyMember
 /// <summary>How a party shares: experience shared makes a party of 8, otherwise of 4.</summary>
 public class PartySettings
 {
-    public PartySettings()
-    {
-    }
-
-    public PartySettings(bool experienceAutoShare, bool itemAutoShare, bool allowInvitation)
+    public PartySettings(bool experienceAutoShare = false, bool itemAutoShare = false, bool allowInvitation = false)
     {
         ExperienceAutoShare = experienceAutoShare;
         ItemAutoShare = itemAutoShare;
