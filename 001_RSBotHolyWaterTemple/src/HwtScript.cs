@@ -64,7 +64,7 @@ internal static class HwtScript
     /// </summary>
     public static bool Execute(HwtStep step)
     {
-        var command = ScriptManager.CommandHandlers?.FirstOrDefault(c => c.Name == step.Command);
+        var command = ScriptManager.CommandHandlers.FirstOrDefault(c => c.Name == step.Command);
         if (command == null)
         {
             // An unknown command would otherwise pass without a trace of why the walk went wrong.

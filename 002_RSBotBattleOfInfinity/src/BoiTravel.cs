@@ -1,6 +1,5 @@
 using System.Globalization;
 using RSBot.Core;
-using RSBot.Core.Client.ReferenceObjects;
 using RSBot.Core.Components;
 using RSBot.Core.Objects;
 using RSBot.Core.Objects.Spawn;
@@ -30,8 +29,10 @@ internal static class BoiTravel
         return true;
     }
 
-    /// <summary>The Arena Manager in sight that stands at the town point, with the character
-    /// within the range of both; null otherwise.</summary>
+    /// <summary>The Arena Manager in sight within the range of the town point and of the
+    /// character; null otherwise. The engines take the range as the character's reach: at 15
+    /// "already at the Arena Manager", at 30 "small drifts after arriving do not block
+    /// registration".</summary>
     public static SpawnedNpc? ChosenManager(Position town, double range) =>
         SpawnManager.TryGetEntity<SpawnedNpc>(n => IsArenaManager(n)
             && n.Position.DistanceTo(town) <= range && n.DistanceToPlayer <= range, out var manager)
@@ -91,13 +92,10 @@ internal static class BoiTravel
     public static Position Near(Position target, double distance)
     {
         var from = Game.Player.Position;
-        var length = from.DistanceTo(target);
-        if (length <= distance)
-            return from;
-        var part = (float)(distance / length);
+        var part = (float)(distance / from.DistanceTo(target));
         return new Position(target.X + (from.X - target.X) * part, target.Y + (from.Y - target.Y) * part, default);
     }
 
     private static bool IsArenaManager(SpawnedNpc npc) =>
-        ((RefObjCommon?)npc.Record)?.CodeName == BoiData.ArenaManager;
+        npc.Record?.CodeName == BoiData.ArenaManager;
 }

@@ -18,7 +18,7 @@ public class ManagerLinkTests
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         var info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "OneBot.exe" : "OneBot"))
         {
-            ArgumentList = { "--profile", "Game/Server/Hero/1", "--character", "Hero", "--launch", "clientless" },
+            ArgumentList = { "--profile", "Game/Server/Hero/1", "--character", "Hero" },
             RedirectStandardOutput = true,
         };
         info.Environment[RSBot.Core.GameInstallations.ManagedVariable] = "1";
