@@ -70,7 +70,8 @@ internal class InviteAnswerHandler : IPacketHandler
 
 /// <summary>
 /// The Styria notices (0x34D2): the answer to the registration 0x74D3 (FF 04 …), the match time
-/// and the scores. Each engine hook takes only the ones it knows.
+/// and the scores. OnNotice takes only the time and score notices; OnRegisterAnswer takes any
+/// while a registration waits for its answer.
 /// </summary>
 internal class StyriaNoticeHandler : IPacketHandler
 {
