@@ -143,7 +143,7 @@ internal sealed class BoiWindow : UserControl
         _boi.Log.Cleared -= RefreshLog;
     }
 
-    private Button MakeButton(string key, bool primary, Action click)
+    internal static Button MakeButton(string key, bool primary, Action click)
     {
         var button = new Button
         {

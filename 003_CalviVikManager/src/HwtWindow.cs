@@ -37,6 +37,7 @@ internal sealed class HwtWindow : UserControl
         Background = Brushes.Transparent
     };
     private readonly StackPanel _setup = new();
+    private readonly SetupPage _page;
     private readonly TextBlock _locked = new()
     {
         TextWrapping = TextWrapping.Wrap,
@@ -62,20 +63,21 @@ internal sealed class HwtWindow : UserControl
         _bots = bots;
         _entries = entries;
         _groups = groups;
+        _page = new SetupPage(_setup, _hwt.Save);
 
         // Start says why it refused; Stop and Reset ask first.
-        _start = MakeButton("HwtStart", primary: true, () =>
+        _start = BoiWindow.MakeButton("HwtStart", primary: true, () =>
         {
             if (_hwt.Start() is { } error)
                 Dialogs.Message(Host, error, MessageBoxButton.OK, MessageBoxImage.Warning);
             Refresh();
         });
-        _stop = MakeButton("HwtStop", primary: false, () =>
+        _stop = BoiWindow.MakeButton("HwtStop", primary: false, () =>
         {
             if (Dialogs.Message(Host, Loc.Get("HwtStopConfirm"), MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                 _hwt.Stop();
         });
-        _reset = MakeButton("HwtReset", primary: false, () =>
+        _reset = BoiWindow.MakeButton("HwtReset", primary: false, () =>
         {
             if (Dialogs.Message(Host, Loc.Get("HwtResetConfirm"), MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                 _hwt.ResetCounts();
@@ -147,19 +149,6 @@ internal sealed class HwtWindow : UserControl
         _timer.Stop();
         _hwt.Changed -= Refresh;
         _log.Detach();
-    }
-
-    private Button MakeButton(string key, bool primary, Action click)
-    {
-        var button = new Button
-        {
-            Content = Loc.Get(key),
-            MinWidth = 90,
-            Margin = new Thickness(0, 0, 8, 0),
-            Style = (Style)Application.Current.FindResource(primary ? "PrimaryButton" : "FlatButton")
-        };
-        button.Click += (_, _) => click();
-        return button;
     }
 
     // ── Progress ────────────────────────────────────────────────────────────
@@ -258,11 +247,11 @@ internal sealed class HwtWindow : UserControl
 
         BuildParty();
 
-        Heading("HwtFloors");
+        _page.Heading("HwtFloors");
         for (var f = 1; f <= 3; f++)
         {
             var floor = f;
-            Check("HwtFloor" + floor, Config.Floors.Contains(floor), on =>
+            _page.Check("HwtFloor" + floor, Config.Floors.Contains(floor), on =>
             {
                 Config.Floors.Remove(floor);
                 if (on)
@@ -274,20 +263,20 @@ internal sealed class HwtWindow : UserControl
         BuildScripts();
         BuildFlowers();
 
-        Heading("HwtAfterFloor");
-        Choice(Config.AfterFloor, v => Config.AfterFloor = v,
+        _page.Heading("HwtAfterFloor");
+        _page.Choice(Config.AfterFloor, v => Config.AfterFloor = v,
             ("HwtAfterNextRun", HwtAfterFloor.NextRun),
             ("HwtAfterTraining", HwtAfterFloor.Training),
             ("HwtAfterStop", HwtAfterFloor.Stop));
 
-        Heading("HwtOther");
+        _page.Heading("HwtOther");
         // The coordinator sends at least 0 and 5 seconds.
-        Number("HwtWait", Config.WaitSeconds, 0, 600, "HwtSeconds", v => Config.WaitSeconds = v);
-        Number("HwtResWait", Config.ResWaitSeconds, 5, 600, "HwtSeconds", v => Config.ResWaitSeconds = v);
-        Check("HwtResScroll", Config.UseResScroll, v => Config.UseResScroll = v);
-        Check("HwtDebug", Config.DebugLog, v => Config.DebugLog = v);
+        _page.Number("HwtWait", Config.WaitSeconds, 0, 600, "HwtSeconds", v => Config.WaitSeconds = v);
+        _page.Number("HwtResWait", Config.ResWaitSeconds, 5, 600, "HwtSeconds", v => Config.ResWaitSeconds = v);
+        _page.Check("HwtResScroll", Config.UseResScroll, v => Config.UseResScroll = v);
+        _page.Check("HwtDebug", Config.DebugLog, v => Config.DebugLog = v);
 
-        Heading("ProfTitle");
+        _page.Heading("ProfTitle");
         _setup.Children.Add(ProfileTableView.Build(_hwt.Party(), "ProfColHwt",
             _hwt.HwtProfile, (entry, profile) => { AutomationProfiles.Choose(Config.Profiles, entry, profile); _hwt.Save(); },
             _hwt.TrainingProfile, (entry, profile) => { AutomationProfiles.Choose(Config.TrainingProfiles, entry, profile); _hwt.Save(); },
@@ -299,66 +288,13 @@ internal sealed class HwtWindow : UserControl
     /// </summary>
     private void BuildParty()
     {
-        Heading("HwtParty");
-        var group = Config.Group ?? string.Empty;
-        var groupRow = LabelRow("HwtGroupLabel");
-        // "" stands for the characters in no group.
-        var groups = new[] { new KeyValuePair<string, string>("", Loc.Get("HwtNoGroup")) }
-            .Concat(_groups().Where(g => g.Length > 0).Select(g => new KeyValuePair<string, string>(g, g))).ToList();
-        var groupBox = new ComboBox
-        {
-            ItemsSource = groups,
-            DisplayMemberPath = "Value",
-            SelectedValuePath = "Key",
-            SelectedValue = group,
-            MinWidth = 200
-        };
-        groupBox.SelectionChanged += (_, _) =>
-        {
-            if (groupBox.SelectedValue is not string picked || picked == group)
-                return;
-            Config.Group = picked;
-            _hwt.Save();
-            Dispatcher.BeginInvoke(BuildSetup);
-        };
-        groupRow.Children.Add(groupBox);
-
-        // The party's members first, so one from another group can still be taken out, then the
-        // rest of the group.
+        _page.Heading("HwtParty");
         var party = _hwt.Party();
-        var offered = party.Concat(_entries().Where(e => (e.Group ?? string.Empty) == group && party.All(p => p.Id != e.Id)))
-            .ToList();
-        var members = new WrapPanel { Margin = new Thickness(0, 4, 0, 4) };
-        foreach (var entry in offered)
-        {
-            var member = entry;
-            var box = new CheckBox
-            {
-                Content = $"{member.Nick} ({member.Username})",
-                IsChecked = Config.CharacterIds.Contains(member.Id),
-                Margin = new Thickness(0, 2, 16, 2),
-                MinWidth = 170
-            };
-            box.Checked += (_, _) =>
-            {
-                if (_hwt.Party().Count >= MaxParty)
-                    Dialogs.Message(Host, Loc.Get("HwtMaxEight"), MessageBoxButton.OK, MessageBoxImage.Warning);
-                else if (!Config.CharacterIds.Contains(member.Id))
-                    Config.CharacterIds.Add(member.Id);
-                _hwt.Save();
-                Dispatcher.BeginInvoke(BuildSetup);
-            };
-            box.Unchecked += (_, _) =>
-            {
-                Config.CharacterIds.Remove(member.Id);
-                _hwt.Save();
-                Dispatcher.BeginInvoke(BuildSetup);
-            };
-            members.Children.Add(box);
-        }
-        _setup.Children.Add(members);
+        _page.Characters(Config.Group ?? string.Empty, g => Config.Group = g, _groups(), party, _entries(),
+            Config.CharacterIds, _ => _hwt.Party().Count >= MaxParty ? Loc.Get("HwtMaxEight") : null,
+            () => Dispatcher.BeginInvoke(BuildSetup));
 
-        var leaderRow = LabelRow("HwtLeaderLabel");
+        var leaderRow = _page.LabelRow("HwtLeaderLabel");
         var leaderBox = new ComboBox
         {
             ItemsSource = party,
@@ -381,11 +317,17 @@ internal sealed class HwtWindow : UserControl
     /// <summary>The script to the gate and one per floor; an empty floor script means the shipped one.</summary>
     private void BuildScripts()
     {
-        Heading("HwtScripts");
+        _page.Heading("HwtScripts");
         var grid = new Grid();
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(120) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        void Place(UIElement element, int row, int column)
+        {
+            Grid.SetRow(element, row);
+            Grid.SetColumn(element, column);
+            grid.Children.Add(element);
+        }
         void Script(string key, int row, string value, Action<string> set, Func<string?> fallback)
         {
             grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -412,7 +354,7 @@ internal sealed class HwtWindow : UserControl
                 if (e.Key == Key.Enter)
                     Commit();
             };
-            var browse = MakeButton("HwtBrowse", primary: false, () =>
+            var browse = BoiWindow.MakeButton("HwtBrowse", primary: false, () =>
             {
                 var dialog = new Microsoft.Win32.OpenFileDialog { Filter = Loc.Get("HwtScriptFilter") };
                 if (dialog.ShowDialog(Host) != true)
@@ -424,11 +366,11 @@ internal sealed class HwtWindow : UserControl
             var frame = BoiWindow.InputFrame(box);
             frame.Margin = new Thickness(0, 3, 0, 3);
             ShowHint();
-            Place(grid, label, row * 2, 0);
-            Place(grid, frame, row * 2, 1);
-            Place(grid, browse, row * 2, 2);
+            Place(label, row * 2, 0);
+            Place(frame, row * 2, 1);
+            Place(browse, row * 2, 2);
             grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            Place(grid, hint, row * 2 + 1, 1);
+            Place(hint, row * 2 + 1, 1);
         }
         Script("HwtGateScript", 0, Config.GateScript, v => Config.GateScript = v, () => null);
         for (var f = 1; f <= 3; f++)
@@ -449,8 +391,8 @@ internal sealed class HwtWindow : UserControl
 
     private void BuildFlowers()
     {
-        Heading("HwtFlowers");
-        Muted(Loc.Get("HwtFlowerHint"));
+        _page.Heading("HwtFlowers");
+        _page.Muted(Loc.Get("HwtFlowerHint"));
         for (var n = 1; n <= 5; n++)
         {
             var number = n;
@@ -478,92 +420,6 @@ internal sealed class HwtWindow : UserControl
             _setup.Children.Add(row);
         }
         // The coordinator sends a range of 5 to 100 m.
-        Number("HwtFlowerRange", Config.FlowerRange, 5, 100, "HwtMeters", v => Config.FlowerRange = v);
-    }
-
-    // ── Small controls ──────────────────────────────────────────────────────
-
-    private static void Place(Grid grid, UIElement element, int row, int column)
-    {
-        Grid.SetRow(element, row);
-        Grid.SetColumn(element, column);
-        grid.Children.Add(element);
-    }
-
-    private void Heading(string key) => _setup.Children.Add(new TextBlock
-    {
-        Text = Loc.Get(key), FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 16, 0, 4)
-    });
-
-    private void Muted(string text)
-    {
-        var block = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap };
-        block.SetResourceReference(TextBlock.ForegroundProperty, "MutedBrush");
-        _setup.Children.Add(block);
-    }
-
-    /// <summary>A labelled row added to the page; the caller puts the control into it.</summary>
-    private StackPanel LabelRow(string key)
-    {
-        var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 4) };
-        row.Children.Add(new TextBlock
-        {
-            Text = Loc.Get(key), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 10, 0)
-        });
-        _setup.Children.Add(row);
-        return row;
-    }
-
-    private void Check(string key, bool value, Action<bool> set)
-    {
-        var box = new CheckBox { Content = Loc.Get(key), IsChecked = value, Margin = new Thickness(0, 4, 0, 0) };
-        // Both events read IsChecked, so either one saves the box's current state.
-        box.Checked += (_, _) => { set(box.IsChecked == true); _hwt.Save(); };
-        box.Unchecked += (_, _) => { set(box.IsChecked == true); _hwt.Save(); };
-        _setup.Children.Add(box);
-    }
-
-    /// <summary>One radio button per choice; they share a panel, which makes them one group.</summary>
-    private void Choice<T>(T value, Action<T> set, params (string Key, T Value)[] choices) where T : struct, Enum
-    {
-        var panel = new StackPanel();
-        foreach (var (key, choice) in choices)
-        {
-            var radio = new RadioButton
-            {
-                Content = Loc.Get(key), IsChecked = value.Equals(choice), Margin = new Thickness(0, 3, 0, 0)
-            };
-            radio.Checked += (_, _) => { set(choice); _hwt.Save(); };
-            panel.Children.Add(radio);
-        }
-        _setup.Children.Add(panel);
-    }
-
-    /// <summary>A whole number with its unit; the key's "Hint" text is its tooltip.</summary>
-    private void Number(string key, int value, int min, int max, string unitKey, Action<int> set)
-    {
-        var row = LabelRow(key);
-        row.ToolTip = Loc.Get(key + "Hint");
-        var box = new TextBox { Text = value.ToString(), Width = 50 };
-        void Commit()
-        {
-            if (int.TryParse(box.Text.Trim(), out var parsed))
-            {
-                // An out-of-range value is coerced into the option's range rather than rejected.
-                value = Math.Clamp(parsed, min, max);
-                set(value);
-                _hwt.Save();
-            }
-            box.Text = value.ToString();
-        }
-        box.LostFocus += (_, _) => Commit();
-        box.KeyDown += (_, e) =>
-        {
-            if (e.Key == Key.Enter)
-                Commit();
-        };
-        row.Children.Add(BoiWindow.InputFrame(box));
-        row.Children.Add(new TextBlock { Text = Loc.Get(unitKey), VerticalAlignment = VerticalAlignment.Center,
-            Margin = new Thickness(6, 0, 0, 0) });
+        _page.Number("HwtFlowerRange", Config.FlowerRange, 5, 100, "HwtMeters", v => Config.FlowerRange = v);
     }
 }

@@ -36,6 +36,7 @@ internal sealed class StyriaWindow : UserControl
         Background = Brushes.Transparent
     };
     private readonly StackPanel _setup = new();
+    private readonly SetupPage _page;
     private readonly TextBlock _locked = new()
     {
         TextWrapping = TextWrapping.Wrap,
@@ -65,14 +66,15 @@ internal sealed class StyriaWindow : UserControl
         _bots = bots;
         _entries = entries;
         _groups = groups;
+        _page = new SetupPage(_setup, _styria.Save);
 
         // Start says why it refused; Stop asks first.
-        _start = MakeButton("StyStart", primary: true, () =>
+        _start = BoiWindow.MakeButton("StyStart", primary: true, () =>
         {
             if (_styria.Start() is { } error)
                 Dialogs.Message(Host, error, MessageBoxButton.OK, MessageBoxImage.Warning);
         });
-        _stop = MakeButton("StyStop", primary: false, () =>
+        _stop = BoiWindow.MakeButton("StyStop", primary: false, () =>
         {
             if (Dialogs.Message(Host, Loc.Get("StyStopConfirm"), MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                 _styria.Stop();
@@ -144,19 +146,6 @@ internal sealed class StyriaWindow : UserControl
         _timer.Stop();
         _styria.Changed -= Refresh;
         _log.Detach();
-    }
-
-    private Button MakeButton(string key, bool primary, Action click)
-    {
-        var button = new Button
-        {
-            Content = Loc.Get(key),
-            MinWidth = 90,
-            Margin = new Thickness(0, 0, 8, 0),
-            Style = (Style)Application.Current.FindResource(primary ? "PrimaryButton" : "FlatButton")
-        };
-        button.Click += (_, _) => click();
-        return button;
     }
 
     // ── Progress ────────────────────────────────────────────────────────────
@@ -301,15 +290,9 @@ internal sealed class StyriaWindow : UserControl
         _setupLocked = DayRunning;
 
         // The defaults button sits at the right, with the explanation taking the remaining width.
-        var defaults = new Button
-        {
-            Content = Loc.Get("BoiDefaults"),
-            Style = (Style)Application.Current.FindResource("PrimaryButton"),
-            MinWidth = 90,
-            VerticalAlignment = VerticalAlignment.Top,
-            Margin = new Thickness(12, 0, 0, 0)
-        };
-        defaults.Click += (_, _) => ResetSetupDefaults();
+        var defaults = BoiWindow.MakeButton("BoiDefaults", primary: true, ResetSetupDefaults);
+        defaults.VerticalAlignment = VerticalAlignment.Top;
+        defaults.Margin = new Thickness(12, 0, 0, 0);
         var header = new DockPanel();
         DockPanel.SetDock(defaults, Dock.Right);
         header.Children.Add(defaults);
@@ -319,7 +302,7 @@ internal sealed class StyriaWindow : UserControl
         BuildCharacters();
         BuildTown();
 
-        Heading("StyDays");
+        _page.Heading("StyDays");
         var days = new WrapPanel();
         // Monday first, as the game's week.
         foreach (var d in new[] { DayOfWeek.Monday, DayOfWeek.Tuesday, DayOfWeek.Wednesday, DayOfWeek.Thursday,
@@ -344,40 +327,40 @@ internal sealed class StyriaWindow : UserControl
         }
         _setup.Children.Add(days);
 
-        Heading("StyTimes");
-        Muted(Loc.Get("StyTurkishTime"));
+        _page.Heading("StyTimes");
+        _page.Muted(Loc.Get("StyTurkishTime"));
         Time("StyPrepareTime", Config.PrepareTime, v => Config.PrepareTime = v);
         Time("StyRegisterTime", Config.RegisterTime, v => Config.RegisterTime = v);
         Time("StyBattleTime", Config.BattleTime, v => Config.BattleTime = v);
-        Number("StyEnterWait", Config.EnterWaitMinutes, 0, 60, "StyMinutes", v => Config.EnterWaitMinutes = v);
+        _page.Number("StyEnterWait", Config.EnterWaitMinutes, 0, 60, "StyMinutes", v => Config.EnterWaitMinutes = v);
 
         // The coordinator sends 1 to 20 tries, 5 to 600 seconds apart.
-        Heading("StyRegistration");
-        Number("StyRegisterTries", Config.RegisterTries, 1, 20, null, v => Config.RegisterTries = v);
-        Number("StyRegisterInterval", Config.RegisterIntervalSeconds, 5, 600, "HwtSeconds",
+        _page.Heading("StyRegistration");
+        _page.Number("StyRegisterTries", Config.RegisterTries, 1, 20, null, v => Config.RegisterTries = v);
+        _page.Number("StyRegisterInterval", Config.RegisterIntervalSeconds, 5, 600, "HwtSeconds",
             v => Config.RegisterIntervalSeconds = v);
 
-        Heading("StyAfter");
-        Choice(Config.After, v => Config.After = v,
+        _page.Heading("StyAfter");
+        _page.Choice(Config.After, v => Config.After = v,
             ("StyAfterTraining", StyriaAfter.Training),
             ("StyAfterLogout", StyriaAfter.Logout),
             ("StyAfterTown", StyriaAfter.Town));
-        Check("StyUnequip", Config.UnequipSuit, v => Config.UnequipSuit = v, "StyUnequipHint");
-        Check("StyReopen", Config.ReopenSwitchedOut, v => Config.ReopenSwitchedOut = v, "StyReopenHint");
+        _page.Check("StyUnequip", Config.UnequipSuit, v => Config.UnequipSuit = v, "StyUnequipHint");
+        _page.Check("StyReopen", Config.ReopenSwitchedOut, v => Config.ReopenSwitchedOut = v, "StyReopenHint");
 
-        Heading("StyBusy");
-        Choice(Config.Busy, v => Config.Busy = v,
+        _page.Heading("StyBusy");
+        _page.Choice(Config.Busy, v => Config.Busy = v,
             ("StyBusySkipCharacters", StyriaBusy.SkipCharacters),
             ("StyBusySkipDay", StyriaBusy.SkipDay));
 
-        Heading("StyNotEntered");
-        Choice(Config.NotEntered, v => Config.NotEntered = v,
+        _page.Heading("StyNotEntered");
+        _page.Choice(Config.NotEntered, v => Config.NotEntered = v,
             ("StyNotEnteredWaitOthers", StyriaNotEntered.WaitOthers),
             ("StyNotEnteredImmediately", StyriaNotEntered.Immediately));
 
-        Check("StyDebug", Config.DebugLog, v => Config.DebugLog = v, top: 16);
+        _page.Check("StyDebug", Config.DebugLog, v => Config.DebugLog = v, top: 16);
 
-        Heading("ProfTitle");
+        _page.Heading("ProfTitle");
         _setup.Children.Add(ProfileTableView.Build(_styria.Characters(), "ProfColStyria",
             _styria.StyriaProfile, (entry, profile) => { AutomationProfiles.Choose(Config.Profiles, entry, profile); _styria.Save(); },
             _styria.TrainingProfile, (entry, profile) => { AutomationProfiles.Choose(Config.TrainingProfiles, entry, profile); _styria.Save(); },
@@ -389,76 +372,25 @@ internal sealed class StyriaWindow : UserControl
     /// </summary>
     private void BuildCharacters()
     {
-        Heading("StyCharacters");
-        var group = Config.Group ?? string.Empty;
-        var groupRow = LabelRow("HwtGroupLabel");
-        // "" stands for the characters in no group.
-        var groups = new[] { new KeyValuePair<string, string>("", Loc.Get("HwtNoGroup")) }
-            .Concat(_groups().Where(g => g.Length > 0).Select(g => new KeyValuePair<string, string>(g, g))).ToList();
-        var groupBox = new ComboBox
-        {
-            ItemsSource = groups,
-            DisplayMemberPath = "Value",
-            SelectedValuePath = "Key",
-            SelectedValue = group,
-            MinWidth = 200
-        };
-        groupBox.SelectionChanged += (_, _) =>
-        {
-            if (groupBox.SelectedValue is not string picked || picked == group)
-                return;
-            Config.Group = picked;
-            _styria.Save();
-            Dispatcher.BeginInvoke(BuildSetup);
-        };
-        groupRow.Children.Add(groupBox);
-
-        // The chosen characters first, so one from another group can still be taken out, then the
-        // rest of the group.
-        var chosen = _styria.Characters();
-        var offered = chosen.Concat(_entries().Where(e => (e.Group ?? string.Empty) == group && chosen.All(c => c.Id != e.Id)))
-            .ToList();
-        var panel = new WrapPanel { Margin = new Thickness(0, 4, 0, 4) };
-        foreach (var entry in offered)
-        {
-            var character = entry;
-            var box = new CheckBox
-            {
-                Content = $"{character.Nick} ({character.Username})",
-                IsChecked = Config.CharacterIds.Contains(character.Id),
-                Margin = new Thickness(0, 2, 16, 2),
-                MinWidth = 170
-            };
-            box.Checked += (_, _) =>
+        _page.Heading("StyCharacters");
+        _page.Characters(Config.Group ?? string.Empty, g => Config.Group = g, _groups(), _styria.Characters(), _entries(),
+            Config.CharacterIds, character =>
             {
                 var key = BoiCoordinator.AccountKey(character);
-                if (_styria.Characters().FirstOrDefault(c => c.Id != character.Id &&
-                        string.Equals(BoiCoordinator.AccountKey(c), key, StringComparison.OrdinalIgnoreCase)) is { } other)
-                    Dialogs.Message(Host, Loc.Format("StySameAccount", other.Nick, character.Username),
-                        MessageBoxButton.OK, MessageBoxImage.Warning);
-                else if (!Config.CharacterIds.Contains(character.Id))
-                    Config.CharacterIds.Add(character.Id);
-                _styria.Save();
-                Dispatcher.BeginInvoke(BuildSetup);
-            };
-            box.Unchecked += (_, _) =>
-            {
-                Config.CharacterIds.Remove(character.Id);
-                _styria.Save();
-                Dispatcher.BeginInvoke(BuildSetup);
-            };
-            panel.Children.Add(box);
-        }
-        _setup.Children.Add(panel);
+                return _styria.Characters().FirstOrDefault(c => c.Id != character.Id &&
+                        string.Equals(BoiCoordinator.AccountKey(c), key, StringComparison.OrdinalIgnoreCase)) is { } other
+                    ? Loc.Format("StySameAccount", other.Nick, character.Username)
+                    : null;
+            }, () => Dispatcher.BeginInvoke(BuildSetup));
     }
 
     private void BuildTown()
     {
-        Heading("StyTown");
+        _page.Heading("StyTown");
         // Loaded once; an empty list (no character yet, no game data) is tried again on the next build.
         if (_towns is not { Count: > 0 })
             _towns = _styria.LoadTowns(out _townsError);
-        var row = LabelRow("StyTownLabel");
+        var row = _page.LabelRow("StyTownLabel");
         // SelectedItem is set before SelectionChanged is attached, so showing the saved town
         // neither calls SetTown nor saves.
         var townBox = new ComboBox
@@ -481,95 +413,12 @@ internal sealed class StyriaWindow : UserControl
                 ? Loc.Format("BoiTownMissing", Config.TownName)
                 : null);
         if (note != null)
-            Muted(note);
-    }
-
-    // ── Small controls ──────────────────────────────────────────────────────
-
-    private void Heading(string key) => _setup.Children.Add(new TextBlock
-    {
-        Text = Loc.Get(key), FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 16, 0, 4)
-    });
-
-    private void Muted(string text)
-    {
-        var block = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap };
-        block.SetResourceReference(TextBlock.ForegroundProperty, "MutedBrush");
-        _setup.Children.Add(block);
-    }
-
-    /// <summary>A labelled row added to the page; the caller puts the control into it.</summary>
-    private StackPanel LabelRow(string key)
-    {
-        var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 4) };
-        row.Children.Add(new TextBlock
-        {
-            Text = Loc.Get(key), VerticalAlignment = VerticalAlignment.Center, MinWidth = 120,
-            Margin = new Thickness(0, 0, 10, 0)
-        });
-        _setup.Children.Add(row);
-        return row;
-    }
-
-    /// <summary>A check box, with the text of hintKey as its tooltip when it has one.</summary>
-    private void Check(string key, bool value, Action<bool> set, string? hintKey = null, double top = 4)
-    {
-        var box = new CheckBox
-        {
-            Content = Loc.Get(key), IsChecked = value, Margin = new Thickness(0, top, 0, 0),
-            ToolTip = hintKey == null ? null : Loc.Get(hintKey)
-        };
-        // Both events read IsChecked, so either one saves the box's current state.
-        box.Checked += (_, _) => { set(box.IsChecked == true); _styria.Save(); };
-        box.Unchecked += (_, _) => { set(box.IsChecked == true); _styria.Save(); };
-        _setup.Children.Add(box);
-    }
-
-    /// <summary>One radio button per choice; they share a panel, which makes them one group.</summary>
-    private void Choice<T>(T value, Action<T> set, params (string Key, T Value)[] choices) where T : struct, Enum
-    {
-        var panel = new StackPanel();
-        foreach (var (key, choice) in choices)
-        {
-            var radio = new RadioButton
-            {
-                Content = Loc.Get(key), IsChecked = value.Equals(choice), Margin = new Thickness(0, 3, 0, 0)
-            };
-            radio.Checked += (_, _) => { set(choice); _styria.Save(); };
-            panel.Children.Add(radio);
-        }
-        _setup.Children.Add(panel);
-    }
-
-    /// <summary>An edit box committed on leaving it or on Enter; the key's "Hint" text is its tooltip.</summary>
-    private StackPanel Field(string key, string value, double width, Func<string, string?> commit)
-    {
-        var row = LabelRow(key);
-        row.ToolTip = Loc.Get(key + "Hint");
-        var box = new TextBox { Text = value, Width = width };
-        void Commit()
-        {
-            // The box always ends up showing the saved value, so unusable input simply reverts.
-            if (commit(box.Text.Trim()) is { } saved)
-            {
-                value = saved;
-                _styria.Save();
-            }
-            box.Text = value;
-        }
-        box.LostFocus += (_, _) => Commit();
-        box.KeyDown += (_, e) =>
-        {
-            if (e.Key == Key.Enter)
-                Commit();
-        };
-        row.Children.Add(BoiWindow.InputFrame(box));
-        return row;
+            _page.Muted(note);
     }
 
     /// <summary>A time of day, kept as hh:mm.</summary>
     private void Time(string key, string value, Action<string> set) =>
-        Field(key, value, 60, text =>
+        _page.Field(key, value, 60, text =>
         {
             if (!StyriaCoordinator.TryTime(text, out var time))
                 return null;
@@ -577,21 +426,4 @@ internal sealed class StyriaWindow : UserControl
             set(normalized);
             return normalized;
         });
-
-    /// <summary>A whole number in its range, with its unit when it has one.</summary>
-    private void Number(string key, int value, int min, int max, string? unitKey, Action<int> set)
-    {
-        var row = Field(key, value.ToString(), 50, text =>
-        {
-            if (!int.TryParse(text, out var parsed))
-                return null;
-            // An out-of-range value is coerced into the option's range rather than rejected.
-            var clamped = Math.Clamp(parsed, min, max);
-            set(clamped);
-            return clamped.ToString();
-        });
-        if (unitKey != null)
-            row.Children.Add(new TextBlock { Text = Loc.Get(unitKey), VerticalAlignment = VerticalAlignment.Center,
-                Margin = new Thickness(6, 0, 0, 0) });
-    }
 }
