@@ -241,7 +241,7 @@ internal sealed partial class MainWindow
         foreach (var game in games)
         {
             var box = new TextBox { Text = _config.GameFolders.GetValueOrDefault(game) ?? string.Empty };
-            var browse = FlatButton("Browse", () =>
+            var browse = BoiWindow.MakeButton("Browse", primary: false, () =>
             {
                 var folder = new OpenFolderDialog { Title = game };
                 if (folder.ShowDialog(this) == true)

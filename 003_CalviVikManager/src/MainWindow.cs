@@ -90,8 +90,8 @@ internal sealed partial class MainWindow : Window, ICharacterPanelHost
         };
 
         var buttons = new WrapPanel { Margin = new Thickness(8, 8, 8, 4) };
-        buttons.Children.Add(FlatButton("AddCharacter", AddCharacter));
-        buttons.Children.Add(FlatButton("AddGroup", AddGroup));
+        buttons.Children.Add(BoiWindow.MakeButton("AddCharacter", primary: false, AddCharacter));
+        buttons.Children.Add(BoiWindow.MakeButton("AddGroup", primary: false, AddGroup));
         var left = new DockPanel();
         DockPanel.SetDock(buttons, Dock.Top);
         left.Children.Add(buttons);
@@ -625,18 +625,6 @@ internal sealed partial class MainWindow : Window, ICharacterPanelHost
         var hint = new TextBlock { Text = text, Margin = new Thickness(16), TextWrapping = TextWrapping.Wrap };
         hint.SetResourceReference(TextBlock.ForegroundProperty, "MutedBrush");
         return hint;
-    }
-
-    private static Button FlatButton(string key, Action click)
-    {
-        var button = new Button
-        {
-            Content = Loc.Get(key),
-            Margin = new Thickness(0, 0, 6, 0),
-            Style = (Style)Application.Current.FindResource("FlatButton"),
-        };
-        button.Click += (_, _) => click();
-        return button;
     }
 
     private static T? ItemOf<T>(DependencyObject? element) where T : DependencyObject
