@@ -88,9 +88,6 @@ internal sealed class HwtWindow : UserControl
             buttons.Children.Add(button);
 
         BuildList();
-        _locked.Text = Loc.Get("HwtSetupLocked");
-        _locked.SetResourceReference(TextBlock.ForegroundProperty, "MutedBrush");
-
         // Every nick of the party and of the log lines, so a character that left the party can
         // still be filtered on.
         _log = new AutomationLogView<HwtLogEntry>(_hwt.Log,
@@ -98,41 +95,11 @@ internal sealed class HwtWindow : UserControl
                 .Where(n => n.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToList(),
             "HwtLogClearConfirm", () => Host);
 
-        var tabs = new TabControl { Background = Brushes.Transparent };
-        tabs.Items.Add(new TabItem { Header = Loc.Get("HwtTabProgress"), Content = _list });
-        var logTab = new TabItem { Header = Loc.Get("HwtTabLog"), Content = _log.Element };
-        tabs.Items.Add(logTab);
-        var setupPage = new DockPanel();
-        DockPanel.SetDock(_locked, Dock.Top);
-        setupPage.Children.Add(_locked);
-        setupPage.Children.Add(new ScrollViewer { Content = _setup, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
-        var setupTab = new TabItem { Header = Loc.Get("HwtTabSetup"), Content = setupPage };
-        tabs.Items.Add(setupTab);
-
-        tabs.SelectionChanged += (_, e) =>
+        Content = SetupPage.Frame("Hwt", [_summary, buttons, _detail], _list, _log.Element, _log.UpdateCharacters, _locked, _setup, () =>
         {
-            // SelectionChanged bubbles up from the combo boxes inside the tabs; only the tab
-            // control's own selection counts.
-            if (e.Source != tabs)
-                return;
-            if (tabs.SelectedItem == logTab)
-                _log.UpdateCharacters();
-            // The setup page is built once its tab is first opened.
-            if (tabs.SelectedItem == setupTab && !_setupOpened)
-            {
-                _setupOpened = true;
-                BuildSetup();
-            }
-        };
-
-        var all = new DockPanel { Margin = new Thickness(14) };
-        foreach (var element in new UIElement[] { _summary, buttons, _detail })
-        {
-            DockPanel.SetDock(element, Dock.Top);
-            all.Children.Add(element);
-        }
-        all.Children.Add(tabs);
-        Content = all;
+            _setupOpened = true;
+            BuildSetup();
+        });
 
         _hwt.Changed += Refresh;
         // The counts, states and premium come from the bots' statuses, which change without

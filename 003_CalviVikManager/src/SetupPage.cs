@@ -8,7 +8,7 @@ namespace CalviVik.Manager;
 
 /// <summary>
 /// The setup page of the HWT and Styria windows: rows added in order, each change saved at once
-/// in the automation's config.
+/// in the automation's config; and the frame of those windows around it.
 /// </summary>
 internal sealed class SetupPage
 {
@@ -19,6 +19,53 @@ internal sealed class SetupPage
     {
         _page = page;
         _save = save;
+    }
+
+    /// <summary>
+    /// An automation window's content: the header lines, then the tabs Progress, Log and Settings,
+    /// their texts under keyPrefix. The log's character filter is filled again when its tab opens;
+    /// firstOpen runs when the settings tab is first opened, so the page is built only then.
+    /// </summary>
+    public static DockPanel Frame(string keyPrefix, UIElement[] header, UIElement progress, UIElement log,
+        Action logOpened, TextBlock locked, StackPanel setup, Action firstOpen)
+    {
+        locked.Text = Loc.Get(keyPrefix + "SetupLocked");
+        locked.SetResourceReference(TextBlock.ForegroundProperty, "MutedBrush");
+        var tabs = new TabControl { Background = System.Windows.Media.Brushes.Transparent };
+        tabs.Items.Add(new TabItem { Header = Loc.Get(keyPrefix + "TabProgress"), Content = progress });
+        var logTab = new TabItem { Header = Loc.Get(keyPrefix + "TabLog"), Content = log };
+        tabs.Items.Add(logTab);
+        var setupPage = new DockPanel();
+        DockPanel.SetDock(locked, Dock.Top);
+        setupPage.Children.Add(locked);
+        setupPage.Children.Add(new ScrollViewer { Content = setup, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        var setupTab = new TabItem { Header = Loc.Get(keyPrefix + "TabSetup"), Content = setupPage };
+        tabs.Items.Add(setupTab);
+
+        var opened = false;
+        tabs.SelectionChanged += (_, e) =>
+        {
+            // SelectionChanged bubbles up from the combo boxes inside the tabs; only the tab
+            // control's own selection counts.
+            if (e.Source != tabs)
+                return;
+            if (tabs.SelectedItem == logTab)
+                logOpened();
+            if (tabs.SelectedItem == setupTab && !opened)
+            {
+                opened = true;
+                firstOpen();
+            }
+        };
+
+        var all = new DockPanel { Margin = new Thickness(14) };
+        foreach (var element in header)
+        {
+            DockPanel.SetDock(element, Dock.Top);
+            all.Children.Add(element);
+        }
+        all.Children.Add(tabs);
+        return all;
     }
 
     public void Heading(string key) => _page.Children.Add(new TextBlock

@@ -85,9 +85,6 @@ internal sealed class StyriaWindow : UserControl
         buttons.Children.Add(_stop);
 
         BuildList();
-        _locked.Text = Loc.Get("StySetupLocked");
-        _locked.SetResourceReference(TextBlock.ForegroundProperty, "MutedBrush");
-
         // Every nick of the chosen characters and of the log lines, so a character no longer
         // chosen can still be filtered on.
         _log = new AutomationLogView<StyriaLogEntry>(_styria.Log,
@@ -95,41 +92,11 @@ internal sealed class StyriaWindow : UserControl
                 .Where(n => n.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToList(),
             "StyLogClearConfirm", () => Host);
 
-        var tabs = new TabControl { Background = Brushes.Transparent };
-        tabs.Items.Add(new TabItem { Header = Loc.Get("StyTabProgress"), Content = _list });
-        var logTab = new TabItem { Header = Loc.Get("StyTabLog"), Content = _log.Element };
-        tabs.Items.Add(logTab);
-        var setupPage = new DockPanel();
-        DockPanel.SetDock(_locked, Dock.Top);
-        setupPage.Children.Add(_locked);
-        setupPage.Children.Add(new ScrollViewer { Content = _setup, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
-        var setupTab = new TabItem { Header = Loc.Get("StyTabSetup"), Content = setupPage };
-        tabs.Items.Add(setupTab);
-
-        tabs.SelectionChanged += (_, e) =>
+        Content = SetupPage.Frame("Sty", [_summary, buttons, _detail, _score], _list, _log.Element, _log.UpdateCharacters, _locked, _setup, () =>
         {
-            // SelectionChanged bubbles up from the combo boxes inside the tabs; only the tab
-            // control's own selection counts.
-            if (e.Source != tabs)
-                return;
-            if (tabs.SelectedItem == logTab)
-                _log.UpdateCharacters();
-            // The setup page is built once its tab is first opened.
-            if (tabs.SelectedItem == setupTab && !_setupOpened)
-            {
-                _setupOpened = true;
-                BuildSetup();
-            }
-        };
-
-        var all = new DockPanel { Margin = new Thickness(14) };
-        foreach (var element in new UIElement[] { _summary, buttons, _detail, _score })
-        {
-            DockPanel.SetDock(element, Dock.Top);
-            all.Children.Add(element);
-        }
-        all.Children.Add(tabs);
-        Content = all;
+            _setupOpened = true;
+            BuildSetup();
+        });
 
         _styria.Changed += Refresh;
         // The bots' statuses and the time left change without Changed; a refresh every second
