@@ -21,9 +21,6 @@ public sealed class BotManager
 {
     private const string BotExe = "OneBot.exe";
 
-    /// <summary>A watched bot without a status for this long is killed and started again.</summary>
-    private static readonly TimeSpan HangLimit = TimeSpan.FromSeconds(60);
-
     /// <summary>With LimitRestarts, more than this many exits within <see cref="RestartWindow"/> turn the bot red.</summary>
     private const int MaxRestarts = 3;
     private static readonly TimeSpan RestartWindow = TimeSpan.FromMinutes(2);
@@ -439,21 +436,19 @@ public sealed class BotManager
         await LaunchAsync(instance, text ?? Loc.Format("Starting", instance.Entry.Nick));
     }
 
-    /// <summary>Kills a watched bot that stopped reporting; its exit starts it again.</summary>
+    /// <summary>Kills a watched bot that stopped answering (unresponsive); its exit starts it again.</summary>
     private void CheckHung()
     {
         if (ShuttingDown)
             return;
-        var now = DateTime.UtcNow;
         foreach (var instance in _instances.Values)
         {
-            if (!instance.Watched || !instance.IsConnected || !instance.IsRunning || instance.HangKilled
-                || instance.ExitRequested || instance.ExitByUser || instance.RelaunchPending
-                || now - instance.LastStatusTime < HangLimit)
+            if (!instance.Watched || !instance.IsUnresponsive || !instance.IsRunning || instance.HangKilled
+                || instance.ExitRequested || instance.ExitByUser || instance.RelaunchPending)
                 continue;
             instance.HangKilled = true;
             instance.HungProcess = instance.Process;
-            Say(Loc.Format("HungRestart", instance.Entry.Nick, (int)HangLimit.TotalSeconds));
+            Say(Loc.Format("HungRestart", instance.Entry.Nick, (int)(DateTime.UtcNow - instance.LastStatusTime).TotalSeconds));
             Kill(instance.Process);
         }
     }
