@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.IO.Pipes;
+using System.Runtime.CompilerServices;
 using CalviVik.Manager.Localization;
 using CalviVik.Manager.Models;
 using CalviVik.Manager.Protocol;
@@ -7,11 +9,30 @@ using CalviVik.Manager.Services;
 namespace Program.Tests;
 
 /// <summary>
+/// On Linux a pipe is a socket file in the temp folder, one path per pipe name for the whole
+/// machine: this run takes a temp folder of its own, so that test runs side by side (or a manager
+/// in use) do not take each other's _bots. The bots the tests start inherit it.
+/// </summary>
+internal static class OwnTempFolder
+{
+    [ModuleInitializer]
+    internal static void Take()
+    {
+        var folder = Directory.CreateTempSubdirectory("Program.Tests.").FullName;
+        Environment.SetEnvironmentVariable("TMPDIR", folder);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            try { Directory.Delete(folder, true); } catch (IOException) { }
+        };
+    }
+}
+
+/// <summary>
 /// BotManager as the main window runs it: connections handed over as PipeServer.Accepted does,
 /// the bot's side played over the pipe the bot dials.
 /// </summary>
 [Collection("Host")]
-public sealed class BotManagerTests
+public sealed class BotManagerTests : IDisposable
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
 
@@ -24,23 +45,56 @@ public sealed class BotManagerTests
         },
     };
 
+    private readonly BotManager _bots;
+
+    /// <summary>Stands for a bot left running while the manager was closed: the hello names it.</summary>
+    private readonly Process _leftRunning = Process.Start("sleep", "60");
+
+    public BotManagerTests()
+    {
+        _bots = new BotManager(_config, () => { });
+        // The main window makes the instance of every character for its rows; made before any bot
+        // connects, the manager's handlers only look them up.
+        foreach (var entry in _config.Characters)
+            _bots.Get(entry);
+    }
+
+    /// <summary>No bot outlives its test: each is unwatched first, so that its exit starts nothing.</summary>
+    public void Dispose()
+    {
+        foreach (var entry in _config.Characters)
+        {
+            _bots.Unwatch(entry);
+            if (_bots.Get(entry).IsRunning)
+                Stop(_bots.Get(entry).Process);
+        }
+
+        Stop(_leftRunning);
+    }
+
+    private static void Stop(Process process)
+    {
+        process.Kill(entireProcessTree: true);
+        process.WaitForExit();
+    }
+
     private CharacterEntry Ann => _config.Characters[0];
     private CharacterEntry Bob => _config.Characters[1];
 
     /// <summary>Connects a bot and sends its hello; the manager's end is handed to BotManager.</summary>
-    private static async Task<(MessageChannel Bot, BotConnection Connection)> ConnectAsync(
-        BotManager bots, string profile, string character, int processId = 0)
+    private async Task<(MessageChannel Bot, BotConnection Connection)> ConnectAsync(
+        string profile, string character, int processId = 0)
     {
         var server = Server();
         var client = new NamedPipeClientStream(".", "OneBot.Manager.v1", PipeDirection.InOut, PipeOptions.Asynchronous);
         await Task.WhenAll(server.WaitForConnectionAsync(), client.ConnectAsync(5000));
         var connection = new BotConnection(server);
-        bots.Accept(connection);
+        _bots.Accept(connection);
         _ = connection.RunAsync();
         var bot = new MessageChannel(client);
         await bot.WriteAsync(new ManagerMessage
         {
-            Type = "hello", ProcessId = processId == 0 ? Environment.ProcessId : processId,
+            Type = "hello", ProcessId = processId == 0 ? _leftRunning.Id : processId,
             Profile = profile, Character = character,
         }, CancellationToken.None);
         return (bot, connection);
@@ -63,31 +117,29 @@ public sealed class BotManagerTests
     [Fact]
     public async Task HelloIsMatchedToTheEntryOfItsProfileAndCharacter()
     {
-        var bots = new BotManager(_config, () => { });
-        var (bot, connection) = await ConnectAsync(bots, "beta", "Bob");
+        var (bot, connection) = await ConnectAsync("beta", "Bob");
         using var _ = bot;
         using var __ = connection;
 
-        await Until(() => bots.Get(Bob).IsConnected);
-        Assert.False(bots.Get(Ann).IsConnected);
-        Assert.Equal(Environment.ProcessId, bots.Get(Bob).Process.Id);
-        Assert.True(bots.Get(Bob).Watched);
+        await Until(() => _bots.Get(Bob).IsConnected);
+        Assert.False(_bots.Get(Ann).IsConnected);
+        Assert.Equal(_leftRunning.Id, _bots.Get(Bob).Process.Id);
+        Assert.True(_bots.Get(Bob).Watched);
     }
 
     [Fact]
     public async Task StatusReachesTheInstanceButTheGoodbyeOnlyUnwatches()
     {
-        var bots = new BotManager(_config, () => { });
         var updates = new List<(BotInstance Instance, BotStatus? Previous, BotStatus Current)>();
-        bots.StatusUpdated += (i, p, c) => { lock (updates) updates.Add((i, p, c)); };
-        var (bot, connection) = await ConnectAsync(bots, "Beta", "Bob");
+        _bots.StatusUpdated += (i, p, c) => { lock (updates) updates.Add((i, p, c)); };
+        var (bot, connection) = await ConnectAsync("Beta", "Bob");
         using var _ = bot;
         using var __ = connection;
-        await Until(() => bots.Get(Bob).IsConnected);
+        await Until(() => _bots.Get(Bob).IsConnected);
 
         await bot.WriteAsync(new ManagerMessage { Type = "status", Status = new BotStatus { InGame = true, Location = "Jangan" } }, CancellationToken.None);
         await Until(() => updates.Count == 1);
-        var bob = bots.Get(Bob);
+        var bob = _bots.Get(Bob);
         Assert.Same(bob, updates[0].Instance);
         Assert.Null(updates[0].Previous);
         Assert.Same(updates[0].Current, bob.Status);
@@ -103,11 +155,10 @@ public sealed class BotManagerTests
     [Fact]
     public async Task RawErrorOfTheBotComesBackAsItsLocKey()
     {
-        var bots = new BotManager(_config, () => { });
-        var (bot, connection) = await ConnectAsync(bots, "Beta", "Bob");
+        var (bot, connection) = await ConnectAsync("Beta", "Bob");
         using var _ = bot;
         using var __ = connection;
-        await Until(() => bots.Get(Bob).IsConnected);
+        await Until(() => _bots.Get(Bob).IsConnected);
 
         var answered = Task.Run(async () =>
         {
@@ -117,7 +168,7 @@ public sealed class BotManagerTests
                 Type = "result", CommandId = command!.CommandId, Command = command.Command, Error = "not_in_game",
             }, CancellationToken.None);
         });
-        Assert.Equal("Err_not_in_game", await bots.SendAsync(Bob, "bot.start"));
+        Assert.Equal("Err_not_in_game", await _bots.SendAsync(Bob, "bot.start"));
         await answered;
     }
 
@@ -147,49 +198,32 @@ public sealed class BotManagerTests
         File.Copy(Path.Combine(AppContext.BaseDirectory, "OneBot"), exe, overwrite: true);
         using var program = new Removal(exe);
         using var server = Server();
-        var bots = new BotManager(_config, () => { });
-        await bots.StartAsync(Bob);
-        var bob = bots.Get(Bob);
-        try
-        {
-            using var timeout = new CancellationTokenSource(Wait);
-            await server.WaitForConnectionAsync(timeout.Token);
-            using var connection = new BotConnection(server);
-            bots.Accept(connection);
-            _ = connection.RunAsync();
+        await _bots.StartAsync(Bob);
+        var bob = _bots.Get(Bob);
+        using var timeout = new CancellationTokenSource(Wait);
+        await server.WaitForConnectionAsync(timeout.Token);
+        using var connection = new BotConnection(server);
+        _bots.Accept(connection);
+        _ = connection.RunAsync();
 
-            await Until(() => bob.IsConnected);
-            Assert.Same(connection, bob.Connection);
-            Assert.Equal(bob.Process.Id, connection.ProcessId);
-            Assert.Equal(("Beta", "Bob"), (connection.Profile, connection.Character));
-        }
-        finally
-        {
-            bots.Unwatch(Bob);
-            bob.Process.Kill(entireProcessTree: true);
-        }
+        await Until(() => bob.IsConnected);
+        Assert.Same(connection, bob.Connection);
+        Assert.Equal(bob.Process.Id, connection.ProcessId);
+        Assert.Equal(("Beta", "Bob"), (connection.Profile, connection.Character));
     }
 
     [Fact]
     public async Task HelloOfAStartedBotIsMatchedByItsProcessBeforeItsProfile()
     {
         using var program = BotProgram("exec sleep 30");
-        var bots = new BotManager(_config, () => { });
-        await bots.StartAsync(Ann);
-        var ann = bots.Get(Ann);
-        try
-        {
-            Assert.True(ann.IsRunning);
-            var (bot, connection) = await ConnectAsync(bots, "Switched", "Ann", ann.Process.Id);
-            using var _ = bot;
-            using var __ = connection;
-            await Until(() => ann.IsConnected);
-            Assert.Equal("Switched", ann.BotProfile);
-        }
-        finally
-        {
-            ann.Process.Kill();
-        }
+        await _bots.StartAsync(Ann);
+        var ann = _bots.Get(Ann);
+        Assert.True(ann.IsRunning);
+        var (bot, connection) = await ConnectAsync("Switched", "Ann", ann.Process.Id);
+        using var _ = bot;
+        using var __ = connection;
+        await Until(() => ann.IsConnected);
+        Assert.Equal("Switched", ann.BotProfile);
     }
 
     [Fact]
@@ -198,15 +232,14 @@ public sealed class BotManagerTests
         using var program = BotProgram("exit 1");
         var gamma = new CharacterEntry { Nick = "Cem", Profile = "Gamma", LimitRestarts = true };
         _config.Characters.Add(gamma);
-        var bots = new BotManager(_config, () => { });
         var exits = new List<BotExitKind>();
         var messages = new List<string>();
-        bots.BotExited += (_, _, kind) => { lock (exits) exits.Add(kind); };
-        bots.Message += text => { lock (messages) messages.Add(text); };
+        _bots.BotExited += (_, _, kind) => { lock (exits) exits.Add(kind); };
+        _bots.Message += text => { lock (messages) messages.Add(text); };
 
-        await bots.StartAsync(gamma);
+        await _bots.StartAsync(gamma);
         await Until(() => exits.Count == 4);
-        var instance = bots.Get(gamma);
+        var instance = _bots.Get(gamma);
         await Until(() => !instance.Watched);
         // The restart that would follow a fourth exit comes after two seconds.
         await Task.Delay(3000);

@@ -33,7 +33,15 @@ public class ManagerFiles
 [Collection(ManagerFiles.Name)]
 public class ManagerStoreTests
 {
-    public ManagerStoreTests() => ManagerFiles.Clear();
+    public ManagerStoreTests()
+    {
+        ManagerFiles.Clear();
+        // The migrations refuse while a process named OneBot runs anywhere on the machine, such as
+        // a bot of a test run beside this one: the test starts once none is left.
+        var end = DateTime.UtcNow.AddSeconds(20);
+        while (Process.GetProcessesByName("OneBot").Length > 0 && DateTime.UtcNow < end)
+            Thread.Sleep(100);
+    }
 
     private static CharacterEntry Ann() => new()
     {
