@@ -11,7 +11,7 @@ namespace Program.Tests;
 /// <summary>
 /// On Linux a pipe is a socket file in the temp folder, one path per pipe name for the whole
 /// machine: this run takes a temp folder of its own, so that test runs side by side (or a manager
-/// in use) do not take each other's _bots. The bots the tests start inherit it.
+/// in use) do not take each other's bots. The bots the tests start inherit it.
 /// </summary>
 internal static class OwnTempFolder
 {
