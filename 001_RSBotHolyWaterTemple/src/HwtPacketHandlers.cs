@@ -31,7 +31,8 @@ internal class SkillCastHandler : IPacketHandler
 
     public void Invoke(Packet packet)
     {
-        if (packet.ReadByte() == 1)
-            HwtEngine.OnSkillCast((ushort)packet.ReadUInt());
+        // The Sphinx's skill ids fit in 16 bits; a larger id is another skill.
+        if (packet.ReadByte() == 1 && packet.ReadUInt() is var skill and <= ushort.MaxValue)
+            HwtEngine.OnSkillCast((ushort)skill);
     }
 }

@@ -153,6 +153,8 @@ internal sealed partial class MainWindow : Window, ICharacterPanelHost
         boi.HwtCharacters = () => hwt.Progress.Running ? hwt.Party() : new List<CharacterEntry>();
         boi.UsedElsewhere = e => hwt.Progress.Running && hwt.Party().Any(p => p.Id == e.Id) || styria.Uses(e);
         boi.Message += ShowMessage;
+        // The first open of the BOI setup reads the towns from the game's archive otherwise.
+        Task.Run(boi.PreloadTowns);
         hwt.Message += ShowMessage;
 
         _notifier = new TelegramNotifier();
@@ -205,8 +207,13 @@ internal sealed partial class MainWindow : Window, ICharacterPanelHost
         _timer.Stop();
         _bots.Shutdown();
         _boi?.Log.Flush();
+        // The user may have dragged the columns into another order; each is known by its header.
         _config.ListColumns = _view.Columns
-            .Select((column, i) => new ColumnSetting { Key = Columns[i].Key, Width = column.Width })
+            .Select(column => new ColumnSetting
+            {
+                Key = Columns.First(c => Equals(column.Header, Loc.Get(c.Key))).Key,
+                Width = column.Width,
+            })
             .ToList();
         ConfigStore.Save(_config);
         _pipe?.Dispose();
