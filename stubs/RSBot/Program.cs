@@ -1,6 +1,7 @@
 // Stands in for the host bot: the program the manager starts. It does the host's part for the
 // plug-ins and no more: takes the profile, character and launch mode from its command line,
 // creates the plug-ins found beside it and runs until it is closed.
+using System.Runtime.InteropServices;
 using RSBot;
 using RSBot.Core;
 using RSBot.Core.Components;
@@ -29,5 +30,14 @@ foreach (var plugin in plugins)
     plugin.OnLoadCharacter();
 
 // The plug-ins work on their own threads and events; the program only stays open until it is
-// closed (Ctrl+C, or the manager ending the process).
-Thread.Sleep(Timeout.Infinite);
+// closed. Ctrl+C or SIGTERM ends it normally, as closing the bot's window does, so the exit
+// handlers run: the link says goodbye to the manager.
+using var closed = new ManualResetEventSlim();
+Action<PosixSignalContext> close = context =>
+{
+    context.Cancel = true;
+    closed.Set();
+};
+using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, close);
+using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, close);
+closed.Wait();

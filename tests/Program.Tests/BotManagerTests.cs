@@ -202,7 +202,10 @@ public sealed class BotManagerTests : IDisposable
         var bob = _bots.Get(Bob);
         using var timeout = new CancellationTokenSource(Wait);
         await server.WaitForConnectionAsync(timeout.Token);
-        using var connection = new BotConnection(server);
+        // The manager disposes the connection once the bot is gone.
+        var connection = new BotConnection(server);
+        var goodbye = false;
+        connection.StatusReceived += (_, status) => goodbye |= status.Closing;
         _bots.Accept(connection);
         _ = connection.RunAsync();
 
@@ -210,6 +213,12 @@ public sealed class BotManagerTests : IDisposable
         Assert.Same(connection, bob.Connection);
         Assert.Equal(bob.Process.Id, connection.ProcessId);
         Assert.Equal(("Beta", "Bob"), (connection.Profile, connection.Character));
+
+        // Closed as a user closes it, the bot ends normally and says goodbye first.
+        Process.Start("kill", ["-TERM", bob.Process.Id.ToString()]).WaitForExit();
+        await Until(() => goodbye);
+        await bob.Process.WaitForExitAsync(timeout.Token);
+        Assert.Equal(0, bob.Process.ExitCode);
     }
 
     [Fact]

@@ -1,6 +1,4 @@
 using RSBot.Core;
-using RSBot.Core.Components;
-using RSBot.Core.Components.Scripting;
 using RSBot.Core.Objects;
 using RSBot.HolyWaterTemple;
 
@@ -18,13 +16,13 @@ public class HwtTests : IDisposable
         Kernel.Bot = new Bot { Botbase = new Botbase("RSBot.Training") };
         Game.Ready = false;
         Game.Player = null;
-        File.WriteAllLines(_script, ["move 10600 4100 0", "", "wait 10", "move 11000 4500 0"]);
+        // The first move leads off the beginner floor, the last one stays on it.
+        File.WriteAllLines(_script, ["move 10400 4100 0", "", "wait 10", "move 11000 4500 0"]);
     }
 
     public void Dispose()
     {
         HwtApi.Stop(string.Empty);
-        ScriptManager.CommandHandlers.RemoveAll(c => c is RecordingMove);
         Game.Ready = false;
         Game.Player = null;
         Kernel.Proxy.IsConnectedToAgentserver = false;
@@ -62,8 +60,6 @@ public class HwtTests : IDisposable
     [Fact]
     public void OnTheFloorTheJobWalksTheScriptFromTheNearestMove()
     {
-        var move = new RecordingMove();
-        ScriptManager.CommandHandlers.Add(move);
         Kernel.Proxy.IsConnectedToAgentserver = true;
         Game.Player = new Player { Name = "Leader" };
         // On the beginner floor, nearer the second move than the first.
@@ -72,8 +68,8 @@ public class HwtTests : IDisposable
 
         Assert.Null(HwtApi.Start($"floor=1\nscript={_script}"));
 
-        Assert.True(WaitFor(() => move.Lines.Count > 0));
-        Assert.Equal("11000 4500 0", move.Lines[0]);
+        // Walked from the first move, the character would have left the floor and the job ended.
+        Assert.True(WaitFor(() => Game.Player.Position is { X: 11000, Y: 4500 }));
         Assert.Equal("Inside", HwtApi.GetStatus().State);
     }
 
@@ -99,20 +95,5 @@ public class HwtTests : IDisposable
         }
 
         return condition();
-    }
-
-    /// <summary>A "move" command that keeps the lines it was given.</summary>
-    private sealed class RecordingMove : IScriptCommand
-    {
-        public List<string> Lines { get; } = new();
-
-        public string Name => "move";
-
-        public bool Execute(string[] arguments)
-        {
-            lock (Lines)
-                Lines.Add(string.Join(" ", arguments));
-            return true;
-        }
     }
 }

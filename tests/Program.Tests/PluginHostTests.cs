@@ -3,7 +3,6 @@ using RSBot.BattleOfInfinity;
 using RSBot.Core;
 using RSBot.Core.Client.ReferenceObjects;
 using RSBot.Core.Components;
-using RSBot.Core.Components.Scripting;
 using RSBot.Core.Network;
 using RSBot.Core.Objects;
 using RSBot.Core.Objects.Spawn;
@@ -55,8 +54,6 @@ public class PluginHostTests : IDisposable
     {
         var script = Path.GetTempFileName();
         File.WriteAllText(script, "move 11000 4500 0\n");
-        var teleport = new Teleport();
-        ScriptManager.CommandHandlers.Add(teleport);
         Kernel.Bot.Botbase = new Botbase("RSBot.Training");
         SpawnManager.Entities[1] = new SpawnedNpc { UniqueId = 1, Record = new RefObjChar { CodeName = "STORE_TOMB_GATE_IN" } };
         Refuse(0x705A, 0xB05A, 7207);
@@ -72,7 +69,6 @@ public class PluginHostTests : IDisposable
         finally
         {
             HwtApi.Stop(string.Empty);
-            ScriptManager.CommandHandlers.Remove(teleport);
             File.Delete(script);
         }
     }
@@ -103,17 +99,5 @@ public class PluginHostTests : IDisposable
         for (var i = 0; i < 100 && !condition(); i++)
             await Task.Delay(100);
         Assert.True(condition());
-    }
-
-    /// <summary>The host's script command "teleport": the request goes out and the answer comes back before it returns.</summary>
-    private sealed class Teleport : IScriptCommand
-    {
-        public string Name => "teleport";
-
-        public bool Execute(string[] arguments)
-        {
-            PacketManager.SendPacket(new Packet(0x705A), PacketDestination.Server);
-            return false;
-        }
     }
 }

@@ -7,5 +7,6 @@ namespace RSBot.Core.Components;
 public static class ScriptManager
 {
     /// <summary>The script commands, each known by its name.</summary>
-    public static List<IScriptCommand> CommandHandlers { get; } = new();
+    public static List<IScriptCommand> CommandHandlers { get; } =
+        [new MoveScriptCommand(), new TeleportScriptCommand(), new DismountScriptCommand()];
 }
