@@ -15,6 +15,9 @@ internal static class BoiTravel
     /// <summary>A walk that comes no closer for this long has stopped.</summary>
     private static readonly TimeSpan StuckAfter = TimeSpan.FromSeconds(30);
 
+    /// <summary>The return scroll's cast and the loading of the town take up to this long.</summary>
+    private static readonly TimeSpan ScrollTime = TimeSpan.FromSeconds(60);
+
     /// <summary>Reads the town point the manager sends: world X and Y, "x,y" in the invariant
     /// culture.</summary>
     public static bool TryParse(string? meet, out Position town)
@@ -48,12 +51,32 @@ internal static class BoiTravel
     public static bool IsInTown() =>
         Game.Player != null && SpawnManager.TryGetEntity<SpawnedNpc>(IsArenaManager, out _);
 
-    /// <summary>Walks to the Arena Manager of the town point; null once he is within reach,
-    /// otherwise the reason.</summary>
+    /// <summary>
+    /// Goes to the Arena Manager of the town point: outside a town by return scroll first, then
+    /// on foot to him. Null once he is within reach, otherwise the reason. The messages and
+    /// reasons are the wordings the manager translates (BoiText).
+    /// </summary>
     public static async Task<string?> GoToArenaManagerAsync(Position town, Action<string> setMessage, CancellationToken token)
     {
+        if (!IsInTown())
+        {
+            setMessage("outside a town: using a return scroll");
+            if (Game.Player?.HasReturnScroll() != true || !Game.Player.UseReturnScroll())
+                return "outside a town and no return scroll could be used";
+            var until = DateTime.UtcNow + ScrollTime;
+            while (!IsInTown() && DateTime.UtcNow < until)
+                await Task.Delay(1000, token);
+            if (!IsInTown())
+                return "the return scroll did not take the character to a town";
+        }
+
+        // The Arena Manager in sight is this town's: far from the town point, the chosen town is
+        // another one, and the teleports between towns are not known here.
+        if (!SpawnManager.TryGetEntity<SpawnedNpc>(n => IsArenaManager(n) && n.Position.DistanceTo(town) <= ArriveRange, out _))
+            return "the chosen town is another one and the navigation data for the teleports is missing";
+
         if (PointWalk.Start(town.X, town.Y) is { } error)
-            return $"cannot walk to the Arena Manager at {Format(town)}: {error}";
+            return $"no way to the Arena Manager at {Format(town)} ({error})";
         setMessage($"walking to the Arena Manager at {Format(town)}");
         try
         {
@@ -62,11 +85,10 @@ internal static class BoiTravel
             while (true)
             {
                 await Task.Delay(1000, token);
+                // Out of the game, dead, or a walk that comes no closer: he was not reached.
                 var player = Game.Player;
-                if (player == null)
-                    return "out of the game on the way to the Arena Manager";
-                if (player.State.LifeState == LifeState.Dead)
-                    return "died on the way to the Arena Manager";
+                if (player == null || player.State.LifeState == LifeState.Dead)
+                    break;
                 if (ChosenManager(town, ArriveRange) != null)
                     return null;
                 var distance = player.Position.DistanceTo(town);
@@ -76,10 +98,10 @@ internal static class BoiTravel
                     closer = DateTime.UtcNow;
                 }
                 else if (DateTime.UtcNow - closer > StuckAfter)
-                    return distance <= ArriveRange
-                        ? $"no Arena Manager at {Format(town)}"
-                        : $"the walk to the Arena Manager stopped at {Format(player.Position)}";
+                    break;
             }
+
+            return $"the Arena Manager at {Format(town)} was not reached";
         }
         finally
         {

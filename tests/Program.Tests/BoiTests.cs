@@ -1,6 +1,10 @@
 using System.Globalization;
+using CalviVik.Manager.Localization;
+using CalviVik.Manager.Services;
 using RSBot.BattleOfInfinity;
 using RSBot.Core;
+using RSBot.Core.Client.ReferenceObjects;
+using RSBot.Core.Objects;
 
 namespace Program.Tests;
 
@@ -52,6 +56,36 @@ public class BoiTests
         Assert.False(status.Active);
         Assert.Equal("Idle", status.State);
         Assert.Equal("not_in_game", StyriaApi.JobSuit(true));
+    }
+
+    [Fact]
+    public async Task OutsideATownTheWayToTheArenaManagerTakesAReturnScrollOrEnds()
+    {
+        // In the game, with no Arena Manager in sight: outside a town.
+        Game.Player = new Player { Name = "Hero", Level = 95 };
+        Game.Ready = true;
+        Kernel.Proxy.IsConnectedToAgentserver = true;
+        try
+        {
+            Assert.Null(BoiApi.Start("mode=solo\nremaining=1\nmeet=6386,1106"));
+            // The manager shows the reason in its own words.
+            await Until(() => BoiText.Translate(BoiApi.GetStatus().Message) == Loc.Get("BoiMsgNoScroll"));
+            Assert.Equal("TravelFailed", BoiApi.GetStatus().State);
+            BoiApi.Stop("now");
+
+            var scroll = new InventoryItem { Slot = 13, Record = new RefObjItem { TypeID1 = 3, TypeID2 = 3, TypeID3 = 3, TypeID4 = 1 } };
+            Game.Player.Inventory.Items.Add(scroll);
+            Assert.Null(BoiApi.Start("mode=solo\nremaining=1\nmeet=6386,1106"));
+            await Until(() => !Game.Player.Inventory.Items.Contains(scroll));
+            Assert.Equal(Loc.Get("BoiMsgScroll"), BoiText.Translate(BoiApi.GetStatus().Message));
+        }
+        finally
+        {
+            BoiApi.Stop("now");
+            Game.Ready = false;
+            Game.Player = null;
+            Kernel.Proxy.IsConnectedToAgentserver = false;
+        }
     }
 
     [Fact]
