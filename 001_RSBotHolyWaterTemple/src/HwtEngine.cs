@@ -893,23 +893,28 @@ static class HwtEngine
 
     static void RestoreTrainingSettings()
     {
-        if (_savedArea is (var area, var x, var y, var z, var radius))
+        // Under the lock, so a loop still finishing its step can't set them again once they are
+        // back (see SetTrainingArea and UpdateFollowAttack).
+        lock (_lock)
         {
-            Core.PlayerConfig.Set("RSBot.Area.Region", area);
-            Core.PlayerConfig.Set("RSBot.Area.X", x);
-            Core.PlayerConfig.Set("RSBot.Area.Y", y);
-            Core.PlayerConfig.Set("RSBot.Area.Z", z);
-            Core.PlayerConfig.Set("RSBot.Area.Radius", radius);
-            // The event makes the botbase take up the restored area.
-            EventManager.FireEvent("OnSetTrainingArea");
+            if (_savedArea is (var area, var x, var y, var z, var radius))
+            {
+                Core.PlayerConfig.Set("RSBot.Area.Region", area);
+                Core.PlayerConfig.Set("RSBot.Area.X", x);
+                Core.PlayerConfig.Set("RSBot.Area.Y", y);
+                Core.PlayerConfig.Set("RSBot.Area.Z", z);
+                Core.PlayerConfig.Set("RSBot.Area.Radius", radius);
+                // The event makes the botbase take up the restored area.
+                EventManager.FireEvent("OnSetTrainingArea");
 
-            _savedArea = null;
-        }
+                _savedArea = null;
+            }
 
-        if (_savedFollowAttack is { } attack)
-        {
-            Core.PlayerConfig.Set(FollowAttackKey, attack);
-            _savedFollowAttack = null;
+            if (_savedFollowAttack is { } attack)
+            {
+                Core.PlayerConfig.Set(FollowAttackKey, attack);
+                _savedFollowAttack = null;
+            }
         }
     }
 
@@ -918,12 +923,19 @@ static class HwtEngine
     /// </summary>
     static void SetTrainingArea(Position center, int radius)
     {
-        Core.PlayerConfig.Set("RSBot.Area.Region", center.Region);
-        Core.PlayerConfig.Set("RSBot.Area.X", center.XOffset);
-        Core.PlayerConfig.Set("RSBot.Area.Y", center.YOffset);
-        Core.PlayerConfig.Set("RSBot.Area.Z", center.ZOffset);
-        Core.PlayerConfig.Set("RSBot.Area.Radius", Math.Clamp(radius, 5, 100));
-        EventManager.FireEvent("OnSetTrainingArea");
+        lock (_lock)
+        {
+            // Nothing saved means the job has ended and the user's area is back.
+            if (_savedArea == null)
+                return;
+
+            Core.PlayerConfig.Set("RSBot.Area.Region", center.Region);
+            Core.PlayerConfig.Set("RSBot.Area.X", center.XOffset);
+            Core.PlayerConfig.Set("RSBot.Area.Y", center.YOffset);
+            Core.PlayerConfig.Set("RSBot.Area.Z", center.ZOffset);
+            Core.PlayerConfig.Set("RSBot.Area.Radius", Math.Clamp(radius, 5, 100));
+            EventManager.FireEvent("OnSetTrainingArea");
+        }
     }
 
     /// <summary>
@@ -937,9 +949,11 @@ static class HwtEngine
         var attack = !HwtData.IsNoFightRoom(x, y) &&
                      DateTime.UtcNow >= _pauseUntil && (_savedFollowAttack ?? true);
 
-        // Written only on change, since this runs every 500 ms while following.
-        if (Core.PlayerConfig.Get(FollowAttackKey, true) != attack)
-            Core.PlayerConfig.Set(FollowAttackKey, attack);
+        // Written only on change, since this runs every 500 ms while following, and only while
+        // the setting is saved, since an ended job has put the user's one back.
+        lock (_lock)
+            if (_savedFollowAttack != null && Core.PlayerConfig.Get(FollowAttackKey, true) != attack)
+                Core.PlayerConfig.Set(FollowAttackKey, attack);
     }
 
     const string FollowAttackKey = "RSBot.Training.Follow.AttackInRange";

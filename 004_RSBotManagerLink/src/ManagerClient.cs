@@ -73,9 +73,6 @@ internal static class ManagerClient
         using var channel = new MessageChannel(pipe);
         using var cts = new CancellationTokenSource();
         var token = cts.Token;
-        // Event handlers read _channel, so it is published only once the channel exists and
-        // cleared before it is disposed.
-        _channel = channel;
 
         await channel.WriteAsync(new ManagerMessage
         {
@@ -84,6 +81,9 @@ internal static class ManagerClient
             Profile = ProfileManager.SelectedProfile,
             Character = ProfileManager.SelectedCharacter
         }, token).ConfigureAwait(false);
+        // Event handlers read _channel, so it is published only once the hello is written and
+        // cleared before it is disposed.
+        _channel = channel;
 
         var statusLoop = SendStatusLoopAsync(channel, token);
         try

@@ -68,6 +68,23 @@ public class ManagerStoreTests
     }
 
     [Fact]
+    public void AFirstSaveTakesTheAccountsOfTheProfilesLegacyFileAlong()
+    {
+        var entry = Ann();
+        var legacy = Path.Combine(BotProfileStore.ProfileDirectory(entry.Profile), "autologin.data");
+        Directory.CreateDirectory(Path.GetDirectoryName(legacy)!);
+        File.WriteAllBytes(legacy, []);
+        BotProfileStore.SaveAccount(entry, "secret", "");
+        BotProfileStore.SaveAccount(new CharacterEntry { Nick = "Cy", Username = "cy1", Key = entry.Key, Profile = entry.Profile }, "other", "");
+
+        BotProfileStore.SaveCharacter(entry, new ProfileSettings { ClientType = "Turkey" }, "", "");
+
+        Assert.True(File.Exists(BotProfileStore.LoginFile(entry.StorageKey)));
+        Assert.Equal("secret", BotProfileStore.FindAccount(entry.Profile, "ann1", entry.StorageKey)!.Password);
+        Assert.Equal("other", BotProfileStore.FindAccount(entry.Profile, "cy1", entry.StorageKey)!.Password);
+    }
+
+    [Fact]
     public void AnUnreadableAccountsFileGivesNoAccount()
     {
         var entry = Ann();
@@ -152,10 +169,13 @@ public class ManagerStoreTests
         Assert.Equal(4, result.Errors.Count);
         Assert.Equal(["Extra", "Manager: Other", "Options.Colour"], result.Ignored);
 
-        File.WriteAllText(file, "{ \"Accounts\": ");
-        result = PhBotBackup.Read(file);
-        Assert.Single(result.Errors);
-        Assert.Empty(result.Characters);
+        foreach (var text in new[] { "{ \"Accounts\": ", "[]", "1" })
+        {
+            File.WriteAllText(file, text);
+            result = PhBotBackup.Read(file);
+            Assert.Single(result.Errors);
+            Assert.Empty(result.Characters);
+        }
     }
 
     [Fact]
@@ -195,12 +215,17 @@ public class ManagerStoreTests
     public void ProfileMigrationCopiesALegacyCharacterIntoTheProfileTreeOnce()
     {
         var (config, entry) = LegacyBob();
+        // A profile already in the structured layout stays listed where it was.
+        BotProfileStore.WriteConfig(BotProfileStore.ProfileFile("TRSRO/Nemrut/Cy/Farm"), new());
+        BotProfileStore.SetProfileList(["Default", "TRSRO/Nemrut/Cy/Farm", "Bob.Farm"], "Bob.Farm");
 
         var outcome = ProfileMigration.Run(config)!;
 
         Assert.Equal(Loc.Format("PmDone", 1, 1, 3), outcome[0]);
         Assert.Equal(("TRSRO/Nemrut/Bob", "TRSRO/Nemrut/Bob/Farm"), (entry.Key, entry.Profile));
         Assert.Equal("TRSRO/Nemrut/Bob/Farm", BotProfileStore.GetSelectedProfile());
+        Assert.Equal("Default|TRSRO/Nemrut/Cy/Farm|TRSRO/Nemrut/Bob/Farm",
+            BotProfileStore.ReadConfig(Path.Combine(ConfigStore.UserDirectory, "Profiles.rs"))["RSBot.Profiles"]);
         Assert.Equal(1, BotProfileStore.ReadProfileSettings(entry.Profile).GatewayIndex);
         Assert.Equal("player", File.ReadAllText(ProfilePaths.PlayerFile(entry.Profile, "Bob")));
         Assert.Equal("secret", BotProfileStore.FindAccount(entry.Profile, "bob1", entry.StorageKey)!.Password);

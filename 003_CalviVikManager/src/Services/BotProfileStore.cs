@@ -567,11 +567,19 @@ public static class BotProfileStore
         }
 
         WriteConfig(profileFile, profileValues);
+        // The accounts the character reads now, from the profile's legacy file until it has a
+        // login file, go with it to its own accounts file, so stored passwords are kept.
+        var accounts = ReadAccountsFile(AccountsFile(entry.StorageKey, entry.Profile));
         // The login file is written before the account is saved, so AccountsFile always finds it
         // and resolves to the character's own accounts file, never the profile's legacy one.
         SetLoginValues(entry.StorageKey, values
             .Where(v => LoginKeys.Contains(v.Key))
             .ToDictionary(v => v.Key, v => v.Value));
+        if (!File.Exists(AccountsFile(entry.StorageKey, entry.Profile)))
+        {
+            WriteAccountsFile(AccountsFile(entry.StorageKey, entry.Profile), accounts);
+        }
+
         SaveAccount(entry, password, secondaryPassword);
     }
 

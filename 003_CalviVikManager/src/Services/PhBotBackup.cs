@@ -42,8 +42,8 @@ public static class PhBotBackup
         // A JSON error ends the import with that one error and no characters.
         try { root = JsonNode.Parse(File.ReadAllText(file))!; }
         catch (JsonException ex) { result.Errors.Add(ex.Message); return result; }
-        // This also covers a file that holds only JSON null.
-        if (root?["Accounts"] is not JsonObject accounts) { result.Errors.Add("\"Accounts\" not found"); return result; }
+        // This also covers a file that holds only JSON null, an array or a plain value.
+        if ((root as JsonObject)?["Accounts"] is not JsonObject accounts) { result.Errors.Add("\"Accounts\" not found"); return result; }
 
         // Top-level sections other than the accounts and the Manager's own are not imported.
         foreach (var unknown in root.AsObject().Where(p => p.Key is not ("Accounts" or CalviVikPart or OldCalviVikPart))) result.Ignored.Add("Manager: " + unknown.Key);

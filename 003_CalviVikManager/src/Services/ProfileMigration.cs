@@ -229,7 +229,7 @@ public static class ProfileMigration
             entry.Profiles = entry.Profiles.Select(p => renames.TryGetValue(p, out var v) ? v : p).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         }
 
-        var all = BotProfileStore.GetProfiles().Where(p => !ProfilePaths.IsStructured(p)).Select(p => renames.TryGetValue(p, out var v) ? v : p).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        var all = BotProfileStore.GetProfiles().Select(p => renames.TryGetValue(p, out var v) ? v : p).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         var current = BotProfileStore.GetSelectedProfile();
         // The selected profile follows its rename. Otherwise it is kept as is.
         BotProfileStore.SetProfileList(all, renames.TryGetValue(current, out var pick) ? pick : current);

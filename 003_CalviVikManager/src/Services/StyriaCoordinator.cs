@@ -36,6 +36,11 @@ namespace CalviVik.Manager.Services
 
         private readonly Dictionary<(string id, string step), DateTime> _jobSent = new();
         private readonly Dictionary<string, DateTime> _outOfGameSince = new();
+        /// <summary>
+        /// When each out-of-game stretch began. Launches and restarts reset _outOfGameSince but
+        /// not this, so the lost-in-battle limit counts the whole stretch.
+        /// </summary>
+        private readonly Dictionary<string, DateTime> _outOfGameStart = new();
         private readonly Dictionary<string, DateTime> _finishSince = new();
         /// <summary>
         /// Holds the ids of siblings already closed today. Cleared when a new day begins.
@@ -428,6 +433,7 @@ namespace CalviVik.Manager.Services
             Progress.Characters.Clear();
             _jobSent.Clear();
             _outOfGameSince.Clear();
+            _outOfGameStart.Clear();
             _finishSince.Clear();
             _terminated.Clear();
             _lastShown.Clear();
@@ -658,8 +664,8 @@ namespace CalviVik.Manager.Services
                         if (!EnsureOpen(entry, state))
                         {
                             // Out of game too long: not waited for any more
-                            if (!_outOfGameSince.ContainsKey(entry.Id)
-                                || DateTime.UtcNow - _outOfGameSince[entry.Id] < LostInBattleLimit)
+                            if (!_outOfGameStart.ContainsKey(entry.Id)
+                                || DateTime.UtcNow - _outOfGameStart[entry.Id] < LostInBattleLimit)
                                 break;
 
                             state.State = StyriaCharState.Out;
@@ -906,12 +912,15 @@ namespace CalviVik.Manager.Services
             if (InGame(entry))
             {
                 _outOfGameSince.Remove(entry.Id);
+                _outOfGameStart.Remove(entry.Id);
                 return true;
             }
 
-            // The time is set once per out-of-game stretch and cleared when the character is back
-            // in game. The restart and lost-in-battle limits count from it.
+            // The times are set once per out-of-game stretch and cleared when the character is
+            // back in game. The restart limit counts from the first, the lost-in-battle limit from
+            // the second.
             if (!_outOfGameSince.ContainsKey(entry.Id)) _outOfGameSince[entry.Id] = DateTime.UtcNow;
+            _outOfGameStart.TryAdd(entry.Id, DateTime.UtcNow);
 
             // A character stopped by the user is never opened or restarted, but its out-of-game
             // time still runs.
