@@ -180,8 +180,7 @@ internal static class BoiEngine
                 _cts = null;
                 ClientlessManager.FastReconnect = false;
                 SetState("Idle");
-                if (_party)
-                    RestoreJobSuitLater();
+                RestoreJobSuitLater();
                 EventManager.FireEvent("OnBoiFinished");
             }
             else
@@ -1544,8 +1543,7 @@ internal static class BoiEngine
             _cts = null;
             ClientlessManager.FastReconnect = false;
         }
-        if (_party)
-            RestoreJobSuitLater();
+        RestoreJobSuitLater();
         EventManager.FireEvent("OnBoiFinished");
     }
 

@@ -81,7 +81,7 @@ namespace RSBot.BattleOfInfinity
         /// <summary>
         /// False after Stop, which sets _cts to null, and after any cancel.
         /// </summary>
-        public static bool Active => _cts != null && !_cts.IsCancellationRequested;
+        public static bool Active => _cts is { IsCancellationRequested: false };
 
         /// <summary>Enters the step ("prepare", "register", "hold" or "finish") in the background.</summary>
         public static string Start(string argument)

@@ -4,7 +4,9 @@ using CalviVik.Manager.Services;
 using RSBot.BattleOfInfinity;
 using RSBot.Core;
 using RSBot.Core.Client.ReferenceObjects;
+using RSBot.Core.Components;
 using RSBot.Core.Objects;
+using RSBot.Core.Objects.Spawn;
 
 namespace Program.Tests;
 
@@ -82,6 +84,35 @@ public class BoiTests
         finally
         {
             BoiApi.Stop("now");
+            Game.Ready = false;
+            Game.Player = null;
+            Kernel.Proxy.IsConnectedToAgentserver = false;
+        }
+    }
+
+    [Fact]
+    public async Task AJobSuitTakenOffForASoloRunIsPutOnAgainWhenTheRunStops()
+    {
+        // In town at the Arena Manager, with a job suit on and a free bag slot.
+        Game.Player = new Player { Name = "Hero", Level = 95 };
+        Game.Player.Inventory.Capacity = 20;
+        var suit = new InventoryItem { Slot = 8, Record = new RefObjItem { CodeName = "ITEM_JOB_SUIT", IsJobOutfit = true, TypeID4 = 2 } };
+        Game.Player.Inventory.Items.Add(suit);
+        SpawnManager.Entities[3] = new SpawnedNpc { UniqueId = 3, Record = new RefObjChar { CodeName = "NPC_BATTLE_ARENA_MANAGER" } };
+        Game.Ready = true;
+        Kernel.Proxy.IsConnectedToAgentserver = true;
+        try
+        {
+            Assert.Null(BoiApi.Start("mode=solo\nremaining=1\nmeet=0,0"));
+            await Until(() => suit.Slot >= 13);
+            BoiApi.Stop("now");
+            await Until(() => suit.Slot == 8);
+        }
+        finally
+        {
+            BoiApi.Stop("now");
+            PlayerConfig.Set("RSBot.BattleOfInfinity.RemovedJobSuit", string.Empty);
+            SpawnManager.Entities.TryRemove(3, out _);
             Game.Ready = false;
             Game.Player = null;
             Kernel.Proxy.IsConnectedToAgentserver = false;
