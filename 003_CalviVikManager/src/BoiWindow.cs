@@ -254,7 +254,7 @@ internal sealed class BoiWindow : UserControl
         };
         foreach (var id in _boi.Config.Accounts
             .SelectMany(a => a.CharacterIds)
-            .Where(id => !string.IsNullOrEmpty(id)))
+            .Where(id => !string.IsNullOrEmpty(id)).Distinct())
         {
             if (_boi.Entry(id) is { } entry)
                 characters.Add(new KeyValuePair<string, string>(id, $"{entry.Nick} ({entry.Server})"));

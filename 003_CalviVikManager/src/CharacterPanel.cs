@@ -468,8 +468,11 @@ public sealed class CharacterPanel : UserControl
 
     private FrameworkElement BuildProxyPage()
     {
+        // With no proxy picked, Set does nothing; ProxyClear is the button that removes one.
         var set = PageButton("ProxySet", (_, _) =>
-            SetProxyFor(new[] { SavedEntry()! }, SelectedProxy()));
+        {
+            if (SelectedProxy() is { } proxy) SetProxyFor(new[] { SavedEntry()! }, proxy);
+        });
         var setAll = PageButton("ProxySetAll", (_, _) => SetProxyForAll());
         var remove = PageButton("ProxyRemove", (_, _) => RemoveProxy());
         var noProxy = PageButton("ProxyClear", (_, _) => SetProxyFor(new[] { SavedEntry()! }, null));

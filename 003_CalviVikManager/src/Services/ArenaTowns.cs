@@ -116,9 +116,10 @@ public static class ArenaTowns
         if (!pk2.FileExists(Directory + name))
             return Array.Empty<string>();
         var bytes = pk2.ReadAllBytes(Directory + name).ToArray();
-        var text = bytes.Length > 1 && bytes[0] == 0xFF && bytes[1] == 0xFE
+        // GetString keeps the byte-order mark, which would stick to the first line's first cell.
+        var text = (bytes.Length > 1 && bytes[0] == 0xFF && bytes[1] == 0xFE
             ? Encoding.Unicode.GetString(bytes)
-            : Encoding.UTF8.GetString(bytes);
+            : Encoding.UTF8.GetString(bytes)).TrimStart('\uFEFF');
         return text.Split('\n').Select(l => l.TrimEnd('\r'));
     }
 }

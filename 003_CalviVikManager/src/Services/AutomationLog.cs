@@ -23,7 +23,10 @@ public class AutomationLog<T> where T : class, IAutomationLogEntry
                 return;
             foreach (var line in File.ReadLines(path).TakeLast(Keep))
             {
-                var entry = JsonSerializer.Deserialize<T>(line, JsonOptions);
+                // A bad line, such as one half written at a crash, is skipped on its own.
+                T? entry;
+                try { entry = JsonSerializer.Deserialize<T>(line, JsonOptions); }
+                catch (JsonException) { continue; }
                 if (entry != null)
                     _entries.Add(entry);
             }

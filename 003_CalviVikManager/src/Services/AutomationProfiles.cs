@@ -76,8 +76,8 @@ public static class AutomationProfiles
 
     /// <summary>
     /// Creates the automation profiles once: each from the character's base
-    /// profile, locked to that character, only if not there yet. A failure is
-    /// ignored.
+    /// profile, locked to that character, only if not there yet. One that fails
+    /// is not listed; a later call tries it again.
     /// </summary>
     public static bool EnsureMade(IEnumerable<CharacterEntry> entries)
     {
@@ -97,7 +97,7 @@ public static class AutomationProfiles
                 var name = NameOf(entry, kind);
                 if (!Exists(name))
                 {
-                    try { BotProfileStore.CreateProfileFrom(basis, name, entry.Nick); ForgetProfiles(); } catch (Exception) { }
+                    try { BotProfileStore.CreateProfileFrom(basis, name, entry.Nick); ForgetProfiles(); } catch (Exception) { continue; }
                 }
                 if (!entry.Profiles.Contains(name, StringComparer.OrdinalIgnoreCase))
                 {

@@ -128,6 +128,8 @@ public sealed class BoiLog
         }
         catch (IOException)
         {
+            // A file that could not be deleted is rewritten from memory by the next flush.
+            _fileLines = Keep + 1;
         }
 
         Cleared?.Invoke();

@@ -76,14 +76,15 @@ public static class StorageMigration
                         notes.Add(Loc.Format("MigTwice", entry.Nick, entry.Server));
                         continue;
                     }
+                    // An owned folder leaves the second pass, moved or not; otherwise the loop
+                    // below would move it again, or under the folder's server while the owner
+                    // keeps the old profile names.
+                    inFolders.RemoveAll(folder => folder.Equals(nick, StringComparison.OrdinalIgnoreCase) && entry == owner);
                     // Only the owner moves the folder. If its merge is refused, its Key stays
                     // empty so the next run tries again. Other entries with this nick just get
                     // their key.
                     if (entry == owner && !MergeInto(nick, key, entry)) continue;
                     entry.Key = key;
-                    // The folder leaves the second pass only once its owner has been moved;
-                    // otherwise the loop below would try to move it again.
-                    inFolders.RemoveAll(folder => folder.Equals(nick, StringComparison.OrdinalIgnoreCase) && entry == owner);
                 }
             }
 

@@ -196,12 +196,12 @@ public static class TelegramApi
         await PostJsonAsync(token, "answerCallbackQuery", values);
     }
 
-    /// <summary>Registers the bot's command list so the chat shows a Menu button.</summary>
-    public static Task SetCommandsAsync(string token, string menuDescription) =>
-        PostJsonAsync(token, "setMyCommands", new Dictionary<string, object?>
+    /// <summary>Registers the bot's command list so the chat shows a Menu button. True once Telegram took it.</summary>
+    public static async Task<bool> SetCommandsAsync(string token, string menuDescription) =>
+        await PostJsonAsync(token, "setMyCommands", new Dictionary<string, object?>
         {
             ["commands"] = new[] { new Dictionary<string, string> { ["command"] = "menu", ["description"] = menuDescription } }
-        });
+        }) is (HttpStatusCode.OK, _, _);
 
     /// <summary>Buttons → the inline_keyboard shape Telegram expects, one button per row. Null = no buttons.</summary>
     private static object? Keyboard(IEnumerable<IEnumerable<(string Text, string Data)>>? rows)

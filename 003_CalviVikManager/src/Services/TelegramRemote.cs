@@ -130,10 +130,11 @@ public sealed class TelegramRemote : IDisposable
                     _skipWaiting = false;
                 }
                 // Bot commands are registered once per token and again whenever the token changes.
-                if (_commandsSetFor != token)
+                // A failed registration is tried again before the next poll.
+                if (_commandsSetFor != token &&
+                    await TelegramApi.SetCommandsAsync(token, Loc.Get("TgRcMenuCommand")).ConfigureAwait(false))
                 {
                     _commandsSetFor = token;
-                    await TelegramApi.SetCommandsAsync(token, Loc.Get("TgRcMenuCommand")).ConfigureAwait(false);
                 }
 
                 // Vlastný zdroj zrušenia, aby ho Suspend mohol prerušiť.
