@@ -575,9 +575,10 @@ public static class BotProfileStore
         SetLoginValues(entry.StorageKey, values
             .Where(v => LoginKeys.Contains(v.Key))
             .ToDictionary(v => v.Key, v => v.Value));
-        if (!File.Exists(AccountsFile(entry.StorageKey, entry.Profile)))
+        var accountsFile = AccountsFile(entry.StorageKey, entry.Profile);
+        if (!File.Exists(accountsFile))
         {
-            WriteAccountsFile(AccountsFile(entry.StorageKey, entry.Profile), accounts);
+            WriteAccountsFile(accountsFile, accounts);
         }
 
         SaveAccount(entry, password, secondaryPassword);
