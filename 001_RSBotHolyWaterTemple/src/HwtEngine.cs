@@ -27,8 +27,8 @@ static class HwtEngine
 {
     /// <summary>
     /// Follow hysteresis in metres: a member starts following within Near (10) and lets go only
-    /// beyond Far (70), so it does not toggle at one distance. GateGather (30) is also the spacing
-    /// between resurrection scroll tries.
+    /// beyond Far (70), so it does not toggle at one distance. GateGather (30) is how close a
+    /// member must be at the gate to count.
     /// </summary>
     const double Near = 10, Far = 70, GateGather = 30;
     const ushort NoEntriesLeft = 7207;
@@ -112,8 +112,7 @@ static class HwtEngine
                               int.TryParse(resWait, out var resWaitNumber)
                 ? Math.Max(5, resWaitNumber) : 60;
             _resScroll = parameters.TryGetValue("resscroll", out var resScroll) && resScroll == "1";
-            var debug = parameters.TryGetValue("debug", out var dbg) && dbg == "1";
-            _debug = debug;
+            _debug = parameters.TryGetValue("debug", out var debug) && debug == "1";
             // Parsed with the invariant culture, so "12.5" reads the same on every system locale;
             // clamped to 5..100, default 20.
             _flowerRange = parameters.TryGetValue("flowerrange", out var flowerRange) &&
@@ -401,7 +400,7 @@ static class HwtEngine
         var entered = HwtScript.Execute(new HwtStep
         {
             Command = "teleport",
-            Arguments = new[] { "STORE_TOMB_GATE_IN", $"{HwtData.FloorTeleport(_floor)}" }
+            Arguments = new[] { HwtData.EntranceGate, $"{HwtData.FloorTeleport(_floor)}" }
         });
 
         // 7207 ends the job; any other refusal is retried.
@@ -565,8 +564,8 @@ static class HwtEngine
             case "wait":
                 // The value is taken as milliseconds and capped at 120000, e.g. "wait 3000" pauses
                 // 3 s; a negative value pauses 0.
-                if (int.TryParse(step.Arguments.FirstOrDefault(), out var seconds))
-                    await Task.Delay(Math.Clamp(seconds, 0, 120000), token);
+                if (int.TryParse(step.Arguments.FirstOrDefault(), out var milliseconds))
+                    await Task.Delay(Math.Clamp(milliseconds, 0, 120000), token);
                 break;
             case "attackarea":
                 // Fight steps are ignored on the way to the gate (fight: false).
@@ -676,7 +675,7 @@ static class HwtEngine
             // The scroll is tried only after the wait, then at most once every 30 s while still
             // dead, so a failed use is retried.
             if (_resScroll && DateTime.UtcNow - since >= TimeSpan.FromSeconds(_resWaitSeconds) &&
-                DateTime.UtcNow - lastScroll >= TimeSpan.FromSeconds(GateGather))
+                DateTime.UtcNow - lastScroll >= TimeSpan.FromSeconds(30))
             {
                 lastScroll = DateTime.UtcNow;
                 LogNotify($"[HWT] no resurrection in {_resWaitSeconds} s: using a resurrection scroll");
@@ -769,7 +768,7 @@ static class HwtEngine
     /// The gate teleporter (STORE_TOMB_GATE_IN) is within 40 m.
     /// </summary>
     static bool AtGate() => Game.Player != null && SpawnManager.TryGetEntity<SpawnedBionic>(
-        e => e.Record?.CodeName == "STORE_TOMB_GATE_IN" && e.DistanceToPlayer < 40, out _);
+        e => e.Record?.CodeName == HwtData.EntranceGate && e.DistanceToPlayer < 40, out _);
 
     /// <summary>
     /// The leader's party member record.
@@ -798,7 +797,7 @@ static class HwtEngine
     {
         var member = LeaderMember();
         // Region 19019 covers the gate too, so a leader waiting outside still counts.
-        return member != null && member.Position.Region.Id == 19019;
+        return member != null && member.Position.Region.Id == HwtData.GateRegion;
     }
 
     /// <summary>
@@ -897,9 +896,9 @@ static class HwtEngine
         // back (see SetTrainingArea and UpdateFollowAttack).
         lock (_lock)
         {
-            if (_savedArea is (var area, var x, var y, var z, var radius))
+            if (_savedArea is (var region, var x, var y, var z, var radius))
             {
-                Core.PlayerConfig.Set("RSBot.Area.Region", area);
+                Core.PlayerConfig.Set("RSBot.Area.Region", region);
                 Core.PlayerConfig.Set("RSBot.Area.X", x);
                 Core.PlayerConfig.Set("RSBot.Area.Y", y);
                 Core.PlayerConfig.Set("RSBot.Area.Z", z);
