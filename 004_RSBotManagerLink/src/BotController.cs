@@ -60,10 +60,10 @@ internal static class BotController
     /// version is used.
     /// </summary>
     private static readonly string Version =
-        System.Reflection.Assembly.GetEntryAssembly()?
-            .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?
+        Assembly.GetEntryAssembly()?
+            .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?
             .InformationalVersion?.Split('+')[0]
-        ?? System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version?.ToString();
+        ?? Assembly.GetEntryAssembly()?.GetName().Version?.ToString();
 
     /// <summary>
     /// The only keys config.set will write.
@@ -120,12 +120,12 @@ internal static class BotController
             case "hwt.flower":
                 if (!Game.Ready || Game.Player is null)
                     return ("not_in_game", null);
-                return (null, RSBot.HolyWaterTemple.HwtApi.UseFlowers(argument));
+                return (null, HwtApi.UseFlowers(argument));
 
             case "hwt.resscroll":
                 if (!Game.Ready || Game.Player is null)
                     return ("not_in_game", null);
-                return (null, RSBot.HolyWaterTemple.HwtApi.UseResurrectionScroll());
+                return (null, HwtApi.UseResurrectionScroll());
 
             case "area.current":
                 return MainForm is not null && MainForm.InvokeRequired
@@ -273,7 +273,7 @@ internal static class BotController
                 ? (FollowLink.Target?.Invoke() ?? GameTrace.Target)
                 : null,
             Boi = BoiApi.GetStatus(),
-            Hwt = RSBot.HolyWaterTemple.HwtApi.GetStatus(),
+            Hwt = HwtApi.GetStatus(),
             Styria = StyriaApi.GetStatus(),
             PartyMembers = inGame ? PartyNames() : null,
             Builds = inGame ? Builds() : null
@@ -409,10 +409,10 @@ internal static class BotController
             case "hwt.start":
                 if (!Game.Ready || Game.Player is null)
                     return "not_in_game";
-                return RSBot.HolyWaterTemple.HwtApi.Start(argument);
+                return HwtApi.Start(argument);
 
             case "hwt.stop":
-                return RSBot.HolyWaterTemple.HwtApi.Stop(argument);
+                return HwtApi.Stop(argument);
 
             case "styria.start":
                 return StyriaApi.Start(argument);
@@ -633,7 +633,7 @@ internal static class BotController
     /// <summary>
     /// Sum Arena Coin items across the normal inventory.
     /// </summary>
-    private static int CountArenaCoins(RSBot.Core.Objects.Player player)
+    private static int CountArenaCoins(Player player)
     {
         try
         {
@@ -658,9 +658,9 @@ internal static class BotController
     // Stats are read on the UI thread; a background status poll queues a refresh
     // there and returns the last snapshot.
     private static int _statsPending;
-    private static CalviVik.Manager.Protocol.CharacterStats _lastStats;
+    private static CharacterStats _lastStats;
 
-    private static CalviVik.Manager.Protocol.CharacterStats CachedStats(Player player)
+    private static CharacterStats CachedStats(Player player)
     {
         var form = MainForm;
         // BeginInvoke needs a created handle. With no usable form, or when already on the UI
@@ -706,9 +706,9 @@ internal static class BotController
         return _lastStats;
     }
 
-    private static CalviVik.Manager.Protocol.CharacterStats GetStats(Player player)
+    private static CharacterStats GetStats(Player player)
     {
-        var stats = new CalviVik.Manager.Protocol.CharacterStats
+        var stats = new CharacterStats
         {
             Server = Serverlist.Joining?.Name,
             Guild = string.IsNullOrWhiteSpace(player.GuildName) ? null : player.GuildName,
@@ -746,7 +746,7 @@ internal static class BotController
     // double values are rounded to two decimals, counters are kept as they are.
     private static Type _statisticsRegistry;
 
-    private static void ReadStatistics(CalviVik.Manager.Protocol.CharacterStats stats)
+    private static void ReadStatistics(CharacterStats stats)
     {
         // The type is cached only once it is found. Until the statistics assembly is loaded, the
         // search repeats on every call.
@@ -755,13 +755,13 @@ internal static class BotController
                 .FirstOrDefault(a => a.GetName().Name == "RSBot.Statistics")
                 ?.GetType("RSBot.Statistics.Stats.CalculatorRegistry");
         var calculators = registry?.GetProperty("Calculators",
-            System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)?.GetValue(null) as System.Collections.IEnumerable;
+            BindingFlags.Public | BindingFlags.Static)?.GetValue(null) as System.Collections.IEnumerable;
         if (calculators is null)
             return;
 
         // The static ValueOf is preferred when it exists. Otherwise each calculator's own GetValue
         // is called.
-        var valueOf = registry.GetMethod("ValueOf", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);
+        var valueOf = registry.GetMethod("ValueOf", BindingFlags.Public | BindingFlags.Static);
 
         foreach (var calculator in calculators)
         {
