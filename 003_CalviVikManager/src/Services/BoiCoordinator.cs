@@ -1501,10 +1501,10 @@ public sealed class BoiCoordinator
         var lines = new List<string>
         {
             "mode=" + mode,
-            $"{"remaining"}={Math.Max(0, remaining)}",
+            $"remaining={Math.Max(0, remaining)}",
             "morph=" + Config.Morph,
             "meet=" + Config.TownPoint,
-            $"{"gap"}={Config.RunGapSeconds}",
+            $"gap={Config.RunGapSeconds}",
         };
         if (Config.UseHighestSkills)
         {
@@ -1518,7 +1518,7 @@ public sealed class BoiCoordinator
 
         if (size > 0)
         {
-            lines.Add($"{"size"}={size}");
+            lines.Add($"size={size}");
         }
 
         if (leader != null)
