@@ -581,9 +581,7 @@ public sealed class BoiCoordinator
         // Reasons are checked in a fixed priority: exhausted, then this round's runs, then today's
         // runs, then skipped.
         var runs = party ? progress.Party : progress.Solo;
-        var soloToday = daily.SoloRuns;
-        var partyToday = daily.PartyRuns;
-        var todayRuns = party ? partyToday : soloToday;
+        var todayRuns = party ? daily.PartyRuns : daily.SoloRuns;
         var limit = Config.RunsPerMode;
         var exhausted = party ? progress.PartyExhausted || daily.PartyExhausted : progress.SoloExhausted || daily.SoloExhausted;
         var skipped = party ? progress.PartySkipped : progress.SoloSkipped;
