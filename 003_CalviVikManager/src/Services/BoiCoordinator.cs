@@ -1294,21 +1294,21 @@ public sealed class BoiCoordinator
     }
 
     /// <summary>Writes where every party member stands and who the leader is, once per change.</summary>
-    private void LogPartyState(CharacterEntry leader, List<CharacterEntry> needing)
+    private void LogPartyState(CharacterEntry leader, List<CharacterEntry> joined)
     {
         // The party list comes from the leader's own status, and only while the leader is in game.
         // Otherwise every member shows as missing.
         var inParty = InGame(leader) ? _bots.Get(leader).Status?.PartyMembers ?? [] : [];
-        var expected = needing.Select(e => e.Nick).ToList();
+        var expected = joined.Select(e => e.Nick).ToList();
         var missing = expected.Where(n => !inParty.Contains(n, StringComparer.OrdinalIgnoreCase)).ToList();
         var wrong = inParty.Where(n => !expected.Contains(n, StringComparer.OrdinalIgnoreCase)).ToList();
-        var inside = needing.Where(InsideSolo).Select(e => e.Nick).ToList();
-        var offline = needing.Where(e => !InGame(e)).Select(e => e.Nick).ToList();
+        var inside = joined.Where(InsideSolo).Select(e => e.Nick).ToList();
+        var offline = joined.Where(e => !InGame(e)).Select(e => e.Nick).ToList();
         string Names(IEnumerable<string> names) => names.Any() ? string.Join(", ", names) : "-";
         var insideParty = _bots.Get(leader).Status?.Boi is { Inside: true, Mode: "party" };
         // The stage shown is the lowest capped party count plus one. With counts 2 and 4 of 5 it
         // shows 3/5.
-        var stage = needing.Min(e => Math.Min(ProgressOf(e.Id).Party, Config.RunsPerMode)) + 1;
+        var stage = joined.Min(e => Math.Min(ProgressOf(e.Id).Party, Config.RunsPerMode)) + 1;
         var ready = missing.Count == 0 && wrong.Count == 0 && offline.Count == 0 && inside.Count == 0;
         var state = insideParty ? Loc.Get("BoiPartyInside")
                   : !InGame(leader) ? Loc.Format("BoiPartyLeaderOffline", leader.Nick)
