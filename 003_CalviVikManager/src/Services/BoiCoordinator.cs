@@ -1255,7 +1255,7 @@ public sealed class BoiCoordinator
 
         // The timeout does not end the phase while a member is inside an arena; the phase
         // ends once every member left it.
-        if (active.Where(e => InBoiLive(e)?.Inside == true).ToList().Count > 0)
+        if (active.Any(e => InBoiLive(e)?.Inside == true))
         {
             if (DateTime.UtcNow - _lastPartyWaitLog >= TimeSpan.FromMinutes(10))
             {
@@ -2110,7 +2110,7 @@ public sealed class BoiCoordinator
     {
         // Active but not inside counts as fighting only within 30 s of the last inside sighting,
         // covering the pause between stages.
-        return account.CharacterIds.Where(id => !string.IsNullOrEmpty(id)).Select(Entry).ToList().Any(entry => entry != null && (InBoiLive(entry)?.Inside == true || InBoiLive(entry)?.Active == true && !InBoiLive(entry).Inside && InsideRecently(entry)));
+        return account.CharacterIds.Where(id => !string.IsNullOrEmpty(id)).Select(Entry).Any(entry => entry != null && (InBoiLive(entry)?.Inside == true || InBoiLive(entry)?.Active == true && !InBoiLive(entry).Inside && InsideRecently(entry)));
     }
 
     /// <summary>Whether the character was seen inside its arena fight within the last seconds, so a short break between the stages does not look like a left fight.</summary>
