@@ -202,21 +202,21 @@ namespace CalviVik.Manager.Services
         private HashSet<string> BusyAccounts()
         {
             // Account keys are compared without case.
-            var key = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var keys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             if (_boi.Progress.Running)
             {
                 foreach (var entry in _entries().Where(_boi.IsSelected))
-                    key.Add(BoiCoordinator.AccountKey(entry));
+                    keys.Add(BoiCoordinator.AccountKey(entry));
             }
 
             if (_hwt.Progress.Running)
             {
                 foreach (var entry in _hwt.Party())
-                    key.Add(BoiCoordinator.AccountKey(entry));
+                    keys.Add(BoiCoordinator.AccountKey(entry));
             }
 
-            return key;
+            return keys;
         }
 
         /// <summary>Every character of the same account (single session).</summary>
