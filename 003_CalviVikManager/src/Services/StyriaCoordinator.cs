@@ -767,14 +767,14 @@ namespace CalviVik.Manager.Services
             // An empty step with State "Finished" also counts as having arrived.
             var arrived = bot.Status?.Styria is { Step: "finish" or "" } s && s.State == "Finished";
             // After 5 minutes without the finish step, the after-action is applied anyway.
-            var gave = DateTime.UtcNow - _finishSince[entry.Id] >= FinishLimit;
-            if (!arrived && !gave)
+            var gaveUp = DateTime.UtcNow - _finishSince[entry.Id] >= FinishLimit;
+            if (!arrived && !gaveUp)
             {
                 if (EnsureOpen(entry, state)) SendStep(entry, "finish");
                 return;
             }
 
-            if (gave && !arrived) LogCharacter(entry, HwtLogLevel.Warning, Loc.Get("StyLogFinishSlow"));
+            if (gaveUp && !arrived) LogCharacter(entry, HwtLogLevel.Warning, Loc.Get("StyLogFinishSlow"));
 
             switch (Config.After)
             {
@@ -863,11 +863,11 @@ namespace CalviVik.Manager.Services
                     // The participant will be closed after the arena when the after-action is
                     // logout, or training for a character the manager opened. The entry is then
                     // kept until that happens. Otherwise the entry is dropped.
-                    var trainsBoth = Config.After == StyriaAfter.Logout
-                                     || participantState != null && participantState.OpenedByManager
-                                     && Config.After == StyriaAfter.Training;
+                    var closedAfterArena = Config.After == StyriaAfter.Logout
+                                           || participantState != null && participantState.OpenedByManager
+                                           && Config.After == StyriaAfter.Training;
 
-                    if (!trainsBoth)
+                    if (!closedAfterArena)
                     {
                         LogCharacter(other, HwtLogLevel.Warning,
                             Loc.Format("StyLogReopenSkipped", participant.Nick));
