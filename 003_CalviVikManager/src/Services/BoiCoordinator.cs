@@ -581,9 +581,7 @@ public sealed class BoiCoordinator
         // Reasons are checked in a fixed priority: exhausted, then this round's runs, then today's
         // runs, then skipped.
         var runs = party ? progress.Party : progress.Solo;
-        var soloToday = daily.SoloRuns;
-        var partyToday = daily.PartyRuns;
-        var todayRuns = party ? partyToday : soloToday;
+        var todayRuns = party ? daily.PartyRuns : daily.SoloRuns;
         var limit = Config.RunsPerMode;
         var exhausted = party ? progress.PartyExhausted || daily.PartyExhausted : progress.SoloExhausted || daily.SoloExhausted;
         var skipped = party ? progress.PartySkipped : progress.SoloSkipped;
@@ -1257,7 +1255,7 @@ public sealed class BoiCoordinator
 
         // The timeout does not end the phase while a member is inside an arena; the phase
         // ends once every member left it.
-        if (active.Where(e => InBoiLive(e)?.Inside == true).ToList().Count > 0)
+        if (active.Any(e => InBoiLive(e)?.Inside == true))
         {
             if (DateTime.UtcNow - _lastPartyWaitLog >= TimeSpan.FromMinutes(10))
             {
@@ -1296,21 +1294,21 @@ public sealed class BoiCoordinator
     }
 
     /// <summary>Writes where every party member stands and who the leader is, once per change.</summary>
-    private void LogPartyState(CharacterEntry leader, List<CharacterEntry> needing)
+    private void LogPartyState(CharacterEntry leader, List<CharacterEntry> joined)
     {
         // The party list comes from the leader's own status, and only while the leader is in game.
         // Otherwise every member shows as missing.
         var inParty = InGame(leader) ? _bots.Get(leader).Status?.PartyMembers ?? [] : [];
-        var expected = needing.Select(e => e.Nick).ToList();
+        var expected = joined.Select(e => e.Nick).ToList();
         var missing = expected.Where(n => !inParty.Contains(n, StringComparer.OrdinalIgnoreCase)).ToList();
         var wrong = inParty.Where(n => !expected.Contains(n, StringComparer.OrdinalIgnoreCase)).ToList();
-        var inside = needing.Where(InsideSolo).Select(e => e.Nick).ToList();
-        var offline = needing.Where(e => !InGame(e)).Select(e => e.Nick).ToList();
+        var inside = joined.Where(InsideSolo).Select(e => e.Nick).ToList();
+        var offline = joined.Where(e => !InGame(e)).Select(e => e.Nick).ToList();
         string Names(IEnumerable<string> names) => names.Any() ? string.Join(", ", names) : "-";
         var insideParty = _bots.Get(leader).Status?.Boi is { Inside: true, Mode: "party" };
         // The stage shown is the lowest capped party count plus one. With counts 2 and 4 of 5 it
         // shows 3/5.
-        var stage = needing.Min(e => Math.Min(ProgressOf(e.Id).Party, Config.RunsPerMode)) + 1;
+        var stage = joined.Min(e => Math.Min(ProgressOf(e.Id).Party, Config.RunsPerMode)) + 1;
         var ready = missing.Count == 0 && wrong.Count == 0 && offline.Count == 0 && inside.Count == 0;
         var state = insideParty ? Loc.Get("BoiPartyInside")
                   : !InGame(leader) ? Loc.Format("BoiPartyLeaderOffline", leader.Nick)
@@ -1501,10 +1499,10 @@ public sealed class BoiCoordinator
         var lines = new List<string>
         {
             "mode=" + mode,
-            $"{"remaining"}={Math.Max(0, remaining)}",
+            $"remaining={Math.Max(0, remaining)}",
             "morph=" + Config.Morph,
             "meet=" + Config.TownPoint,
-            $"{"gap"}={Config.RunGapSeconds}",
+            $"gap={Config.RunGapSeconds}",
         };
         if (Config.UseHighestSkills)
         {
@@ -1518,7 +1516,7 @@ public sealed class BoiCoordinator
 
         if (size > 0)
         {
-            lines.Add($"{"size"}={size}");
+            lines.Add($"size={size}");
         }
 
         if (leader != null)
@@ -2112,7 +2110,7 @@ public sealed class BoiCoordinator
     {
         // Active but not inside counts as fighting only within 30 s of the last inside sighting,
         // covering the pause between stages.
-        return account.CharacterIds.Where(id => !string.IsNullOrEmpty(id)).Select(Entry).ToList().Any(entry => entry != null && (InBoiLive(entry)?.Inside == true || InBoiLive(entry)?.Active == true && !InBoiLive(entry).Inside && InsideRecently(entry)));
+        return account.CharacterIds.Where(id => !string.IsNullOrEmpty(id)).Select(Entry).Any(entry => entry != null && (InBoiLive(entry)?.Inside == true || InBoiLive(entry)?.Active == true && !InBoiLive(entry).Inside && InsideRecently(entry)));
     }
 
     /// <summary>Whether the character was seen inside its arena fight within the last seconds, so a short break between the stages does not look like a left fight.</summary>
