@@ -686,7 +686,7 @@ internal sealed class BoiWindow : UserControl
             ToolTip = Loc.Get("BoiRunGapHint") };
         gapRow.Children.Add(new TextBlock { Text = Loc.Get("BoiRunGap"), FontWeight = FontWeights.SemiBold,
             VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 10, 0) });
-        var steps = new List<int> { 10, 15, StageCount, 30, 45, 60, 90, 120, 180, 300 };
+        var steps = new List<int> { 10, 15, 20, 30, 45, 60, 90, 120, 180, 300 };
         // A saved gap is clamped to 5–600 seconds and, if it is not a preset, added and sorted in
         // so the box can show it. A saved 25 appears between 20 and 30. A clamped value is only
         // written back once the user picks one.
