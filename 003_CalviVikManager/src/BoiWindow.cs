@@ -783,9 +783,8 @@ internal sealed class BoiWindow : UserControl
             Text = Loc.Get("BoiSelection"), FontWeight = FontWeights.SemiBold,
             Margin = new Thickness(0, 0, 0, 4)
         });
-        foreach (var groupName in _boi.GroupNames())
+        foreach (var name in _boi.GroupNames())
         {
-            var name = groupName;
             var included = _boi.Config.Groups.Contains(name);
             var members = _boi.CharactersOf(name);
             var group = new CheckBox
@@ -806,9 +805,8 @@ internal sealed class BoiWindow : UserControl
                 continue;
             // Every member of an included group, each of which can be left out on its own.
             var memberPanel = new WrapPanel { Margin = new Thickness(22, 0, 0, 4) };
-            foreach (var entry in members)
+            foreach (var member in members)
             {
-                var member = entry;
                 var box = new CheckBox
                 {
                     Content = $"{member.Nick} ({member.Username})",

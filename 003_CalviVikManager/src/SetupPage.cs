@@ -199,9 +199,8 @@ internal sealed class SetupPage
 
         var offered = chosen.Concat(entries.Where(e => (e.Group ?? string.Empty) == group && chosen.All(c => c.Id != e.Id)));
         var panel = new WrapPanel { Margin = new Thickness(0, 4, 0, 4) };
-        foreach (var entry in offered)
+        foreach (var character in offered)
         {
-            var character = entry;
             var box = new CheckBox
             {
                 Content = $"{character.Nick} ({character.Username})",

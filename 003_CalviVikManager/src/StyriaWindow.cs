@@ -272,10 +272,9 @@ internal sealed class StyriaWindow : UserControl
         _page.Heading("StyDays");
         var days = new WrapPanel();
         // Monday first, as the game's week.
-        foreach (var d in new[] { DayOfWeek.Monday, DayOfWeek.Tuesday, DayOfWeek.Wednesday, DayOfWeek.Thursday,
+        foreach (var day in new[] { DayOfWeek.Monday, DayOfWeek.Tuesday, DayOfWeek.Wednesday, DayOfWeek.Thursday,
                      DayOfWeek.Friday, DayOfWeek.Saturday, DayOfWeek.Sunday })
         {
-            var day = d;
             var box = new CheckBox
             {
                 Content = Loc.Get("StyDay" + day), IsChecked = Config.Days.Contains(day),
