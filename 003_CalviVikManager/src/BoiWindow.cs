@@ -448,7 +448,7 @@ internal sealed class BoiWindow : UserControl
 
         // Battle and Stage are shown only for characters the run currently works with; Connection
         // also for any character whose bot is running.
-        var synchronisedIds = _boi.ActiveCharacters().Select(e => e.Id).ToHashSet();
+        var activeIds = _boi.ActiveCharacters().Select(e => e.Id).ToHashSet();
 
         var rows = new List<Row>();
         for (var round = 0; round < _boi.RoundCount; round++)
@@ -470,9 +470,9 @@ internal sealed class BoiWindow : UserControl
                     Coin = _boi.ArenaCoinsOf(id)?.ToString() ?? string.Empty,
                     Solo = $"{Math.Min(_boi.SoloCount(id), runs)}/{runs}" + (_boi.SoloUsedUp(id) ? "*" : ""),
                     Party = $"{Math.Min(_boi.PartyCount(id), runs)}/{runs}" + (_boi.PartyUsedUp(id) ? "*" : ""),
-                    Connection = synchronisedIds.Contains(id) || _bots.Get(entry).IsRunning ? ConnectionText(entry) : string.Empty,
-                    Battle = synchronisedIds.Contains(id) ? BattleText(entry) : string.Empty,
-                    Stage = synchronisedIds.Contains(id) ? StageText(entry) : string.Empty,
+                    Connection = activeIds.Contains(id) || _bots.Get(entry).IsRunning ? ConnectionText(entry) : string.Empty,
+                    Battle = activeIds.Contains(id) ? BattleText(entry) : string.Empty,
+                    Stage = activeIds.Contains(id) ? StageText(entry) : string.Empty,
                     Note = progressOfCharacter.Note
                 });
             }

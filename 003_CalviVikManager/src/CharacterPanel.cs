@@ -1275,8 +1275,8 @@ public sealed class CharacterPanel : UserControl
 
         // The other profiles are keyed in lower case, so the name is lowered to match whatever its
         // casing.
-        if (otherProfiles.TryGetValue(profile.ToLowerInvariant(), out var otherPath))
-            return Localization.Loc.Format("ProfileUsedByOther", Shown(profile), otherPath);
+        if (otherProfiles.TryGetValue(profile.ToLowerInvariant(), out var owner))
+            return Localization.Loc.Format("ProfileUsedByOther", Shown(profile), owner);
 
         // The delay is checked only while going clientless is on; non-numeric or negative text is
         // refused.

@@ -436,18 +436,18 @@ internal sealed class TelegramWindow : Window
         _remoteControl?.Suspend();
         try
         {
-            var (name, errorA) = await Task.Run(() => TelegramApi.GetMeAsync(token));
-            if (errorA != null)
+            var (name, nameError) = await Task.Run(() => TelegramApi.GetMeAsync(token));
+            if (nameError != null)
             {
-                Dialogs.Message(this, Loc.Format("TgConnectFailed", TelegramApi.Describe(errorA)),
+                Dialogs.Message(this, Loc.Format("TgConnectFailed", TelegramApi.Describe(nameError)),
                                 MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
 
-            var (chatId, title, lastId, remoteUser, errorB) = await Task.Run(() => TelegramApi.FindChatAsync(token));
-            if (errorB != null)
+            var (chatId, title, lastId, remoteUser, chatError) = await Task.Run(() => TelegramApi.FindChatAsync(token));
+            if (chatError != null)
             {
-                Dialogs.Message(this, Loc.Format("TgConnectFailed", TelegramApi.Describe(errorB)),
+                Dialogs.Message(this, Loc.Format("TgConnectFailed", TelegramApi.Describe(chatError)),
                                 MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
