@@ -527,8 +527,8 @@ internal sealed class TelegramWindow : Window
         try
         {
             var text = Loc.Format("TgTestText", DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss"));
-            // Item1 of the result is the error, and null means the message was sent.
-            var error = (await Task.Run(() => TelegramApi.SendMessageAsync(token, chatId, text))).Item1;
+            // A null error means the message was sent.
+            var error = (await Task.Run(() => TelegramApi.SendMessageAsync(token, chatId, text))).Error;
             if (error == null)
             {
                 Dialogs.Message(this, Loc.Get("TgTestOk"), MessageBoxButton.OK, MessageBoxImage.Information);
