@@ -54,7 +54,7 @@ public sealed class CharacterPanel : UserControl
         var clientTypes = ClientTypes.All.ToList();
         // The private entry comes after the known client types, and FillInstalls lists every
         // private install under it.
-        clientTypes.Add(new(PrivateKey, Localization.Loc.Get("PrivateLocale")));
+        clientTypes.Add(new(PrivateKey, Loc.Get("PrivateLocale")));
         _clientType = new ComboBox
         {
             ItemsSource = clientTypes,
@@ -71,7 +71,7 @@ public sealed class CharacterPanel : UserControl
 
         var groups = new List<KeyValuePair<string, string>>
         {
-            new(string.Empty, Localization.Loc.Get("Ungrouped"))
+            new(string.Empty, Loc.Get("Ungrouped"))
         };
         groups.AddRange(config.Groups.Select(g => new KeyValuePair<string, string>(g, g)));
         // A group that no longer exists in the config falls back to Ungrouped, whose key is empty.
@@ -93,9 +93,9 @@ public sealed class CharacterPanel : UserControl
             BorderThickness = new Thickness(0, 1, 0, 0),
             Items =
             {
-                new TabItem { Header = Localization.Loc.Get("TabEdit"), Content = BuildEditPage() },
-                new TabItem { Header = Localization.Loc.Get("TabProxy"), Content = _proxyPage },
-                new TabItem { Header = Localization.Loc.Get("TabStats"), Content = _stats }
+                new TabItem { Header = Loc.Get("TabEdit"), Content = BuildEditPage() },
+                new TabItem { Header = Loc.Get("TabProxy"), Content = _proxyPage },
+                new TabItem { Header = Loc.Get("TabStats"), Content = _stats }
             }
         };
 
@@ -110,42 +110,42 @@ public sealed class CharacterPanel : UserControl
     {
         var title = new TextBlock
         {
-            Text = IsNew ? Localization.Loc.Get("NewCharacter") : Entry.Nick,
+            Text = IsNew ? Loc.Get("NewCharacter") : Entry.Nick,
             FontSize = 15,
             FontWeight = FontWeights.SemiBold,
             Margin = new Thickness(0, 0, 0, 8)
         };
 
         var typeForm = new Form();
-        typeForm.Add(Localization.Loc.Get("ClientTypeLabel"), _clientType);
-        typeForm.Add(Localization.Loc.Get("InstallLabel"), _install);
-        typeForm.Add(Localization.Loc.Get("SilkroadDirLabel"), _directory);
+        typeForm.Add(Loc.Get("ClientTypeLabel"), _clientType);
+        typeForm.Add(Loc.Get("InstallLabel"), _install);
+        typeForm.Add(Loc.Get("SilkroadDirLabel"), _directory);
         typeForm.Add(string.Empty, _folderHint);
 
         var loginForm = new Form();
-        loginForm.Add(Localization.Loc.Get("UsernameLabel"), _username);
-        loginForm.Add(Localization.Loc.Get("PasswordLabel"), _password);
-        loginForm.Add(Localization.Loc.Get("ServerLabel"), _server);
-        loginForm.Add(Localization.Loc.Get("GameLabel"), _game);
-        loginForm.Add(Localization.Loc.Get("NickLabel"), _nick);
-        loginForm.Add(Localization.Loc.Get("PasscodeLabel"), _passcode);
-        loginForm.Add(Localization.Loc.Get("GatewayLabel"), _gateway);
+        loginForm.Add(Loc.Get("UsernameLabel"), _username);
+        loginForm.Add(Loc.Get("PasswordLabel"), _password);
+        loginForm.Add(Loc.Get("ServerLabel"), _server);
+        loginForm.Add(Loc.Get("GameLabel"), _game);
+        loginForm.Add(Loc.Get("NickLabel"), _nick);
+        loginForm.Add(Loc.Get("PasscodeLabel"), _passcode);
+        loginForm.Add(Loc.Get("GatewayLabel"), _gateway);
         loginForm.Add(string.Empty, _gatewayHint);
-        loginForm.Add(Localization.Loc.Get("ProfileLabel"), BuildProfileRow());
+        loginForm.Add(Loc.Get("ProfileLabel"), BuildProfileRow());
         loginForm.Add(string.Empty, _profileHint);
-        loginForm.Add(Localization.Loc.Get("GroupLabel"), _group);
+        loginForm.Add(Loc.Get("GroupLabel"), _group);
 
         var options = new StackPanel
         {
             Children =
             {
                 _returnOnLogin, _reconnect, _startClient,
-                WithValue(_goClientless, _goClientlessDelay, Localization.Loc.Get("Seconds")),
+                WithValue(_goClientless, _goClientlessDelay, Loc.Get("Seconds")),
                 _hideBot, _hideClient, _startBot,
                 WithValue(_trace, _traceTarget),
                 WithValue(_bindIp, _bindIpText),
                 _limitRestarts,
-                Hint(Localization.Loc.Get("HoverForInfo"))
+                Hint(Loc.Get("HoverForInfo"))
             }
         };
 
@@ -153,16 +153,16 @@ public sealed class CharacterPanel : UserControl
         {
             Children =
             {
-                Box(Localization.Loc.Get("TypeBox"), typeForm),
-                Box(Localization.Loc.Get("LoginBox"), loginForm)
+                Box(Loc.Get("TypeBox"), typeForm),
+                Box(Loc.Get("LoginBox"), loginForm)
             }
         };
 
-        var columns = TwoColumns(boxes, Box(Localization.Loc.Get("OptionsBox"), options));
+        var columns = TwoColumns(boxes, Box(Loc.Get("OptionsBox"), options));
 
         var save = new Button
         {
-            Content = Localization.Loc.Get("Save"),
+            Content = Loc.Get("Save"),
             IsDefault = true,
             MinWidth = 90,
             Style = (Style)Application.Current.FindResource("PrimaryButton")
@@ -482,7 +482,7 @@ public sealed class CharacterPanel : UserControl
             Children =
             {
                 _proxyList, set, setAll, remove, noProxy, _proxyCurrent,
-                Hint(Localization.Loc.Get("ProxyNextConnection"))
+                Hint(Loc.Get("ProxyNextConnection"))
             }
         };
 
@@ -498,12 +498,12 @@ public sealed class CharacterPanel : UserControl
         };
 
         var form = new Form();
-        form.Add(Localization.Loc.Get("ProxyName"), _proxyName);
-        form.Add(Localization.Loc.Get("ProxyHost"), _proxyHost);
-        form.Add(Localization.Loc.Get("ProxyPort"), _proxyPort);
-        form.Add(Localization.Loc.Get("ProxyUser"), _proxyUser);
-        form.Add(Localization.Loc.Get("ProxyPassword"), _proxyPassword);
-        form.Add(Localization.Loc.Get("ProxyVersion"), version);
+        form.Add(Loc.Get("ProxyName"), _proxyName);
+        form.Add(Loc.Get("ProxyHost"), _proxyHost);
+        form.Add(Loc.Get("ProxyPort"), _proxyPort);
+        form.Add(Loc.Get("ProxyUser"), _proxyUser);
+        form.Add(Loc.Get("ProxyPassword"), _proxyPassword);
+        form.Add(Loc.Get("ProxyVersion"), version);
 
         var addSave = PageButton("ProxyAddSave", (_, _) => AddOrSaveProxy());
         addSave.HorizontalAlignment = HorizontalAlignment.Left;
@@ -516,10 +516,10 @@ public sealed class CharacterPanel : UserControl
 
         var stack = new StackPanel { Margin = new Thickness(6, 8, 6, 8) };
         stack.Children.Add(TwoColumns(
-            Box(Localization.Loc.Get("ProxyCurrentBox"), browse),
-            Box(Localization.Loc.Get("ProxyAddBox"), edit)));
+            Box(Loc.Get("ProxyCurrentBox"), browse),
+            Box(Loc.Get("ProxyAddBox"), edit)));
         if (IsNew)
-            stack.Children.Add(Hint(Localization.Loc.Get("ProxySaveFirst")));
+            stack.Children.Add(Hint(Loc.Get("ProxySaveFirst")));
 
         return new ScrollViewer
         {
@@ -534,7 +534,7 @@ public sealed class CharacterPanel : UserControl
     {
         var button = new Button
         {
-            Content = Localization.Loc.Get(key),
+            Content = Loc.Get(key),
             Style = (Style)Application.Current.FindResource("FlatButton"),
             Margin = new Thickness(0, 6, 0, 0),
             HorizontalContentAlignment = HorizontalAlignment.Center
@@ -632,12 +632,12 @@ public sealed class CharacterPanel : UserControl
         string? problem = null;
         // The checks run in order, and only the first problem is shown.
         if (name.Length == 0 || host.Length == 0)
-            problem = Localization.Loc.Get("ProxyNameHostRequired");
+            problem = Loc.Get("ProxyNameHostRequired");
         else if (!int.TryParse(_proxyPort.Text.Trim(), out var port) || port is < 1 or > 65535)
-            problem = Localization.Loc.Get("ProxyPortInvalid");
+            problem = Loc.Get("ProxyPortInvalid");
         else if (new[] { name, host, _proxyUser.Text, _proxyPassword.Secret }
                  .Any(t => t.IndexOfAny(forbidden) >= 0))
-            problem = Localization.Loc.Get("ProxyInvalidChars");
+            problem = Loc.Get("ProxyInvalidChars");
 
         if (problem != null)
         {
@@ -691,8 +691,8 @@ public sealed class CharacterPanel : UserControl
         // The proxy tab stays disabled until the character is in the host's list.
         _proxyPage.IsEnabled = saved != null;
         _proxyCurrent.Text = string.IsNullOrEmpty(saved?.Proxy)
-            ? Localization.Loc.Get("ProxyNone")
-            : Localization.Loc.Format("ProxyInUse", saved.Proxy);
+            ? Loc.Get("ProxyNone")
+            : Loc.Format("ProxyInUse", saved.Proxy);
     }
 
     /// <summary>
@@ -740,10 +740,10 @@ public sealed class CharacterPanel : UserControl
     {
         Content = new TextBlock
         {
-            Text = Localization.Loc.Get(key),
+            Text = Loc.Get(key),
             TextWrapping = TextWrapping.Wrap
         },
-        ToolTip = Localization.Loc.Get(key + "Hint"),
+        ToolTip = Loc.Get(key + "Hint"),
         Margin = new Thickness(0, 4, 0, 4),
         VerticalAlignment = VerticalAlignment.Center
     };
@@ -982,7 +982,7 @@ public sealed class CharacterPanel : UserControl
             _gateway.SelectedItem =
                 gateways.FirstOrDefault(i => i.Division == division && i.Gateway == gateway)
                 ?? gateways.FirstOrDefault();
-            _gatewayHint.Text = Localization.Loc.Get("GatewayPrivate");
+            _gatewayHint.Text = Loc.Get("GatewayPrivate");
             return;
         }
 
@@ -992,11 +992,11 @@ public sealed class CharacterPanel : UserControl
         {
             Division = division,
             Gateway = gateway,
-            Text = Localization.Loc.Format("GatewayIndex", division + 1, gateway + 1)
+            Text = Loc.Format("GatewayIndex", division + 1, gateway + 1)
         };
         _gateway.ItemsSource = new List<GatewayItem> { current };
         _gateway.SelectedIndex = 0;
-        _gatewayHint.Text = Localization.Loc.Get("GatewayLoading");
+        _gatewayHint.Text = Loc.Get("GatewayLoading");
 
         List<GatewayItem>? items = null;
         if (directory.Length > 0)
@@ -1020,7 +1020,7 @@ public sealed class CharacterPanel : UserControl
         // indexes, so saving writes them back unchanged.
         if (items == null || items.Count == 0)
         {
-            _gatewayHint.Text = Localization.Loc.Get("GatewayUnavailable");
+            _gatewayHint.Text = Loc.Get("GatewayUnavailable");
             return;
         }
 
@@ -1129,8 +1129,8 @@ public sealed class CharacterPanel : UserControl
         // one must be picked. With a selection, a problem found by Check is shown in place of the
         // folder.
         _folderHint.Text = selected is null
-            ? Localization.Loc.Get(_install.Items.Count == 0 ? "InstallNone" : "InstallPick")
-            : GameInstallations.Check(selected) ?? Localization.Loc.Get("InstallFolderShown") + " " + selected.Folder;
+            ? Loc.Get(_install.Items.Count == 0 ? "InstallNone" : "InstallPick")
+            : GameInstallations.Check(selected) ?? Loc.Get("InstallFolderShown") + " " + selected.Folder;
     }
 
     /// <summary>
@@ -1190,14 +1190,14 @@ public sealed class CharacterPanel : UserControl
         // another profile, which shows nothing. Or no profile is on record, and the hint says
         // whether the typed one exists or will be created.
         _profileHint.Text = elsewhere != null && string.Equals(elsewhere, profile, StringComparison.OrdinalIgnoreCase)
-            ? Localization.Loc.Format("ProfileFound", Shown(elsewhere))
+            ? Loc.Format("ProfileFound", Shown(elsewhere))
             : elsewhere != null && IsNew
-                ? Localization.Loc.Format("ProfileFoundElsewhere", Shown(elsewhere))
+                ? Loc.Format("ProfileFoundElsewhere", Shown(elsewhere))
                 : elsewhere != null
                     ? string.Empty
                     : BotProfileStore.GetProfiles().Contains(profile, StringComparer.OrdinalIgnoreCase)
-                        ? Localization.Loc.Get("ProfileExisting")
-                        : Localization.Loc.Get("ProfileNew");
+                        ? Loc.Get("ProfileExisting")
+                        : Loc.Get("ProfileNew");
     }
 
     /// <summary>
@@ -1225,72 +1225,72 @@ public sealed class CharacterPanel : UserControl
         // The checks run in order and return the first problem, so the user is told one thing at a
         // time.
         if (_clientType.SelectedValue is not string)
-            return Localization.Loc.Get("ClientTypeRequired");
+            return Loc.Get("ClientTypeRequired");
 
         var install = SelectedInstall;
         if (install == null)
-            return Localization.Loc.Get("InstallRequired");
+            return Loc.Get("InstallRequired");
 
         var problem = GameInstallations.Check(install);
         if (problem != null)
             return problem;
 
         if (string.IsNullOrWhiteSpace(_username.Text))
-            return Localization.Loc.Get("UsernameRequired");
+            return Loc.Get("UsernameRequired");
 
         if (string.IsNullOrEmpty(_password.Secret))
-            return Localization.Loc.Get("PasswordRequired");
+            return Loc.Get("PasswordRequired");
 
         if (string.IsNullOrWhiteSpace(_server.Text))
-            return Localization.Loc.Get("ServerRequired");
+            return Loc.Get("ServerRequired");
 
         if (string.IsNullOrWhiteSpace(_nick.Text))
-            return Localization.Loc.Get("NickRequired");
+            return Loc.Get("NickRequired");
 
         if (string.IsNullOrWhiteSpace(profile))
-            return Localization.Loc.Get("ProfileRequired");
+            return Loc.Get("ProfileRequired");
 
         // This applies to saved characters too; only the entry itself is left out of the
         // comparison.
         if (_config.Characters.Any(c => c.Id != Entry.Id && c.IsSameCharacter(_server.Text, _nick.Text)))
-            return Localization.Loc.Format("CharacterExists", _nick.Text.Trim(), _server.Text.Trim());
+            return Loc.Format("CharacterExists", _nick.Text.Trim(), _server.Text.Trim());
 
         // Only a new character picks its game here; a saved one takes its game from its key.
         if (IsNew && ProfilePaths.ToSegment(_game.Text).Length == 0)
-            return Localization.Loc.Get("GameRequired");
+            return Loc.Get("GameRequired");
 
         // The same character cannot appear twice: they would share the bot's
         // data and the same event files.
         if (IsNew && _config.Characters.Any(c => string.Equals(c.StorageKey, ProfileKey, StringComparison.OrdinalIgnoreCase)))
-            return Localization.Loc.Format("CharacterExists", _nick.Text.Trim(), _server.Text.Trim());
+            return Loc.Format("CharacterExists", _nick.Text.Trim(), _server.Text.Trim());
 
         if (new[] { _username.Text, _server.Text, _nick.Text, _directory.Text, _traceTarget.Text }
             .Any(t => t.IndexOfAny(forbidden) >= 0))
         {
-            return Localization.Loc.Get("InvalidChars");
+            return Loc.Get("InvalidChars");
         }
 
         if (!BotProfileStore.IsValidProfile(profile))
-            return Localization.Loc.Get("InvalidProfileName");
+            return Loc.Get("InvalidProfileName");
 
         // The other profiles are keyed in lower case, so the name is lowered to match whatever its
         // casing.
         if (otherProfiles.TryGetValue(profile.ToLowerInvariant(), out var owner))
-            return Localization.Loc.Format("ProfileUsedByOther", Shown(profile), owner);
+            return Loc.Format("ProfileUsedByOther", Shown(profile), owner);
 
         // The delay is checked only while going clientless is on; non-numeric or negative text is
         // refused.
         if (_goClientless.IsChecked == true &&
             (!int.TryParse(_goClientlessDelay.Text.Trim(), out var delay) || delay < 0))
         {
-            return Localization.Loc.Get("GoClientlessDelayInvalid");
+            return Loc.Get("GoClientlessDelayInvalid");
         }
 
         if (_trace.IsChecked == true && string.IsNullOrWhiteSpace(_traceTarget.Text))
-            return Localization.Loc.Get("TraceTargetRequired");
+            return Loc.Get("TraceTargetRequired");
 
         if (_bindIp.IsChecked == true && !IPAddress.TryParse(_bindIpText.Text.Trim(), out _))
-            return Localization.Loc.Get("BindIpInvalid");
+            return Loc.Get("BindIpInvalid");
 
         return null;
     }
@@ -1438,7 +1438,7 @@ public sealed class CharacterPanel : UserControl
     // Bot options
     private readonly CheckBox _returnOnLogin = Option("OptReturnOnLogin"), _reconnect = Option("OptReconnect"), _startClient = Option("OptStartClient"), _goClientless = Option("OptGoClientless"), _hideBot = Option("OptHideBot"), _hideClient = Option("OptHideClient"), _startBot = Option("OptStartBot"), _trace = Option("OptTrace"), _bindIp = Option("OptBindIp"), _limitRestarts = Option("OptLimitRestarts");
     private readonly TextBox _goClientlessDelay = new() { Width = 60 }, _traceTarget = new() { Width = 150 }, _bindIpText = new() { Width = 150 };
-    private readonly TextBlock _runningHint = Hint(Localization.Loc.Get("PanelBotRunning"));
+    private readonly TextBlock _runningHint = Hint(Loc.Get("PanelBotRunning"));
     // Proxy tab
     private readonly ComboBox _proxyList = new() { DisplayMemberPath = nameof(ProxyEntry.Name) };
     private readonly TextBlock _proxyCurrent = Hint(string.Empty);
