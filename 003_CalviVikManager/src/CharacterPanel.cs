@@ -282,7 +282,7 @@ public sealed class CharacterPanel : UserControl
         // The stored name is built first, but nothing is renamed when the typed text contains '/'
         // or the store refuses the new name.
         var name = BotProfileStore.StoredName(ProfileKey, answer.Trim());
-        if (answer.Contains('/') || !BotProfileStore.RenameProfile(profile, name, out var message))
+        if (answer.Contains('/') || !BotProfileStore.RenameProfile(profile, name, out _))
         {
             Dialogs.Message(owner, Loc.Get("ProfileNameUnusable"), icon: MessageBoxImage.Warning);
             return;
