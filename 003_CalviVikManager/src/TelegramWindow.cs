@@ -12,8 +12,8 @@ using CalviVik.Manager.Services;
 namespace CalviVik.Manager;
 
 /// <summary>
-/// Настройки уведомлений в Telegram: бот создаётся самостоятельно через @BotFather, затем подключается сюда.
-/// Одно окно — без пошагового мастера.
+/// The Telegram notification settings: the bot is made by the user through @BotFather, then
+/// connected here. One window, without a step-by-step wizard.
 /// </summary>
 internal sealed class TelegramWindow : Window
 {
@@ -32,7 +32,7 @@ internal sealed class TelegramWindow : Window
     ];
 
     /// <summary>
-    /// Оповещения автоматов — в три столбца, по столбцу на автомат.
+    /// The automations' notices, in three columns, one column per automation.
     /// </summary>
     private static readonly (string Heading, (TelegramEvent Event, string Key)[] Rows)[] AutomationColumns =
     [
@@ -155,7 +155,6 @@ internal sealed class TelegramWindow : Window
             : Loc.Format("TgChatIs", cfg.ChatTitle));
         panel.Children.Add(_chatTitle);
 
-        // Меняется ID — найденное имя чата больше к нему не относится.
         _chatId.TextChanged += (_, _) =>
         {
             // Any edit to the ID, typed or set by code, drops the found title so it cannot be
@@ -205,7 +204,7 @@ internal sealed class TelegramWindow : Window
             panel.Children.Add(box);
         }
 
-        // Остальное — по столбцу на автомат: в три столбца, чтобы не растягивать список вниз.
+        // The rest, one column per automation: three columns, so the list does not run far down.
         var columns = new Grid { Margin = new Thickness(0, 10, 0, 0) };
         for (var i = 0; i < AutomationColumns.Length; i++)
         {
@@ -224,7 +223,7 @@ internal sealed class TelegramWindow : Window
             {
                 var box = new CheckBox
                 {
-                    // Перенос, чтобы длинные пункты не растянули колонку и окно.
+                    // Wrapped, so long items do not widen the column and the window.
                     Content = new TextBlock { Text = Loc.Get(key), TextWrapping = TextWrapping.Wrap },
                     IsChecked = cfg.IsOn(evt),
                     Margin = new Thickness(0, 2, 0, 2)
@@ -287,7 +286,7 @@ internal sealed class TelegramWindow : Window
             chatList.Children.Add(box);
         }
 
-        // Список персонажей может быть длинным — фиксированная высота с прокруткой.
+        // The character list can be long: a fixed height with a scroll bar.
         var border = new Border
         {
             BorderThickness = new Thickness(1),
@@ -365,7 +364,7 @@ internal sealed class TelegramWindow : Window
         Margin = new Thickness(0, 2, 0, 4)
     };
 
-    /// <summary>Подпись слева и поле под ней одной строкой — <paramref name="extra"/> (кнопка) справа от поля.</summary>
+    /// <summary>The label on the left and the field in one row, <paramref name="extra"/> (a button) right of the field.</summary>
     private static DockPanel Row(string label, FrameworkElement field, FrameworkElement? extra = null)
     {
         var row = new DockPanel { Margin = new Thickness(0, 4, 0, 2) };
@@ -387,8 +386,8 @@ internal sealed class TelegramWindow : Window
     }
 
     /// <summary>
-    /// Токен из поля; пустое поле — уже сохранённый, чтобы «Проверить» и «Найти чат» работали
-    /// не заставляя его каждый раз заново вставлять. Сообщает о проблеме и возвращает null.
+    /// The token in the field, or the saved one when the field is empty. Null, after telling the
+    /// user, when there is none or it is malformed.
     /// </summary>
     private string? CurrentToken()
     {
@@ -421,8 +420,8 @@ internal sealed class TelegramWindow : Window
     }
 
     /// <summary>
-    /// Подключение бота: проверяем токен, по апдейтам узнаём чат и подставляем его ID.
-    /// Токен при этом не требуется сохранять.
+    /// Connects the bot: checks the token, finds the chat from the updates and fills in its ID.
+    /// The token need not be saved for this.
     /// </summary>
     private async Task ConnectAsync()
     {
@@ -432,7 +431,7 @@ internal sealed class TelegramWindow : Window
 
         Busy(true);
 
-        // Фоновый опрос управления не должен конкурировать с getUpdates ниже.
+        // The remote control's background polling must not compete with the getUpdates below.
         _remoteControl?.Suspend();
         try
         {
@@ -452,7 +451,8 @@ internal sealed class TelegramWindow : Window
                 return;
             }
 
-            // Апдейты мог уже забрать фоновый опрос `TelegramRemote` — тогда берём чат из его памяти.
+            // TelegramRemote's background polling may already have taken the updates; the chat is
+            // then taken from what it remembers.
             if (chatId == 0)
             {
                 var last = _remoteControl?.LastChat;
@@ -476,7 +476,7 @@ internal sealed class TelegramWindow : Window
                     }
                     catch (Exception)
                     {
-                        // Браузер — просто удобство: без него подсказка выше всё равно работает.
+                        // The browser is only a convenience: the hint above works without it.
                     }
                 }
 
@@ -497,7 +497,7 @@ internal sealed class TelegramWindow : Window
             // is shown, otherwise "no account".
             _controller.Text = ControllerText(remoteUser != 0 ? remoteUser : chatId > 0 ? chatId : 0);
 
-            // Подтверждаем прочитанные апдейты, чтобы они не приходили повторно.
+            // The updates read are confirmed, so they do not come again.
             if (lastId > 0)
                 await Task.Run(() => TelegramApi.ConfirmUpdatesAsync(token, lastId));
         }
@@ -508,7 +508,7 @@ internal sealed class TelegramWindow : Window
         }
     }
 
-    /// <summary>Разовая проверка: шлёт тестовое сообщение с текущими значениями полей.</summary>
+    /// <summary>A one-off check: sends a test message with the values now in the fields.</summary>
     private async Task TestAsync()
     {
         var token = CurrentToken();
@@ -579,7 +579,6 @@ internal sealed class TelegramWindow : Window
             return;
         }
 
-        // Управление включают только с известным аккаунтом: иначе команды оставались бы выключенными.
         var remote = _remote.IsChecked ?? false;
         // Remote control needs a token (typed or already stored) and a known account. Either the
         // account came from the last connect, or the chat ID is positive, because a positive ID is

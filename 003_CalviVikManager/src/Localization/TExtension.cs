@@ -2,7 +2,7 @@ using System.Windows.Markup;
 
 namespace CalviVik.Manager.Localization;
 
-/// <summary>Extensão de marcação que resolve uma chave de tradução no idioma ativo.</summary>
+/// <summary>A markup extension that resolves a translation key in the active language.</summary>
 [MarkupExtensionReturnType(typeof(string))]
 public class TExtension : MarkupExtension
 {
