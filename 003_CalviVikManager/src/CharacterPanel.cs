@@ -316,11 +316,11 @@ public sealed class CharacterPanel : UserControl
     private string NewKey()
     {
         var game = ProfilePaths.ToSegment(_game.Text);
-        var session = ProfilePaths.ToSegment(_server.Text);
+        var server = ProfilePaths.ToSegment(_server.Text);
         var character = ProfilePaths.ToSegment(_nick.Text);
         // All three parts must be non-empty after conversion; otherwise the key is empty.
-        return game.Length > 0 && session.Length > 0 && character.Length > 0
-            ? ProfilePaths.CharacterKey(game, session, character)
+        return game.Length > 0 && server.Length > 0 && character.Length > 0
+            ? ProfilePaths.CharacterKey(game, server, character)
             : string.Empty;
     }
 
@@ -1183,17 +1183,17 @@ public sealed class CharacterPanel : UserControl
     {
         var profile = SelectedProfileName;
 
-        var elsewhere = BotProfileStore.FindProfileOfCharacter(ProfileKey);
+        var known = BotProfileStore.FindProfileOfCharacter(ProfileKey);
 
         // There are four outcomes. The profile on record for the character is chosen. A new
         // character has a profile on record but another one is chosen. A saved character chose
         // another profile, which shows nothing. Or no profile is on record, and the hint says
         // whether the typed one exists or will be created.
-        _profileHint.Text = elsewhere != null && string.Equals(elsewhere, profile, StringComparison.OrdinalIgnoreCase)
-            ? Loc.Format("ProfileFound", Shown(elsewhere))
-            : elsewhere != null && IsNew
-                ? Loc.Format("ProfileFoundElsewhere", Shown(elsewhere))
-                : elsewhere != null
+        _profileHint.Text = known != null && string.Equals(known, profile, StringComparison.OrdinalIgnoreCase)
+            ? Loc.Format("ProfileFound", Shown(known))
+            : known != null && IsNew
+                ? Loc.Format("ProfileFoundElsewhere", Shown(known))
+                : known != null
                     ? string.Empty
                     : BotProfileStore.GetProfiles().Contains(profile, StringComparer.OrdinalIgnoreCase)
                         ? Loc.Get("ProfileExisting")
