@@ -448,7 +448,7 @@ internal sealed class BoiWindow : UserControl
 
         // Battle and Stage are shown only for characters the run currently works with; Connection
         // also for any character whose bot is running.
-        var synchronisedIds = _boi.ActiveCharacters().Select(e => e.Id).ToHashSet();
+        var activeIds = _boi.ActiveCharacters().Select(e => e.Id).ToHashSet();
 
         var rows = new List<Row>();
         for (var round = 0; round < _boi.RoundCount; round++)
@@ -470,9 +470,9 @@ internal sealed class BoiWindow : UserControl
                     Coin = _boi.ArenaCoinsOf(id)?.ToString() ?? string.Empty,
                     Solo = $"{Math.Min(_boi.SoloCount(id), runs)}/{runs}" + (_boi.SoloUsedUp(id) ? "*" : ""),
                     Party = $"{Math.Min(_boi.PartyCount(id), runs)}/{runs}" + (_boi.PartyUsedUp(id) ? "*" : ""),
-                    Connection = synchronisedIds.Contains(id) || _bots.Get(entry).IsRunning ? ConnectionText(entry) : string.Empty,
-                    Battle = synchronisedIds.Contains(id) ? BattleText(entry) : string.Empty,
-                    Stage = synchronisedIds.Contains(id) ? StageText(entry) : string.Empty,
+                    Connection = activeIds.Contains(id) || _bots.Get(entry).IsRunning ? ConnectionText(entry) : string.Empty,
+                    Battle = activeIds.Contains(id) ? BattleText(entry) : string.Empty,
+                    Stage = activeIds.Contains(id) ? StageText(entry) : string.Empty,
                     Note = progressOfCharacter.Note
                 });
             }
@@ -686,7 +686,7 @@ internal sealed class BoiWindow : UserControl
             ToolTip = Loc.Get("BoiRunGapHint") };
         gapRow.Children.Add(new TextBlock { Text = Loc.Get("BoiRunGap"), FontWeight = FontWeights.SemiBold,
             VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 10, 0) });
-        var steps = new List<int> { 10, 15, StageCount, 30, 45, 60, 90, 120, 180, 300 };
+        var steps = new List<int> { 10, 15, 20, 30, 45, 60, 90, 120, 180, 300 };
         // A saved gap is clamped to 5–600 seconds and, if it is not a preset, added and sorted in
         // so the box can show it. A saved 25 appears between 20 and 30. A clamped value is only
         // written back once the user picks one.
@@ -783,9 +783,8 @@ internal sealed class BoiWindow : UserControl
             Text = Loc.Get("BoiSelection"), FontWeight = FontWeights.SemiBold,
             Margin = new Thickness(0, 0, 0, 4)
         });
-        foreach (var groupName in _boi.GroupNames())
+        foreach (var name in _boi.GroupNames())
         {
-            var name = groupName;
             var included = _boi.Config.Groups.Contains(name);
             var members = _boi.CharactersOf(name);
             var group = new CheckBox
@@ -806,9 +805,8 @@ internal sealed class BoiWindow : UserControl
                 continue;
             // Every member of an included group, each of which can be left out on its own.
             var memberPanel = new WrapPanel { Margin = new Thickness(22, 0, 0, 4) };
-            foreach (var entry in members)
+            foreach (var member in members)
             {
-                var member = entry;
                 var box = new CheckBox
                 {
                     Content = $"{member.Nick} ({member.Username})",
