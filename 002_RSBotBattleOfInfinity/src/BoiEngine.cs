@@ -667,31 +667,31 @@ internal static class BoiEngine
         {
             case -1: // no answer yet
                 break;
-            case 39: // every entry of the day taken
+            case BoiData.RefusedTooManyTimes: // every entry of the day taken
                 lock (_lock)
                     _exhausted = true;
                 SetMessage("the runs of today are used up");
                 SetState("Exhausted");
                 End();
                 return;
-            case 44: // level outside the ranges
+            case BoiData.RefusedLevel: // level outside the ranges
                 Fail("the level does not fit the battle");
                 return;
-            case 66:
+            case BoiData.RefusedInParty:
                 Game.Party.Leave();
                 break;
-            case 40: // party mode: the party master enters first
+            case BoiData.RefusedMasterFirst: // party mode: the party master enters first
                 SetMessage("the party master enters first");
                 break;
-            case 42:
+            case BoiData.RefusedNotInParty:
                 SetMessage("not in a party");
                 break;
-            case 60:
+            case BoiData.RefusedCannotReenterYet:
                 SetMessage("cannot enter again yet");
                 // On top of the 4 s RegisterInterval below, this gives 14 s before the next try.
                 await Task.Delay(10000, token);
                 break;
-            case 43: // a job suit is on
+            case BoiData.RefusedJobSuit: // a job suit is on
                 SetMessage("refused: a job suit is on (43)");
                 break;
             case 41:
