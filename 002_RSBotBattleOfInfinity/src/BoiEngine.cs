@@ -906,7 +906,7 @@ internal static class BoiEngine
     private static HashSet<uint> MorphBuffTokens()
     {
         return Game.Player?.State.ActiveBuffs.ToArray()
-            .Where(b => b.Record?.Basic_Code?.StartsWith("SKILL_MUHAN") == true)
+            .Where(b => b.Record?.Basic_Code?.StartsWith(BoiData.MorphSkillPrefix) == true)
             .Select(b => b.Token).ToHashSet() ?? [];
     }
 
@@ -919,7 +919,7 @@ internal static class BoiEngine
             var code = b.Record?.Basic_Code;
             // True when a buff of the chosen morph is present, even an old one, or when any new
             // morph buff token appeared.
-            return code != null && code.StartsWith("SKILL_MUHAN")
+            return code != null && code.StartsWith(BoiData.MorphSkillPrefix)
                 && (code.StartsWith(wanted) || !before.Contains(b.Token));
         }) == true;
     }
@@ -1231,7 +1231,7 @@ internal static class BoiEngine
         // Only a morph buff lost while fighting counts. Removals during morphing or after the last
         // stage, as done by RemoveMorph, are ignored.
         if (_inside && !_morphing && !_finished && _state == "Fighting"
-            && buff?.Record?.Basic_Code?.StartsWith("SKILL_MUHAN") == true)
+            && buff?.Record?.Basic_Code?.StartsWith(BoiData.MorphSkillPrefix) == true)
             _morphLost = true;
     }
 
@@ -1485,7 +1485,7 @@ internal static class BoiEngine
         // The buffs are copied before iterating, since the list can change while packets are sent.
         foreach (var buff in Game.Player.State.ActiveBuffs.ToArray())
         {
-            if (buff.Record?.Basic_Code?.StartsWith("SKILL_MUHAN") != true)
+            if (buff.Record?.Basic_Code?.StartsWith(BoiData.MorphSkillPrefix) != true)
                 continue;
             var packet = new Packet(0x7074);
             packet.WriteByte(1);
