@@ -544,7 +544,7 @@ internal static class BoiEngine
             && !await ResurrectInTownAsync(token))
             return false;
         // already at the Arena Manager: no travel at all
-        if (BoiTravel.ChosenManager(town, 15) == null)
+        if (BoiTravel.ChosenManager(town, BoiTravel.ArriveRange) == null)
         {
             _meet = string.Empty;
             SetState("Travelling");
@@ -564,7 +564,7 @@ internal static class BoiEngine
                 return false;
             }
         }
-        var managerNpc = BoiTravel.ChosenManager(town, 15);
+        var managerNpc = BoiTravel.ChosenManager(town, BoiTravel.ArriveRange);
         // The status shows the manager's position only when it is within 15 after travel.
         // Otherwise the tick ends with false.
         _meet = managerNpc == null ? string.Empty : BoiTravel.Format(managerNpc.Position);

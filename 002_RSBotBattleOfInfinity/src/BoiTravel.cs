@@ -10,7 +10,7 @@ namespace RSBot.BattleOfInfinity;
 internal static class BoiTravel
 {
     /// <summary>Range of the arrival; the engines check the same 15 after travel.</summary>
-    private const double ArriveRange = 15;
+    internal const double ArriveRange = 15;
 
     /// <summary>A walk that comes no closer for this long has stopped.</summary>
     private static readonly TimeSpan StuckAfter = TimeSpan.FromSeconds(30);

@@ -292,7 +292,7 @@ namespace RSBot.BattleOfInfinity
                 }
 
                 // Uses 15 as the range argument here, against 30 in TryRegisterAsync.
-                if (BoiTravel.ChosenManager(place, 15) == null)
+                if (BoiTravel.ChosenManager(place, BoiTravel.ArriveRange) == null)
                 {
                     SetState("Travelling");
 
@@ -330,7 +330,7 @@ namespace RSBot.BattleOfInfinity
 
                 // Looks for the manager again after the change; if he is out of range the loop
                 // goes back through travel.
-                if (BoiTravel.ChosenManager(place, 15) == null)
+                if (BoiTravel.ChosenManager(place, BoiTravel.ArriveRange) == null)
                 {
                     Log.Debug("[Styria] the Arena Manager is not in sight after the job suit; looking for it again");
                     continue;
