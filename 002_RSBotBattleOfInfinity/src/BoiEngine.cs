@@ -1,6 +1,5 @@
 using CalviVik.Manager.Protocol;
 using RSBot.Core;
-using RSBot.Core.Client.ReferenceObjects;
 using RSBot.Core.Components;
 using RSBot.Core.Event;
 using RSBot.Core.Network;
@@ -656,7 +655,7 @@ internal static class BoiEngine
             _unanswered = 0;
             SetMessage("the Arena Manager does not answer: going closer");
             if (manager.DistanceToPlayer > 3)
-                BoiEngine.Move(BoiTravel.Near(manager.Position, 3));
+                Move(BoiTravel.Near(manager.Position, 3));
             await Task.Delay(2000, token);
         }
         else if (_refusal >= 0)
@@ -820,7 +819,7 @@ internal static class BoiEngine
         for (var attempt = 1; attempt <= SearchAttempts; attempt++)
         {
             // A null record yields a null code name and no match.
-            if (SpawnManager.TryGetEntity<SpawnedNpc>(n => ((RefObjCommon?)n.Record)?.CodeName == codeName, out npc))
+            if (SpawnManager.TryGetEntity<SpawnedNpc>(n => n.Record?.CodeName == codeName, out npc))
                 break;
             SetMessage($"{codeName} not found ({attempt}/{SearchAttempts})");
             Move(BoiData.Entrance);
@@ -859,7 +858,7 @@ internal static class BoiEngine
         var morphed = false;
         for (var attempt = 1; attempt <= SearchAttempts && !morphed && IsInside(); attempt++)
         {
-            if (!SpawnManager.TryGetEntity<SpawnedNpc>(n => ((RefObjCommon?)n.Record)?.CodeName == codeName, out var npc))
+            if (!SpawnManager.TryGetEntity<SpawnedNpc>(n => n.Record?.CodeName == codeName, out var npc))
             {
                 SetMessage($"{codeName} not found ({attempt}/{SearchAttempts})");
                 Move(BoiData.MorphStones);
@@ -1294,8 +1293,8 @@ internal static class BoiEngine
             return true;
         // Outside the battle regions, the character also counts as inside when an NPC whose code
         // name starts with NPC_MUHAN_ and ends with _MANAGER is in sight.
-        return SpawnManager.TryGetEntity<SpawnedNpc>(n => ((RefObjCommon?)n.Record)?.CodeName?.StartsWith("NPC_MUHAN_") == true
-            && ((RefObjCommon)n.Record).CodeName.EndsWith("_MANAGER"), out _);
+        return SpawnManager.TryGetEntity<SpawnedNpc>(n => n.Record?.CodeName?.StartsWith("NPC_MUHAN_") == true
+            && n.Record.CodeName.EndsWith("_MANAGER"), out _);
     }
 
     // ----- job suit ---------------------------------------------------------------
@@ -1343,7 +1342,7 @@ internal static class BoiEngine
             LogNotify("[BOI] taking off the job suit [" + name + "]");
         // The code name and original slot are saved before the move, so the restore can find both
         // even if the session ends before the next tick.
-        PlayerConfig.Set($"{RemovedSuitKey}", $"{suit.Record.CodeName}|{suit.Slot}");
+        PlayerConfig.Set(RemovedSuitKey, $"{suit.Record.CodeName}|{suit.Slot}");
         PlayerConfig.Save(true);
         SetMessage("taking off the job suit [" + name + "]");
         MoveSuit(suit.Slot, slot);
@@ -1355,7 +1354,7 @@ internal static class BoiEngine
     /// <summary>Puts the job suit taken off back on, in town, once no battle runs.</summary>
     private static void RestoreJobSuitLater()
     {
-        if (string.IsNullOrEmpty(PlayerConfig.Get<string>($"{RemovedSuitKey}", string.Empty)))
+        if (string.IsNullOrEmpty(PlayerConfig.Get<string>(RemovedSuitKey, string.Empty)))
             return;
         // Only one restore task runs at a time. The finally releases the flag.
         if (Interlocked.Exchange(ref _restoring, 1) == 1)
@@ -1393,19 +1392,19 @@ internal static class BoiEngine
     /// <summary>true quando a roupa do job já está no lugar (ou não dá mais para tentar).</summary>
     private static bool PutSuitOn(int attempt)
     {
-        var saved = PlayerConfig.Get<string>($"{RemovedSuitKey}", string.Empty).Split('|');
+        var saved = PlayerConfig.Get<string>(RemovedSuitKey, string.Empty).Split('|');
         byte slot;
         // A malformed saved value is dropped and the restore ends.
         if (saved.Length != 2 || !byte.TryParse(saved[1], out slot))
         {
-            ForgetKey($"{RemovedSuitKey}");
+            ForgetKey(RemovedSuitKey);
             return true;
         }
         var codeName = saved[0];
         // The suit is already on, so the key is cleared.
         if (Game.Player.Inventory.GetEquippedPartItems().Any(i => i.Record?.CodeName == codeName))
         {
-            ForgetKey($"{RemovedSuitKey}");
+            ForgetKey(RemovedSuitKey);
             return true;
         }
         var suit = Game.Player.Inventory.GetItem(i =>
@@ -1413,7 +1412,7 @@ internal static class BoiEngine
         if (suit == null)
         {
             LogWarn("[BOI] the job suit taken off (" + codeName + ") is not in the inventory any more");
-            ForgetKey($"{RemovedSuitKey}");
+            ForgetKey(RemovedSuitKey);
             return true;
         }
         if (attempt % 3 == 0)
@@ -1427,7 +1426,7 @@ internal static class BoiEngine
 
     private static void ForgetKey(string key)
     {
-        PlayerConfig.Set($"{key}", string.Empty);
+        PlayerConfig.Set(key, string.Empty);
         PlayerConfig.Save(true);
     }
     private static void Move(Position destination)
