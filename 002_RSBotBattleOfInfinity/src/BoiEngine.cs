@@ -355,7 +355,7 @@ internal static class BoiEngine
                     return false;
                 }
             }
-            var (missingMembers, wrongMembers) = PartyDifference();
+            var (missing, wrongMembers) = PartyDifference();
             if (wrongMembers.Length > 0)
             {
                 // DateTime.MaxValue marks "no wrong members seen". The 30 s count starts at the
@@ -379,7 +379,6 @@ internal static class BoiEngine
                 _invited.Clear();
                 return true;
             }
-            var missing = missingMembers;
             // Every named member is in, yet the member count is still under the needed size. The
             // method only waits here.
             if (missing.Length == 0)
@@ -1393,9 +1392,8 @@ internal static class BoiEngine
     private static bool PutSuitOn(int attempt)
     {
         var saved = PlayerConfig.Get<string>(RemovedSuitKey, string.Empty).Split('|');
-        byte slot;
         // A malformed saved value is dropped and the restore ends.
-        if (saved.Length != 2 || !byte.TryParse(saved[1], out slot))
+        if (saved.Length != 2 || !byte.TryParse(saved[1], out var slot))
         {
             ForgetKey(RemovedSuitKey);
             return true;
