@@ -114,15 +114,15 @@ internal static class BoiEngine
             // A negative count becomes 0. The loop then ends as soon as the character is outside.
             _remaining = Math.Max(0, count);
             _stopAfterRun = false;
-            _highest = args.TryGetValue("highest", out var hv) && hv == "1";
+            _highest = args.TryGetValue("highest", out var highestValue) && highestValue == "1";
             // A size of 0, missing or unparsable, means no cap. NeededMembers then asks for every
             // settings member.
-            _size = args.TryGetValue("size", out var sz) && int.TryParse(sz, out var size) ? size : 0;
+            _size = args.TryGetValue("size", out var sizeValue) && int.TryParse(sizeValue, out var size) ? size : 0;
             // The gap is clamped to 5..600 s, so "2" gives 5 s and "1000" gives 600 s. A missing
             // or invalid gap gives 30 s.
-            BetweenRuns = TimeSpan.FromSeconds(args.TryGetValue("gap", out var gaV) && int.TryParse(gaV, out var gap)
+            BetweenRuns = TimeSpan.FromSeconds(args.TryGetValue("gap", out var gapValue) && int.TryParse(gapValue, out var gap)
                 ? Math.Clamp(gap, 5, 600) : 30);
-            var debug = args.TryGetValue("debug", out var dbg) && dbg == "1";
+            var debug = args.TryGetValue("debug", out var debugValue) && debugValue == "1";
             // The log is cleared or traced only when the flag changes, so restarting with the same
             // flag keeps the queued lines.
             if (debug != _debug)
@@ -1060,8 +1060,8 @@ internal static class BoiEngine
             packet.WriteByte(0x81);
             PacketManager.SendPacket(packet, PacketDestination.Server);
             Trace($"[BOI] resurrection request {attempts} (0x3053 81)");
-            var revived = DateTime.UtcNow.AddSeconds(10);
-            while (IsDead() && IsInside() && DateTime.UtcNow < revived)
+            var nextRequest = DateTime.UtcNow.AddSeconds(10);
+            while (IsDead() && IsInside() && DateTime.UtcNow < nextRequest)
                 await Task.Delay(500, token);
             if (IsDead() && attempts % 3 == 0)
                 LogWarn($"[BOI] still dead after {attempts} resurrection requests");
