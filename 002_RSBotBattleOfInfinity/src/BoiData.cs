@@ -57,7 +57,7 @@ internal static class BoiData
 
     public static uint[] AttackSkills(bool party, int bracket, string morph)
     {
-        var info = new List<uint>();
+        var skillIds = new List<uint>();
         // ATTACK02 is looked up before ATTACK01, so the higher tier comes first. Skills that
         // aren't found are skipped, so the array may be empty.
         foreach (var suffix in new[] { "ATTACK02", "ATTACK01" })
@@ -65,10 +65,10 @@ internal static class BoiData
             var skill = RSBot.Core.Game.ReferenceManager.GetRefSkill(
                 $"SKILL_MUHAN_{Kind(party)}_{morph}_{bracket}_{suffix}");
             if (skill is not null)
-                info.Add(skill.ID);
+                skillIds.Add(skill.ID);
         }
 
-        return info.ToArray();
+        return skillIds.ToArray();
     }
 
     public static uint[] HighestAttackSkills(bool party, int bracket, string morph)
