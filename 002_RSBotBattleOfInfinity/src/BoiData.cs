@@ -18,11 +18,11 @@ internal static class BoiData
     /// <summary>
     /// Each read builds a new Position with the default region.
     /// </summary>
-    public static Position Entrance => new(14675f, 2592f, default(Region));
-    public static Position MorphStones => new(14709f, 2592f, default(Region));
-    public static Position Approach => new(14730f, 2587f, default(Region));
-    public static Position Center => new(14737f, 2593f, default(Region));
-    public static Position PickArea => new(14762f, 2592f, default(Region));
+    public static Position Entrance => new(14675f, 2592f, default);
+    public static Position MorphStones => new(14709f, 2592f, default);
+    public static Position Approach => new(14730f, 2587f, default);
+    public static Position Center => new(14737f, 2593f, default);
+    public static Position PickArea => new(14762f, 2592f, default);
 
     /// <summary>
     /// Levels outside 71 to 110 give 0. RegisterType then returns 0, and the name builders put
