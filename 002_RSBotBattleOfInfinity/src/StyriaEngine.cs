@@ -100,16 +100,16 @@ namespace RSBot.BattleOfInfinity
                     _meetArgument = meet.Trim();
                 }
 
-                if (args.TryGetValue("tries", out var tries) && int.TryParse(tries, out var t))
+                if (args.TryGetValue("tries", out var tries) && int.TryParse(tries, out var count))
                 {
                     // Tries are kept between 1 and 20.
-                    _tries = Math.Clamp(t, 1, 20);
+                    _tries = Math.Clamp(count, 1, 20);
                 }
 
-                if (args.TryGetValue("interval", out var interval) && int.TryParse(interval, out var i))
+                if (args.TryGetValue("interval", out var interval) && int.TryParse(interval, out var seconds))
                 {
                     // The interval is kept between 5 and 600 seconds.
-                    _interval = Math.Clamp(i, 5, 600);
+                    _interval = Math.Clamp(seconds, 5, 600);
                 }
 
                 _unequip = args.TryGetValue("unequip", out var unequip) && unequip == "1";
@@ -296,10 +296,10 @@ namespace RSBot.BattleOfInfinity
                 {
                     SetState("Travelling");
 
-                    if (await BoiTravel.GoToArenaManagerAsync(place, SetMessage, token) is { } noTown)
+                    if (await BoiTravel.GoToArenaManagerAsync(place, SetMessage, token) is { } error)
                     {
-                        SetMessage(noTown);
-                        Log.Warn("[Styria] " + noTown);
+                        SetMessage(error);
+                        Log.Warn("[Styria] " + error);
                         // Waits 30 s after failed travel before the next try.
                         await Task.Delay(30000, token);
                         continue;
@@ -411,9 +411,9 @@ namespace RSBot.BattleOfInfinity
             {
                 SetState("Travelling");
 
-                if (await BoiTravel.GoToArenaManagerAsync(place, SetMessage, token) is { } noTown)
+                if (await BoiTravel.GoToArenaManagerAsync(place, SetMessage, token) is { } error)
                 {
-                    return noTown;
+                    return error;
                 }
 
                 SetState("Registering");
@@ -471,9 +471,9 @@ namespace RSBot.BattleOfInfinity
 
             // Only the second byte decides. An answer shorter than two bytes gives -1 and falls to
             // the default case, so it counts as registered and is not tried again.
-            var a0 = answer.Length > 1 ? answer[1] : -1;
+            var code = answer.Length > 1 ? answer[1] : -1;
 
-            switch (a0)
+            switch (code)
             {
                 case 0:
                 case 2:
@@ -496,9 +496,9 @@ namespace RSBot.BattleOfInfinity
             if (_unequip)
             {
                 // The whole take-off is given up after 3 minutes.
-                var give = DateTime.UtcNow + TimeSpan.FromMinutes(3);
+                var giveUpAt = DateTime.UtcNow + TimeSpan.FromMinutes(3);
 
-                while (DateTime.UtcNow < give && !token.IsCancellationRequested)
+                while (DateTime.UtcNow < giveUpAt && !token.IsCancellationRequested)
                 {
                     if (!await InGameAsync(token))
                     {
@@ -663,12 +663,12 @@ namespace RSBot.BattleOfInfinity
                     .Select(i => $"{i.Record.GetRealName()} (type {i.Record.TypeID4}, gender {i.Record.ReqGender})")
                     .ToList();
 
-                var sodt = $"no {job} job suit for a {(Game.Player.Gender == ObjectGender.Female ? "female" : "male")} character in the inventory" +
+                var message = $"no {job} job suit for a {(Game.Player.Gender == ObjectGender.Female ? "female" : "male")} character in the inventory" +
                     (suits.Count > 0 ? " (there: " + string.Join(", ", suits) + ")" : string.Empty);
 
                 SetState("NoSuit");
-                SetMessage(sodt);
-                Log.Warn("[Styria] " + sodt + ": not registered");
+                SetMessage(message);
+                Log.Warn("[Styria] " + message + ": not registered");
                 return null;
             }
 
