@@ -995,7 +995,7 @@ namespace RSBot.BattleOfInfinity
                     // Read as longs so a timer larger than the time cannot wrap round as unsigned;
                     // the gap is clamped at 0. Example: time 600000 and timer 150000 leave 450000
                     // ms, while timer 700000 leaves 0.
-                    _remainingMs = (long)Math.Max(0, (long)time - timer);
+                    _remainingMs = Math.Max(0, (long)time - timer);
                     _remainingAt = DateTime.UtcNow;
                     break;
             }
