@@ -18,11 +18,11 @@ internal static class BoiData
     /// <summary>
     /// Each read builds a new Position with the default region.
     /// </summary>
-    public static Position Entrance => new(14675f, 2592f, default(Region));
-    public static Position MorphStones => new(14709f, 2592f, default(Region));
-    public static Position Approach => new(14730f, 2587f, default(Region));
-    public static Position Center => new(14737f, 2593f, default(Region));
-    public static Position PickArea => new(14762f, 2592f, default(Region));
+    public static Position Entrance => new(14675f, 2592f, default);
+    public static Position MorphStones => new(14709f, 2592f, default);
+    public static Position Approach => new(14730f, 2587f, default);
+    public static Position Center => new(14737f, 2593f, default);
+    public static Position PickArea => new(14762f, 2592f, default);
 
     /// <summary>
     /// Levels outside 71 to 110 give 0. RegisterType then returns 0, and the name builders put
@@ -57,7 +57,7 @@ internal static class BoiData
 
     public static uint[] AttackSkills(bool party, int bracket, string morph)
     {
-        var info = new List<uint>();
+        var skillIds = new List<uint>();
         // ATTACK02 is looked up before ATTACK01, so the higher tier comes first. Skills that
         // aren't found are skipped, so the array may be empty.
         foreach (var suffix in new[] { "ATTACK02", "ATTACK01" })
@@ -65,10 +65,10 @@ internal static class BoiData
             var skill = RSBot.Core.Game.ReferenceManager.GetRefSkill(
                 $"SKILL_MUHAN_{Kind(party)}_{morph}_{bracket}_{suffix}");
             if (skill is not null)
-                info.Add(skill.ID);
+                skillIds.Add(skill.ID);
         }
 
-        return info.ToArray();
+        return skillIds.ToArray();
     }
 
     public static uint[] HighestAttackSkills(bool party, int bracket, string morph)

@@ -1,6 +1,5 @@
 using CalviVik.Manager.Protocol;
 using RSBot.Core;
-using RSBot.Core.Client.ReferenceObjects;
 using RSBot.Core.Components;
 using RSBot.Core.Event;
 using RSBot.Core.Network;
@@ -115,15 +114,15 @@ internal static class BoiEngine
             // A negative count becomes 0. The loop then ends as soon as the character is outside.
             _remaining = Math.Max(0, count);
             _stopAfterRun = false;
-            _highest = args.TryGetValue("highest", out var hv) && hv == "1";
+            _highest = args.TryGetValue("highest", out var highestValue) && highestValue == "1";
             // A size of 0, missing or unparsable, means no cap. NeededMembers then asks for every
             // settings member.
-            _size = args.TryGetValue("size", out var sz) && int.TryParse(sz, out var size) ? size : 0;
+            _size = args.TryGetValue("size", out var sizeValue) && int.TryParse(sizeValue, out var size) ? size : 0;
             // The gap is clamped to 5..600 s, so "2" gives 5 s and "1000" gives 600 s. A missing
             // or invalid gap gives 30 s.
-            BetweenRuns = TimeSpan.FromSeconds(args.TryGetValue("gap", out var gaV) && int.TryParse(gaV, out var gap)
+            BetweenRuns = TimeSpan.FromSeconds(args.TryGetValue("gap", out var gapValue) && int.TryParse(gapValue, out var gap)
                 ? Math.Clamp(gap, 5, 600) : 30);
-            var debug = args.TryGetValue("debug", out var dbg) && dbg == "1";
+            var debug = args.TryGetValue("debug", out var debugValue) && debugValue == "1";
             // The log is cleared or traced only when the flag changes, so restarting with the same
             // flag keeps the queued lines.
             if (debug != _debug)
@@ -356,7 +355,7 @@ internal static class BoiEngine
                     return false;
                 }
             }
-            var (missingMembers, wrongMembers) = PartyDifference();
+            var (missing, wrongMembers) = PartyDifference();
             if (wrongMembers.Length > 0)
             {
                 // DateTime.MaxValue marks "no wrong members seen". The 30 s count starts at the
@@ -380,7 +379,6 @@ internal static class BoiEngine
                 _invited.Clear();
                 return true;
             }
-            var missing = missingMembers;
             // Every named member is in, yet the member count is still under the needed size. The
             // method only waits here.
             if (missing.Length == 0)
@@ -544,7 +542,7 @@ internal static class BoiEngine
             && !await ResurrectInTownAsync(token))
             return false;
         // already at the Arena Manager: no travel at all
-        if (BoiTravel.ChosenManager(town, 15) == null)
+        if (BoiTravel.ChosenManager(town, BoiTravel.ArriveRange) == null)
         {
             _meet = string.Empty;
             SetState("Travelling");
@@ -564,7 +562,7 @@ internal static class BoiEngine
                 return false;
             }
         }
-        var managerNpc = BoiTravel.ChosenManager(town, 15);
+        var managerNpc = BoiTravel.ChosenManager(town, BoiTravel.ArriveRange);
         // The status shows the manager's position only when it is within 15 after travel.
         // Otherwise the tick ends with false.
         _meet = managerNpc == null ? string.Empty : BoiTravel.Format(managerNpc.Position);
@@ -656,7 +654,7 @@ internal static class BoiEngine
             _unanswered = 0;
             SetMessage("the Arena Manager does not answer: going closer");
             if (manager.DistanceToPlayer > 3)
-                BoiEngine.Move(BoiTravel.Near(manager.Position, 3));
+                Move(BoiTravel.Near(manager.Position, 3));
             await Task.Delay(2000, token);
         }
         else if (_refusal >= 0)
@@ -667,31 +665,31 @@ internal static class BoiEngine
         {
             case -1: // no answer yet
                 break;
-            case 39: // every entry of the day taken
+            case BoiData.RefusedTooManyTimes: // every entry of the day taken
                 lock (_lock)
                     _exhausted = true;
                 SetMessage("the runs of today are used up");
                 SetState("Exhausted");
                 End();
                 return;
-            case 44: // level outside the ranges
+            case BoiData.RefusedLevel: // level outside the ranges
                 Fail("the level does not fit the battle");
                 return;
-            case 66:
+            case BoiData.RefusedInParty:
                 Game.Party.Leave();
                 break;
-            case 40: // party mode: the party master enters first
+            case BoiData.RefusedMasterFirst: // party mode: the party master enters first
                 SetMessage("the party master enters first");
                 break;
-            case 42:
+            case BoiData.RefusedNotInParty:
                 SetMessage("not in a party");
                 break;
-            case 60:
+            case BoiData.RefusedCannotReenterYet:
                 SetMessage("cannot enter again yet");
                 // On top of the 4 s RegisterInterval below, this gives 14 s before the next try.
                 await Task.Delay(10000, token);
                 break;
-            case 43: // a job suit is on
+            case BoiData.RefusedJobSuit: // a job suit is on
                 SetMessage("refused: a job suit is on (43)");
                 break;
             case 41:
@@ -820,7 +818,7 @@ internal static class BoiEngine
         for (var attempt = 1; attempt <= SearchAttempts; attempt++)
         {
             // A null record yields a null code name and no match.
-            if (SpawnManager.TryGetEntity<SpawnedNpc>(n => ((RefObjCommon?)n.Record)?.CodeName == codeName, out npc))
+            if (SpawnManager.TryGetEntity<SpawnedNpc>(n => n.Record?.CodeName == codeName, out npc))
                 break;
             SetMessage($"{codeName} not found ({attempt}/{SearchAttempts})");
             Move(BoiData.Entrance);
@@ -859,7 +857,7 @@ internal static class BoiEngine
         var morphed = false;
         for (var attempt = 1; attempt <= SearchAttempts && !morphed && IsInside(); attempt++)
         {
-            if (!SpawnManager.TryGetEntity<SpawnedNpc>(n => ((RefObjCommon?)n.Record)?.CodeName == codeName, out var npc))
+            if (!SpawnManager.TryGetEntity<SpawnedNpc>(n => n.Record?.CodeName == codeName, out var npc))
             {
                 SetMessage($"{codeName} not found ({attempt}/{SearchAttempts})");
                 Move(BoiData.MorphStones);
@@ -906,7 +904,7 @@ internal static class BoiEngine
     private static HashSet<uint> MorphBuffTokens()
     {
         return Game.Player?.State.ActiveBuffs.ToArray()
-            .Where(b => b.Record?.Basic_Code?.StartsWith("SKILL_MUHAN") == true)
+            .Where(b => b.Record?.Basic_Code?.StartsWith(BoiData.MorphSkillPrefix) == true)
             .Select(b => b.Token).ToHashSet() ?? [];
     }
 
@@ -919,7 +917,7 @@ internal static class BoiEngine
             var code = b.Record?.Basic_Code;
             // True when a buff of the chosen morph is present, even an old one, or when any new
             // morph buff token appeared.
-            return code != null && code.StartsWith("SKILL_MUHAN")
+            return code != null && code.StartsWith(BoiData.MorphSkillPrefix)
                 && (code.StartsWith(wanted) || !before.Contains(b.Token));
         }) == true;
     }
@@ -1062,8 +1060,8 @@ internal static class BoiEngine
             packet.WriteByte(0x81);
             PacketManager.SendPacket(packet, PacketDestination.Server);
             Trace($"[BOI] resurrection request {attempts} (0x3053 81)");
-            var revived = DateTime.UtcNow.AddSeconds(10);
-            while (IsDead() && IsInside() && DateTime.UtcNow < revived)
+            var nextRequest = DateTime.UtcNow.AddSeconds(10);
+            while (IsDead() && IsInside() && DateTime.UtcNow < nextRequest)
                 await Task.Delay(500, token);
             if (IsDead() && attempts % 3 == 0)
                 LogWarn($"[BOI] still dead after {attempts} resurrection requests");
@@ -1231,7 +1229,7 @@ internal static class BoiEngine
         // Only a morph buff lost while fighting counts. Removals during morphing or after the last
         // stage, as done by RemoveMorph, are ignored.
         if (_inside && !_morphing && !_finished && _state == "Fighting"
-            && buff?.Record?.Basic_Code?.StartsWith("SKILL_MUHAN") == true)
+            && buff?.Record?.Basic_Code?.StartsWith(BoiData.MorphSkillPrefix) == true)
             _morphLost = true;
     }
 
@@ -1294,8 +1292,8 @@ internal static class BoiEngine
             return true;
         // Outside the battle regions, the character also counts as inside when an NPC whose code
         // name starts with NPC_MUHAN_ and ends with _MANAGER is in sight.
-        return SpawnManager.TryGetEntity<SpawnedNpc>(n => ((RefObjCommon?)n.Record)?.CodeName?.StartsWith("NPC_MUHAN_") == true
-            && ((RefObjCommon)n.Record).CodeName.EndsWith("_MANAGER"), out _);
+        return SpawnManager.TryGetEntity<SpawnedNpc>(n => n.Record?.CodeName?.StartsWith("NPC_MUHAN_") == true
+            && n.Record.CodeName.EndsWith("_MANAGER"), out _);
     }
 
     // ----- job suit ---------------------------------------------------------------
@@ -1343,7 +1341,7 @@ internal static class BoiEngine
             LogNotify("[BOI] taking off the job suit [" + name + "]");
         // The code name and original slot are saved before the move, so the restore can find both
         // even if the session ends before the next tick.
-        PlayerConfig.Set($"{RemovedSuitKey}", $"{suit.Record.CodeName}|{suit.Slot}");
+        PlayerConfig.Set(RemovedSuitKey, $"{suit.Record.CodeName}|{suit.Slot}");
         PlayerConfig.Save(true);
         SetMessage("taking off the job suit [" + name + "]");
         MoveSuit(suit.Slot, slot);
@@ -1355,7 +1353,7 @@ internal static class BoiEngine
     /// <summary>Puts the job suit taken off back on, in town, once no battle runs.</summary>
     private static void RestoreJobSuitLater()
     {
-        if (string.IsNullOrEmpty(PlayerConfig.Get<string>($"{RemovedSuitKey}", string.Empty)))
+        if (string.IsNullOrEmpty(PlayerConfig.Get<string>(RemovedSuitKey, string.Empty)))
             return;
         // Only one restore task runs at a time. The finally releases the flag.
         if (Interlocked.Exchange(ref _restoring, 1) == 1)
@@ -1393,19 +1391,18 @@ internal static class BoiEngine
     /// <summary>true quando a roupa do job já está no lugar (ou não dá mais para tentar).</summary>
     private static bool PutSuitOn(int attempt)
     {
-        var saved = PlayerConfig.Get<string>($"{RemovedSuitKey}", string.Empty).Split('|');
-        byte slot;
+        var saved = PlayerConfig.Get<string>(RemovedSuitKey, string.Empty).Split('|');
         // A malformed saved value is dropped and the restore ends.
-        if (saved.Length != 2 || !byte.TryParse(saved[1], out slot))
+        if (saved.Length != 2 || !byte.TryParse(saved[1], out var slot))
         {
-            ForgetKey($"{RemovedSuitKey}");
+            ForgetKey(RemovedSuitKey);
             return true;
         }
         var codeName = saved[0];
         // The suit is already on, so the key is cleared.
         if (Game.Player.Inventory.GetEquippedPartItems().Any(i => i.Record?.CodeName == codeName))
         {
-            ForgetKey($"{RemovedSuitKey}");
+            ForgetKey(RemovedSuitKey);
             return true;
         }
         var suit = Game.Player.Inventory.GetItem(i =>
@@ -1413,7 +1410,7 @@ internal static class BoiEngine
         if (suit == null)
         {
             LogWarn("[BOI] the job suit taken off (" + codeName + ") is not in the inventory any more");
-            ForgetKey($"{RemovedSuitKey}");
+            ForgetKey(RemovedSuitKey);
             return true;
         }
         if (attempt % 3 == 0)
@@ -1427,7 +1424,7 @@ internal static class BoiEngine
 
     private static void ForgetKey(string key)
     {
-        PlayerConfig.Set($"{key}", string.Empty);
+        PlayerConfig.Set(key, string.Empty);
         PlayerConfig.Save(true);
     }
     private static void Move(Position destination)
@@ -1485,7 +1482,7 @@ internal static class BoiEngine
         // The buffs are copied before iterating, since the list can change while packets are sent.
         foreach (var buff in Game.Player.State.ActiveBuffs.ToArray())
         {
-            if (buff.Record?.Basic_Code?.StartsWith("SKILL_MUHAN") != true)
+            if (buff.Record?.Basic_Code?.StartsWith(BoiData.MorphSkillPrefix) != true)
                 continue;
             var packet = new Packet(0x7074);
             packet.WriteByte(1);
