@@ -1388,7 +1388,7 @@ internal static class BoiEngine
         });
     }
 
-    /// <summary>true quando a roupa do job já está no lugar (ou não dá mais para tentar).</summary>
+    /// <summary>True when the job suit is back on (or there is nothing more to try).</summary>
     private static bool PutSuitOn(int attempt)
     {
         var saved = PlayerConfig.Get<string>(RemovedSuitKey, string.Empty).Split('|');
@@ -1573,7 +1573,7 @@ internal static class BoiEngine
 
     /// <summary>PlayerConfig key holding the job suit taken off before the run.</summary>
     private const string RemovedSuitKey = "RSBot.BattleOfInfinity.RemovedJobSuit";
-    private static int _restoring; // Interlocked: evita duas tasks recolocando a roupa
+    private static int _restoring; // Interlocked: keeps two tasks from putting the suit on at once
     private static volatile bool _registered;
     private static volatile bool _finished;
     private static volatile bool _died;
