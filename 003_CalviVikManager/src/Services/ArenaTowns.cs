@@ -54,7 +54,7 @@ public static class ArenaTowns
         }
         if (id == null) return towns;
 
-        var names = Lines(pk2, "regioncode.txt").Select(l => l.Split('\t'))
+        var codes = Lines(pk2, "regioncode.txt").Select(l => l.Split('\t'))
             .Where(c => c.Length > 2 && c[0] == "1")
             .GroupBy(c => c[1])
             .ToDictionary(g => g.Key, g => g.First()[2]);
@@ -70,7 +70,7 @@ public static class ArenaTowns
         // The town name lives in the client's zone name text, keyed by region.
         // With no matching text only the code.
         var regions = spawns.Select(c => c[1]).ToHashSet();
-        var towless = new Dictionary<string, string>();
+        var zoneNames = new Dictionary<string, string>();
         foreach (var file in pk2.GetFiles(TextData)
                      .Where(f => f.Name.StartsWith("textzonename", StringComparison.OrdinalIgnoreCase)))
         {
@@ -79,9 +79,9 @@ public static class ArenaTowns
             {
                 var name = cell.Skip(4).FirstOrDefault(t =>
                     !string.IsNullOrWhiteSpace(t) && t != "0" && t.All(ch => ch < 0x3000));
-                if (name != null) towless.TryAdd(cell[2], name.Trim());
+                if (name != null) zoneNames.TryAdd(cell[2], name.Trim());
             }
-            if (towless.Count == regions.Count) break;
+            if (zoneNames.Count == regions.Count) break;
         }
 
         foreach (var cell in spawns)
@@ -95,12 +95,12 @@ public static class ArenaTowns
             var gx = ((region & 0xFF) - 135) * 192 + x / 10f;
             var gy = ((region >> 8) - 92) * 192 + y / 10f;
 
-            var code = names.TryGetValue(cell[1], out var n) ? n : string.Empty;
+            var code = codes.TryGetValue(cell[1], out var n) ? n : string.Empty;
             towns.Add(new ArenaTown
             {
                 Region = region,
                 Code = code,
-                Name = towless.TryGetValue(cell[1], out var t) ? t
+                Name = zoneNames.TryGetValue(cell[1], out var t) ? t
                     : code.Length > 0 ? code : cell[1],
                 Point = string.Create(CultureInfo.InvariantCulture,
                     $"{gx:0.#},{gy:0.#}")

@@ -34,11 +34,11 @@ public static class GatewayList
         // divisions. Each division holds a name, a byte, a one-byte gateway count, and then, for
         // each gateway, a name and a byte.
         reader.ReadByte();                      // header
-        var games = reader.ReadByte();
+        var divisions = reader.ReadByte();
 
-        for (var g = 0; g < games; g++)
+        for (var division = 0; division < divisions; division++)
         {
-            var gameName = ReadString(reader);
+            var divisionName = ReadString(reader);
             reader.ReadByte();                  // separator
             var gateways = reader.ReadByte();
             for (var i = 0; i < gateways; i++)
@@ -47,9 +47,9 @@ public static class GatewayList
                 reader.ReadByte();
                 items.Add(new GatewayItem
                 {
-                    Division = g,
+                    Division = division,
                     Gateway  = i,
-                    Text     = games > 1 ? $"{gameName} - {name}" : name,
+                    Text     = divisions > 1 ? $"{divisionName} - {name}" : name,
                 });
             }
         }

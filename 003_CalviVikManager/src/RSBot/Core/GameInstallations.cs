@@ -393,12 +393,12 @@ public static class GameInstallations
                     System.StringComparison.Ordinal))
                 continue;
 
-            var host2 = installation.Divisions[i].Hosts.FindIndex(
+            var hostIndex = installation.Divisions[i].Hosts.FindIndex(
                 x => string.Equals(x, host, System.StringComparison.OrdinalIgnoreCase));
-            if (host2 < 0) continue;
+            if (hostIndex < 0) continue;
 
             divisionIndex = i;
-            gatewayIndex = host2;
+            gatewayIndex = hostIndex;
             return true;
         }
 
