@@ -10,7 +10,7 @@ namespace CalviVik.Manager.Services;
 public static class BoiText
 {
     // Mensagens vêm em inglês. Os grupos viram os parâmetros do recurso traduzido.
-    private static readonly (Regex Match, string Resource)[] Messages =
+    private static readonly (Regex Pattern, string Resource)[] Messages =
     {
         (new Regex(@"^entry request (\d+) sent$"), nameof(Res.BoiMsgEntryRequest)),
         (new Regex(@"^next entry request in (\d+) s$"), nameof(Res.BoiMsgEntryWait)),
@@ -50,18 +50,18 @@ public static class BoiText
     /// </summary>
     public static string Translate(string message)
     {
-        foreach (var (match, resource) in Messages)
+        foreach (var (pattern, resource) in Messages)
         {
-            var m = match.Match(message ?? string.Empty);
-            if (m.Success)
+            var match = pattern.Match(message ?? string.Empty);
+            if (match.Success)
             {
                 // Groups[0] is the whole match and is skipped. Captures are passed as strings in
                 // order, so the resource's placeholders must match their count. For example, "the
                 // manager lists 3/5 characters" passes "3" and "5".
-                var args = new object[m.Groups.Count - 1];
-                for (var i = 1; i < m.Groups.Count; i++)
+                var args = new object[match.Groups.Count - 1];
+                for (var i = 1; i < match.Groups.Count; i++)
                 {
-                    args[i - 1] = m.Groups[i].Value;
+                    args[i - 1] = match.Groups[i].Value;
                 }
 
                 return Loc.Format(resource, args);
