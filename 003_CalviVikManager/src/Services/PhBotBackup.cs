@@ -70,8 +70,8 @@ public static class PhBotBackup
                     // are the same character. The first is kept and later ones become errors.
                     if (!seen.Add(character.Entry.Server + "|" + character.Entry.Nick)) { result.Errors.Add($"{label}: {character.Entry.Nick} is in the backup twice"); continue; }
                     // The exact server is tried first, then an entry saved without a server.
-                    if (bots != null && (bots.TryGetValue(character.Entry.Server + "|" + character.Entry.Nick, out var ob) || bots.TryGetValue("|" + character.Entry.Nick, out ob)))
-                        character.CalviVik = ob;
+                    if (bots != null && (bots.TryGetValue(character.Entry.Server + "|" + character.Entry.Nick, out var own) || bots.TryGetValue("|" + character.Entry.Nick, out own)))
+                        character.CalviVik = own;
                     result.Characters.Add(character);
                 }
                 catch (Exception ex) when (ex is InvalidOperationException or FormatException) { result.Errors.Add($"{label}: {ex.Message}"); }
@@ -179,21 +179,21 @@ public static class PhBotBackup
         // group.
         foreach (var c in config.Characters.OrderBy(x => x.Group).ThenBy(x => x.Nick, StringComparer.OrdinalIgnoreCase))
         {
-            var s = BotProfileStore.ReadProfileSettings(c.Profile, c.StorageKey);
+            var settings = BotProfileStore.ReadProfileSettings(c.Profile, c.StorageKey);
             var account = BotProfileStore.FindAccount(c.Profile, c.Username, c.StorageKey, c.Nick);
             var locale = LocaleOf(c.ClientType);
             if (locale.Length == 0) notes.Add($"{c.Nick}: client type {c.ClientType} has no phBot locale");
             var options = new JsonObject
             {
-                [OptBindIp] = s.BindIp != "0.0.0.0" && !string.IsNullOrWhiteSpace(s.BindIp),
-                [OptBindIpAddress] = s.BindIp == "0.0.0.0" ? string.Empty : s.BindIp,
+                [OptBindIp] = settings.BindIp != "0.0.0.0" && !string.IsNullOrWhiteSpace(settings.BindIp),
+                [OptBindIpAddress] = settings.BindIp == "0.0.0.0" ? string.Empty : settings.BindIp,
                 [OptClientless] = c.GoClientless,
                 [OptClientlessDelay] = c.GoClientlessDelay,
                 [OptHide] = c.HideBot,
-                [OptHideClient] = s.HideClient,
-                [OptReconnect] = s.ReconnectOnDisconnect,
-                [OptReturnOnLogin] = s.ReturnOnLogin,
-                [OptStartBot] = s.StartBot,
+                [OptHideClient] = settings.HideClient,
+                [OptReconnect] = settings.ReconnectOnDisconnect,
+                [OptReturnOnLogin] = settings.ReturnOnLogin,
+                [OptStartBot] = settings.StartBot,
                 [OptStartClient] = c.LaunchMode == Models.LaunchMode.Client,
                 [OptStartTrace] = c.TraceOnLogin,
                 [OptTraceName] = c.TraceTarget ?? string.Empty
@@ -210,8 +210,8 @@ public static class PhBotBackup
                 ["Username"] = c.Username
             };
             // Characters with a blank group go under UngroupedName.
-            var gn = string.IsNullOrWhiteSpace(c.Group) ? UngroupedName : c.Group;
-            if (byGroup[gn] is not JsonObject group) byGroup[gn] = group = new JsonObject();
+            var groupName = string.IsNullOrWhiteSpace(c.Group) ? UngroupedName : c.Group;
+            if (byGroup[groupName] is not JsonObject group) byGroup[groupName] = group = new JsonObject();
             // Three characters named "Ann" in one group become "Ann", "Ann (2)" and "Ann (3)".
             var label = c.Nick; var n = 2; while (group.ContainsKey(label)) { label = $"{c.Nick} ({n})"; n++; }
             group[label] = entry;
@@ -227,10 +227,10 @@ public static class PhBotBackup
                 ["LaunchMode"] = c.LaunchMode.ToString(),
                 ["LimitRestarts"] = c.LimitRestarts,
                 ["Proxy"] = c.Proxy ?? string.Empty,
-                ["SilkroadDirectory"] = s.SilkroadDirectory ?? string.Empty,
-                ["Pk2Key"] = s.Pk2Key ?? string.Empty,
-                ["DivisionIndex"] = s.DivisionIndex,
-                ["GatewayIndex"] = s.GatewayIndex
+                ["SilkroadDirectory"] = settings.SilkroadDirectory ?? string.Empty,
+                ["Pk2Key"] = settings.Pk2Key ?? string.Empty,
+                ["DivisionIndex"] = settings.DivisionIndex,
+                ["GatewayIndex"] = settings.GatewayIndex
             });
         }
         // The "CylaRel" key here must match CalviVikPart so that Read finds this section.

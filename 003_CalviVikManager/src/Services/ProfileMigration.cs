@@ -107,14 +107,14 @@ public static class ProfileMigration
 
         foreach (var entry in legacyEntries)
         {
-            var @new = config.GameOf(entry.Server);
-            if (@new is null)
+            var game = config.GameOf(entry.Server);
+            if (game is null)
             {
                 outcome.Add(Loc.Format("PmNoGame", entry.Nick, entry.Server));
                 continue;
             }
 
-            var newKey = ProfilePaths.CharacterKey(@new, entry.Server, entry.Nick);
+            var newKey = ProfilePaths.CharacterKey(game, entry.Server, entry.Nick);
             // The key is checked against other characters and against keys planned earlier in this
             // loop. Two entries mapping to one key would copy into the same targets.
             if (config.Characters.Any(c => !ReferenceEquals(c, entry) &&
@@ -131,7 +131,7 @@ public static class ProfileMigration
         foreach (var legacyKey in orphans)
         {
             var cut = legacyKey.IndexOf('@');
-            var user_ = legacyKey[..cut];
+            var nick = legacyKey[..cut];
             var server = legacyKey[(cut + 1)..];
             var saved = BotProfileStore.ReadCharacterAccounts(Path.Combine(charactersDir, legacyKey)).FirstOrDefault()?.Servername;
             var game = config.GameOf(server);
@@ -145,7 +145,7 @@ public static class ProfileMigration
 
             // The saved server name is used, not the folder form, so the key matches what a
             // configured entry would produce.
-            ToStructured(legacyKey, user_, ProfilePaths.CharacterKey(game, saved!, user_));
+            ToStructured(legacyKey, nick, ProfilePaths.CharacterKey(game, saved!, nick));
         }
 
         if (legacyTemplate)
