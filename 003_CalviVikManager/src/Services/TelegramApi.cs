@@ -53,7 +53,7 @@ public static class TelegramApi
 
     /// <summary>POSTs sendMessage. Returns (null, 0) on success, else (reason token, retryAfterSeconds).</summary>
     public static async Task<(string? Error, int RetryAfterSeconds)> SendMessageAsync(
-        string token, long chatId, string text, CancellationToken token2 = default)
+        string token, long chatId, string text, CancellationToken cancel = default)
     {
         var content = new FormUrlEncodedContent(new Dictionary<string, string>
         {
@@ -61,7 +61,7 @@ public static class TelegramApi
             ["text"] = text,
             ["disable_web_page_preview"] = "true"
         });
-        var (status, body, netError) = await CallAsync(() => Http.PostAsync(Url(token, "sendMessage"), content, token2));
+        var (status, body, netError) = await CallAsync(() => Http.PostAsync(Url(token, "sendMessage"), content, cancel));
         if (netError != null) return (netError, 0);
         if (status == HttpStatusCode.OK) return (null, 0);
         var retry = 0;

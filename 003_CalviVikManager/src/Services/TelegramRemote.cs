@@ -673,8 +673,8 @@ public sealed class TelegramRemote : IDisposable
             case "c":
                 if (parts.Length > 1)
                 {
-                    CharacterEntry? select = Entry(parts[1]);
-                    return select != null ? With(CharacterScreen(select, null)) : With(MainScreen(Loc.Get("TgRcGone")));
+                    CharacterEntry? chosen = Entry(parts[1]);
+                    return chosen != null ? With(CharacterScreen(chosen, null)) : With(MainScreen(Loc.Get("TgRcGone")));
                 }
                 break;
             case "gl":
@@ -719,23 +719,23 @@ public sealed class TelegramRemote : IDisposable
         if (entry == null)
             return With(MainScreen(Loc.Get("TgRcGone")));
 
-        string nm, cmd;
-        bool wait;
+        string labelKey, command;
+        bool ask;
         switch (op)
         {
-            case "sb": (nm, cmd, wait) = ("StartBot", "bot.start", true); break;
-            case "xb": (nm, cmd, wait) = ("StopBot", "bot.stop", true); break;
-            case "rs": (nm, cmd, wait) = ("UseReturnScroll", "scroll.return", true); break;
-            case "tm": (nm, cmd, wait) = ("Terminate", null, true); break;
-            default: (nm, cmd, wait) = (null, null, false); break;
+            case "sb": (labelKey, command, ask) = ("StartBot", "bot.start", true); break;
+            case "xb": (labelKey, command, ask) = ("StopBot", "bot.stop", true); break;
+            case "rs": (labelKey, command, ask) = ("UseReturnScroll", "scroll.return", true); break;
+            case "tm": (labelKey, command, ask) = ("Terminate", null, true); break;
+            default: (labelKey, command, ask) = (null, null, false); break;
         }
-        if (nm == null)
+        if (labelKey == null)
             return With(CharacterScreen(entry, null));
 
-        string label = Loc.Get(nm);
+        string label = Loc.Get(labelKey);
         // Every known character action needs a second click. The "Yes" button returns the same
         // action with an "ok:" prefix.
-        if (wait && !confirmed)
+        if (ask && !confirmed)
         {
             (string question, var keyboard) = Confirm(
                 Loc.Format("TgRcConfirm", label, entry.Nick), "a:" + op + ":" + id, "c:" + id);
@@ -757,7 +757,7 @@ public sealed class TelegramRemote : IDisposable
         }
         else
         {
-            string error = await _bots.SendAsync(entry, cmd);
+            string error = await _bots.SendAsync(entry, command);
             // A null error means success. A non-null error is a localization key, which Failed
             // turns into text.
             result = error == null ? Done(label, entry.Nick) : Failed(label, entry.Nick, error);

@@ -188,15 +188,15 @@ public static class TelegramStore
   {
     try
     {
-      var protect = Protect(Encoding.UTF8.GetBytes(token));
-      if (protect is null)
+      var protectedToken = Protect(Encoding.UTF8.GetBytes(token));
+      if (protectedToken is null)
       {
         return false;
       }
 
       Directory.CreateDirectory(ConfigStore.UserDirectory);
       var tempPath = TokenPath + ".tmp";
-      File.WriteAllBytes(tempPath, protect);
+      File.WriteAllBytes(tempPath, protectedToken);
       File.Move(tempPath, TokenPath, overwrite: true);
       return true;
     }
