@@ -27,8 +27,8 @@ public class ManagerConfig
         if (string.IsNullOrWhiteSpace(server)) return null;
         // The name is trimmed first, so " Nemrut " finds the Nemrut entry. A blank stored game
         // counts as none.
-        return ServerGames.TryGetValue(server.Trim(), out var g) && !string.IsNullOrWhiteSpace(g)
-            ? g
+        return ServerGames.TryGetValue(server.Trim(), out var game) && !string.IsNullOrWhiteSpace(game)
+            ? game
             : null;
     }
 
@@ -54,8 +54,8 @@ public class ManagerConfig
         // Without a game there is nothing to look up, and TryGetValue would throw on a null key.
         if (string.IsNullOrEmpty(game)) return null;
         // The stored folder is trimmed on the way out, and a blank one counts as none.
-        return GameFolders.TryGetValue(game, out var p) && !string.IsNullOrWhiteSpace(p)
-            ? p.Trim()
+        return GameFolders.TryGetValue(game, out var folder) && !string.IsNullOrWhiteSpace(folder)
+            ? folder.Trim()
             : null;
     }
 
