@@ -39,7 +39,7 @@ public class ManagerConfig
     /// </summary>
     public string GameOfEntry(CharacterEntry entry)
         => RSBot.Core.ProfilePaths.IsStructured(entry.Key)
-            ? entry.Key.Split('/')[0]
+            ? entry.Key.Split(RSBot.Core.ProfilePaths.Separator)[0]
             : GameOf(entry.Server);
 
     /// <summary>

@@ -48,14 +48,14 @@ public static class ProfilePaths
     /// <summary>
     /// A null id counts as flat, because "?." yields null and null == true is false.
     /// </summary>
-    public static bool IsStructured(string id) => id?.Contains('/') == true;
+    public static bool IsStructured(string id) => id?.Contains(Separator) == true;
 
     /// <summary>
     /// Empty steps are dropped, so "G//S/B/N/" maps to the same folder as "G/S/B/N", which is
     /// Profiles/G/S/B/N.
     /// </summary>
     private static string Folder(string id) =>
-        Path.Combine([Root, .. id.Split('/', StringSplitOptions.RemoveEmptyEntries)]);
+        Path.Combine([Root, .. id.Split(Separator, StringSplitOptions.RemoveEmptyEntries)]);
 
     /// <summary>
     /// The settings file of a profile: settings.rs in its folder for a structured id,
@@ -97,7 +97,7 @@ public static class ProfilePaths
     /// What one node prefixes its children with. A flat id prefixes with '.', a structured
     /// one with '/', which is exactly the id's own separator: the id is the path.
     /// </summary>
-    public static string Prefix(string key) => key + (IsStructured(key) ? '/' : '.');
+    public static string Prefix(string key) => key + (IsStructured(key) ? Separator : '.');
 
     /// <summary>
     /// The parent node of a structured profile: its id up to the last '/'. Null for a
@@ -108,7 +108,7 @@ public static class ProfilePaths
         if (!IsStructured(profile)) return null;
 
         // IsStructured already guarantees that a '/' exists here.
-        var slash = profile.LastIndexOf('/');
+        var slash = profile.LastIndexOf(Separator);
         // "G/S/B/N" gives "G/S/B". An id that starts with its only '/', such as "/x", gives null
         // rather than an empty string.
         return slash > 0 ? profile[..slash] : null;
@@ -122,7 +122,7 @@ public static class ProfilePaths
     {
         // A null id gives no steps and so null. Empty steps are dropped, so "G//S/C" counts as
         // three steps.
-        var steps = id?.Split('/', StringSplitOptions.RemoveEmptyEntries) ?? [];
+        var steps = id?.Split(Separator, StringSplitOptions.RemoveEmptyEntries) ?? [];
 
         // Three or more steps give the third one, so "G/S/C/N" gives "C". One or two steps give
         // null.
@@ -150,7 +150,7 @@ public static class ProfilePaths
             // Folders without settings.rs are skipped. On Windows the relative path "G\S\B\N" is
             // joined back into the id "G/S/B/N".
             if (File.Exists(Path.Combine(character, SettingsFileName)))
-                profiles.Add(string.Join('/',
+                profiles.Add(string.Join(Separator,
                     Path.GetRelativePath(Root, character).Split(Path.DirectorySeparatorChar)));
         }
 
@@ -199,7 +199,7 @@ public static class ProfilePaths
 
         // Empty steps are kept here, so a doubled or trailing '/' fails the length or emptiness
         // test.
-        var steps = profile.Split('/');
+        var steps = profile.Split(Separator);
 
         // Four levels, each of which has to come out of ToSegment unchanged.
         return steps.Length == 4 && steps.All(p => p.Length > 0 && ToSegment(p) == p);
@@ -209,5 +209,5 @@ public static class ProfilePaths
     /// The key of a character: Game/Server/Character, each step cleaned like a folder name.
     /// </summary>
     public static string CharacterKey(string game, string server, string character) =>
-        string.Join('/', ToSegment(game), ToSegment(server), ToSegment(character));
+        string.Join(Separator, ToSegment(game), ToSegment(server), ToSegment(character));
 }
