@@ -412,7 +412,7 @@ public static class BotProfileStore
         Directory.CreateDirectory(ProfileDirectory(profile));
 
         // New profiles start from the shipped template, not from whatever another profile holds.
-        var template = Path.Combine(RSBot.Core.ProfilePaths.TemplateDirectory, "settings.rs");
+        var template = Path.Combine(RSBot.Core.ProfilePaths.TemplateDirectory, RSBot.Core.ProfilePaths.SettingsFileName);
         if (!File.Exists(template))
         {
             // Falls back to the Default profile's settings when the template is absent.
@@ -543,7 +543,7 @@ public static class BotProfileStore
             ReconnectOnDisconnect = GetBool("RSBot.General.ReconnectOnDisconnect", true),
             HideClient = GetBool("RSBot.General.HideOnStartClient"),
             StartBot = GetBool("RSBot.General.StartBot"),
-            BindIp = Get("RSBot.Network.BindIp", "0.0.0.0")
+            BindIp = Get("RSBot.Network.BindIp", ProfileSettings.AnyIp)
         };
 
         string Get(string key, string fallback = null) => values.TryGetValue(key, out var value) ? value : fallback;

@@ -10,7 +10,7 @@ namespace CalviVik.Manager.Services;
 public static class PhBotBackup
 {
     /// <summary>
-    /// Key of the Manager's own section, which Write emits as the same literal. Files that only
+    /// Key of the Manager's own section, the one Write emits. Files that only
     /// have OldCalviVikPart are still read, and the current key wins when both exist.
     /// </summary>
     private const string CalviVikPart = "CylaRel";
@@ -150,7 +150,7 @@ public static class PhBotBackup
             {
                 ClientType = clientType, Username = entry.Username, ReturnOnLogin = Flag(options, OptReturnOnLogin),
                 ReconnectOnDisconnect = Flag(options, OptReconnect), HideClient = Flag(options, OptHideClient), StartBot = Flag(options, OptStartBot),
-                BindIp = System.Net.IPAddress.TryParse(bindIp.Trim(), out _) ? bindIp.Trim() : "0.0.0.0"
+                BindIp = System.Net.IPAddress.TryParse(bindIp.Trim(), out _) ? bindIp.Trim() : ProfileSettings.AnyIp
             }
         };
     }
@@ -185,8 +185,8 @@ public static class PhBotBackup
             if (locale.Length == 0) notes.Add($"{c.Nick}: client type {c.ClientType} has no phBot locale");
             var options = new JsonObject
             {
-                [OptBindIp] = settings.BindIp != "0.0.0.0" && !string.IsNullOrWhiteSpace(settings.BindIp),
-                [OptBindIpAddress] = settings.BindIp == "0.0.0.0" ? string.Empty : settings.BindIp,
+                [OptBindIp] = settings.BindIp != ProfileSettings.AnyIp && !string.IsNullOrWhiteSpace(settings.BindIp),
+                [OptBindIpAddress] = settings.BindIp == ProfileSettings.AnyIp ? string.Empty : settings.BindIp,
                 [OptClientless] = c.GoClientless,
                 [OptClientlessDelay] = c.GoClientlessDelay,
                 [OptHide] = c.HideBot,
@@ -233,11 +233,11 @@ public static class PhBotBackup
                 ["GatewayIndex"] = settings.GatewayIndex
             });
         }
-        // The "CylaRel" key here must match CalviVikPart so that Read finds this section.
+        // Written under CalviVikPart, so that Read finds this section.
         var root = new JsonObject
         {
             ["Accounts"] = byGroup,
-            ["CylaRel"] = new JsonObject { ["Version"] = 1, ["Groups"] = new JsonArray(config.Groups.Select(g => (JsonNode)g).ToArray()), ["Characters"] = legacy }
+            [CalviVikPart] = new JsonObject { ["Version"] = 1, ["Groups"] = new JsonArray(config.Groups.Select(g => (JsonNode)g).ToArray()), ["Characters"] = legacy }
         };
         return root.ToJsonString(new JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
     }

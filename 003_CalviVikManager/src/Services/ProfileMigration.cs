@@ -151,7 +151,7 @@ public static class ProfileMigration
         if (legacyTemplate)
         {
             copies.Add(new Copy(Path.Combine(user, "Default.rs"),
-                Path.Combine(ProfilePaths.TemplateDirectory, "settings.rs")));
+                Path.Combine(ProfilePaths.TemplateDirectory, ProfilePaths.SettingsFileName)));
             report.Add(@"Default.rs -> _Şablon\settings.rs");
 
             // eski karakter bilmediği için buraya düşmüş eski sunucu-öneki dosyaları · ayıklanmadan atılmıyor

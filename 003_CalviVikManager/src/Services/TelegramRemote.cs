@@ -146,7 +146,7 @@ public sealed class TelegramRemote : IDisposable
                 string? error;
                 try
                 {
-                    (updates, error) = await TelegramApi.GetUpdatesAsync(token, _offset, 25, poll.Token)
+                    (updates, error) = await TelegramApi.GetUpdatesAsync(token, _offset, TelegramApi.PollSeconds, poll.Token)
                         .ConfigureAwait(false);
                 }
                 finally
