@@ -165,14 +165,14 @@ public static class AutomationProfiles
         if (now - asking.Since >= GiveUp)
         {
             _switching.Remove(entry.Id);
-            log?.Invoke(global::CalviVik.Manager.Localization.Loc.Format("ProfSwitchGaveUp", Shown(entry, profile), Shown(entry, current)));
+            log?.Invoke(Loc.Format("ProfSwitchGaveUp", Shown(entry, profile), Shown(entry, current)));
             return true;
         }
         if (now - asking.Asked >= SwitchRetry)
         {
             asking.Asked = now;
             if (asking.Since == now)
-                log?.Invoke(global::CalviVik.Manager.Localization.Loc.Format("ProfSwitching", Shown(entry, profile)));
+                log?.Invoke(Loc.Format("ProfSwitching", Shown(entry, profile)));
             _ = SwitchAsync(entry, profile);
         }
         _switching[entry.Id] = asking;

@@ -170,7 +170,7 @@ public sealed class TelegramWatcher
 
             if (!config.ChatOwnMessages && !string.IsNullOrEmpty(chat.Sender))
             {
-                ownNicks ??= new(System.Linq.Enumerable.Select(_entries(), e => e.Nick),
+                ownNicks ??= new(_entries().Select(e => e.Nick),
                     StringComparer.OrdinalIgnoreCase);
 
                 if (ownNicks.Contains(chat.Sender))

@@ -33,5 +33,5 @@ public static class GameTypeLabels
     /// itself is returned: "global" stays "global".
     /// </summary>
     public static string Display(string name) =>
-        (System.Linq.Enumerable.FirstOrDefault(All, c => c.Key == name)).Value ?? name;
+        All.FirstOrDefault(c => c.Key == name).Value ?? name;
 }
