@@ -51,7 +51,7 @@ public static class PhBotBackup
         var oasisNode = root[CalviVikPart] ?? root[OldCalviVikPart];
         // Keyed "Server|Nick", ignoring case. Entries without Nick are skipped, and on duplicate
         // keys the first one wins. A missing Server gives the key "|Nick".
-        var bots = (oasisNode?["Characters"] as JsonArray)?.OfType<JsonObject>().Where(c => c["Nick"] != null).GroupBy(c => (string)$"{c["Server"]}|{c["Nick"]}", StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
+        var bots = (oasisNode?["Characters"] as JsonArray)?.OfType<JsonObject>().Where(c => c["Nick"] != null).GroupBy(c => $"{c["Server"]}|{c["Nick"]}", StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // The export is grouped: one object per group, one per character.
         foreach (var groupNode in accounts)

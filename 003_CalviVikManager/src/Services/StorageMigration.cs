@@ -57,7 +57,7 @@ public static class StorageMigration
                 // The owner of the folder is the only character with this nick, or else the one whose
                 // server matches the server stored in the folder.
                 var folderServer = Directory.Exists(Path.Combine(charactersDir, nick))
-                    ? (string?)ServerOf(nick)
+                    ? ServerOf(nick)
                     : null;
                 // The nick counts as unique only across all characters, keyed ones included. If no
                 // entry matches the folder's server, nobody owns the folder and the second pass
