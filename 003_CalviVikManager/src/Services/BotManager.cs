@@ -541,7 +541,6 @@ public sealed class BotManager
             return;
         }
 
-        var entry = instance.Entry;
         var previous = instance.Status;
         instance.Status = status;
         instance.LastStatusTime = DateTime.UtcNow;

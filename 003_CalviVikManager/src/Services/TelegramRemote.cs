@@ -186,7 +186,6 @@ public sealed class TelegramRemote : IDisposable
                     {
                     }
                 }
-                continue;
             }
             catch (OperationCanceledException) when (stop.IsCancellationRequested)
             {
