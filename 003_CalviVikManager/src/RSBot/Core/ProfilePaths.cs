@@ -126,9 +126,7 @@ public static class ProfilePaths
 
         // Three or more steps give the third one, so "G/S/C/N" gives "C". One or two steps give
         // null.
-        return steps.Length >= 4 ? steps[2]
-            : steps.Length == 3 ? steps[2]
-            : null;
+        return steps.Length >= 3 ? steps[2] : null;
     }
 
     /// <summary>
