@@ -54,7 +54,7 @@ public sealed class BoiLogEntry
 }
 
 /// <summary>
-/// Log do BOI: em memória e em Logs/BOI/boi-log.jsonl.
+/// The BOI log: in memory and in Logs/BOI/boi-log.jsonl.
 /// </summary>
 public sealed class BoiLog
 {
@@ -255,7 +255,7 @@ public sealed class BoiLog
         }
         catch (IOException)
         {
-            // sem disco: mantém só as entradas recentes, sem crescer para sempre
+            // no disk: only the recent entries are kept, so the list does not grow forever
             if (_debugPending.Count > 5000)
             {
                 _debugPending.RemoveRange(0, _debugPending.Count - 5000);

@@ -8,7 +8,7 @@ using CalviVik.Manager.Models;
 namespace CalviVik.Manager.Services;
 
 /// <summary>
-/// Lê e grava Boi.json: configuração e progresso de cada personagem no Battle of
+/// Reads and writes Boi.json: the settings and each character's progress in the Battle of
 /// Infinity.
 /// </summary>
 public static class BoiStore

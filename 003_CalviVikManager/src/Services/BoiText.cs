@@ -9,7 +9,7 @@ namespace CalviVik.Manager.Services;
 /// </summary>
 public static class BoiText
 {
-    // Mensagens vêm em inglês. Os grupos viram os parâmetros do recurso traduzido.
+    // The messages come in English. The groups become the parameters of the translated resource.
     private static readonly (Regex Pattern, string Resource)[] Messages =
     {
         (new Regex(@"^entry request (\d+) sent$"), nameof(Res.BoiMsgEntryRequest)),

@@ -9,7 +9,7 @@ using CalviVik.Manager.Protocol;
 namespace CalviVik.Manager.Services;
 
 /// <summary>
-/// Conexão com um RSBot ativo: lê as mensagens dele e envia comandos com resposta.
+/// The connection to a running RSBot: reads its messages and sends commands that get an answer.
 /// </summary>
 public sealed class BotConnection : IDisposable
 {

@@ -7,7 +7,7 @@ using CalviVik.Manager.Protocol;
 namespace CalviVik.Manager.Services;
 
 /// <summary>
-/// Um personagem em execução. Mantém processo, conexão e último status reportado.
+/// A running character. Holds its process, its connection and the last status it reported.
 /// </summary>
 public sealed class BotInstance
 {

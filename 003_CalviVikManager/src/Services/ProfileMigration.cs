@@ -19,7 +19,8 @@ public static class ProfileMigration
     const string Records = "_Taşıma";
 
     /// <summary>
-    /// <c>null</c>/<c>[]</c> → çıkılacak hiçbir şey yok · iptal numara + sebep → hiçbir şeye dokunulmadı · sonuç satırları → yapıldı
+    /// <c>null</c>/<c>[]</c>: nothing to move. The reason the run stopped: nothing was touched.
+    /// Result lines: the move was done.
     /// </summary>
     public static List<string>? Run(ManagerConfig config)
     {
@@ -53,7 +54,7 @@ public static class ProfileMigration
 
         var profiles = BotProfileStore.GetProfiles().Where(p => !ProfilePaths.IsStructured(p)).ToList();
 
-        // — Hazırlık: değişmeden önce her şey toplanıyor ·
+        // Planning: everything is gathered before anything changes.
         var copies = new List<Copy>();
         var renames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var pending = new Dictionary<CharacterEntry, string>();
@@ -96,7 +97,7 @@ public static class ProfileMigration
                         copies.Add(new Copy(file, ProfilePaths.PlayerFile(to, ProfilePaths.CharacterNameOf(to))));
                     else if (name.Equals("autologin.data", StringComparison.OrdinalIgnoreCase))
                         copies.Add(new Copy(file, Path.Combine(ProfilePaths.ProfileDirectory(to), name)));
-                    else // oyuncu farklı bir kelime-geçidiyle girmişse; uydurulmuyor
+                    else // e.g. the player logged in under another name; no owner is made up
                     {
                         copies.Add(new Copy(file, Path.Combine(ProfilePaths.Root, Orphans, profile, name)));
                         report.Add($"{file} -> {Orphans}\\{profile}\\{name} ({Loc.Get("PmOrphanReason")})");
@@ -154,7 +155,8 @@ public static class ProfileMigration
                 Path.Combine(ProfilePaths.TemplateDirectory, ProfilePaths.SettingsFileName)));
             report.Add(@"Default.rs -> _Şablon\settings.rs");
 
-            // eski karakter bilmediği için buraya düşmüş eski sunucu-öneki dosyaları · ayıklanmadan atılmıyor
+            // Old server-prefixed files that landed here because no character knew them; they are
+            // parked, not thrown away unsorted.
             var leftovers = Path.Combine(user, "Default");
             if (Directory.Exists(leftovers))
                 foreach (var file in Directory.GetFiles(leftovers))
@@ -173,7 +175,8 @@ public static class ProfileMigration
             return outcome;
         }
 
-        // müşterilerden birinin elinde olsaydı adı tescilli kalırdı, bot da eski dosyayı okurdu · açmadan önce bakılıyor
+        // A target that already exists would keep its name taken and the bot would go on reading
+        // the old file, so this is checked before anything is written.
         var taken = copies.Where(c => File.Exists(c.Target)).Select(c => c.Target).ToList();
         if (taken.Count > 0)
         {
@@ -220,7 +223,7 @@ public static class ProfileMigration
             return outcome;
         }
 
-        // — Kayıt ·
+        // Recording: the entries, the profile list and BOI's training profiles follow the moves.
         foreach (var (entry, key) in pending)
         {
             entry.Key = key;
@@ -234,7 +237,7 @@ public static class ProfileMigration
         // The selected profile follows its rename. Otherwise it is kept as is.
         BotProfileStore.SetProfileList(all, renames.TryGetValue(current, out var pick) ? pick : current);
 
-        // seçimi değiştirmeyen bot, oyuna girince kendi siciline işliyor · eski adda hedef kalırsa sessizce hedefsiz kalıyordu
+        // A training entry left on an old profile name would silently point at nothing.
         var boi = BoiStore.Load();
         var touched = false;
         foreach (var training in boi.Config.Training.Values)
