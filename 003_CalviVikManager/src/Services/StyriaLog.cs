@@ -1,6 +1,6 @@
 namespace CalviVik.Manager.Services;
 
-/// <summary>Запись лога Styria.</summary>
+/// <summary>One Styria log entry.</summary>
 public sealed class StyriaLogEntry : IAutomationLogEntry
 {
   public DateTime Time { get; set; }
@@ -14,7 +14,7 @@ public sealed class StyriaLogEntry : IAutomationLogEntry
   public override string ToString() => $"{Time:dd.MM HH:mm:ss}  {(Nick.Length > 0 ? Nick + ": " : string.Empty)}{Text}";
 }
 
-/// <summary>Лог Styria в файле jsonl.</summary>
+/// <summary>Styria log, kept in a jsonl file.</summary>
 public sealed class StyriaLog : AutomationLog<StyriaLogEntry>
 {
   public StyriaLog() : base(FilePath) { }

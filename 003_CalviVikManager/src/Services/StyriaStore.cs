@@ -5,7 +5,7 @@ using CalviVik.Manager.Models;
 namespace CalviVik.Manager.Services;
 
 /// <summary>
-/// Конфиг и прогресс Styria — в своём файле Styria.json.
+/// Styria config and progress, kept in their own file Styria.json.
 /// </summary>
 public static class StyriaStore
 {
@@ -17,7 +17,7 @@ public static class StyriaStore
 
   public static string FilePath => Path.Combine(ConfigStore.UserDirectory, "Styria.json");
 
-  /// <summary>Файла ещё нет — отдаётся пустая запись: конфиг пока не сделан.</summary>
+  /// <summary>No file yet: an empty record is returned, as no config has been made.</summary>
   public static StyriaFile Load()
   {
     if (!File.Exists(FilePath))
@@ -43,7 +43,7 @@ public static class StyriaStore
     }
     catch (JsonException)
     {
-      // Записали иначе — в бэкап, иначе прогресс пропадёт молча.
+      // Written in some other form: copied to a backup, or the progress would be lost silently.
       File.Copy(FilePath, FilePath + ".bak", overwrite: true);
       // The .bak copy is overwritten each time, and the next Save replaces the unreadable file.
       return new StyriaFile();

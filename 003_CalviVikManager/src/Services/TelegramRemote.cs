@@ -12,11 +12,11 @@ using CalviVik.Manager.Protocol;
 namespace CalviVik.Manager.Services;
 
 /// <summary>
-/// Ovládanie OneBot Managera cez Telegram príkazy. Príkazy prijíma iba od
-/// používateľa, ktorý je v nastaveniach Telegramu zadaný ako ovládateľ.
+/// Control of OneBot Manager through Telegram commands. Commands are accepted only from the user
+/// set as the controller in the Telegram settings.
 ///
-/// Ovládanie funguje na inline tlačidlá. Každá správa od Telegramu sa spracuje
-/// na GUI vlákne manažéra.
+/// Control works with inline buttons. Every message from Telegram is handled on the manager's GUI
+/// thread.
 /// </summary>
 public sealed class TelegramRemote : IDisposable
 {
@@ -34,13 +34,13 @@ public sealed class TelegramRemote : IDisposable
     private volatile bool _suspended;
     private long _offset;
 
-    // Po (znovu)spustení sa správy odoslané skôr ako 30 sekúnd pred ním ignorujú.
+    // After a (re)start, messages sent more than 30 seconds before it are ignored.
     private volatile bool _skipWaiting = true;
 
-    // Unix čas v sekundách; staršie správy sa neberú do úvahy.
+    // Unix time in seconds; older messages are not considered.
     private long _ignoreBefore = long.MaxValue;
 
-    // Krátke ID relácie v callback_data; tlačidlá zo starších relácií sa neberú.
+    // Short session ID in callback_data; buttons from older sessions are not accepted.
     private readonly string _session = Guid.NewGuid().ToString("N")[..4];
 
     private string? _commandsSetFor;
@@ -65,7 +65,7 @@ public sealed class TelegramRemote : IDisposable
         Task.Run(RunAsync);
     }
 
-    /// <summary>Pozastaví čítanie príkazov a zruší práve bežiaci long polling.</summary>
+    /// <summary>Pauses reading commands and cancels the long polling now running.</summary>
     public void Suspend()
     {
         _suspended = true;
@@ -85,7 +85,7 @@ public sealed class TelegramRemote : IDisposable
         }
     }
 
-    /// <summary>Obnoví čítanie príkazov.</summary>
+    /// <summary>Resumes reading commands.</summary>
     public void Resume()
     {
         // The flag is set before suspension is lifted, so the loop always opens a fresh 30-second
@@ -114,7 +114,7 @@ public sealed class TelegramRemote : IDisposable
                 // controller check.
                 if (_suspended || !config.RemoteControl || string.IsNullOrEmpty(token) || config.ControllerId == 0)
                 {
-                    // Ovládanie je vypnuté alebo nenastavené – len čakáme.
+                    // Control is off or not set up, so just wait.
                     _skipWaiting = true;
                     // Staying here keeps _skipWaiting set, so re-enabling always starts a fresh
                     // 30-second window.
@@ -137,7 +137,6 @@ public sealed class TelegramRemote : IDisposable
                     _commandsSetFor = token;
                 }
 
-                // Vlastný zdroj zrušenia, aby ho Suspend mohol prerušiť.
                 CancellationTokenSource poll = CancellationTokenSource.CreateLinkedTokenSource(stop);
                 // The source is published so Suspend and Dispose can cancel this poll. It is
                 // cleared and disposed as soon as the call returns.
@@ -159,7 +158,7 @@ public sealed class TelegramRemote : IDisposable
                     continue;
                 if (error != null)
                 {
-                    // Časové limity a chyby servera Telegramu sa nehlásia.
+                    // Timeouts and Telegram server errors are not reported.
                     if (error != "TgErrTimeout" && !error.StartsWith("TgErrOther:5", StringComparison.Ordinal))
                         ReportError(error);
                     // Errors wait 5 s before the next poll, whether or not they were reported.
@@ -212,7 +211,7 @@ public sealed class TelegramRemote : IDisposable
         id.TryGetInt64(out long value)
         ? value : 0;
 
-    /// <summary>Nahlási chybu čítania, najviac raz za minútu.</summary>
+    /// <summary>Reports a read error, at most once a minute.</summary>
     private void ReportError(string reason)
     {
         // At most one report per minute; errors inside that minute are dropped.
@@ -230,7 +229,7 @@ public sealed class TelegramRemote : IDisposable
         }
     }
 
-    /// <summary>Telegram User Id odosielateľa.</summary>
+    /// <summary>Telegram User Id of the sender.</summary>
     private static long FromId(JsonElement element) =>
             element.TryGetProperty("from", out JsonElement from) &&
             from.TryGetProperty("id", out JsonElement id) &&
@@ -243,7 +242,7 @@ public sealed class TelegramRemote : IDisposable
         id.TryGetInt64(out long value)
         ? value : 0;
 
-    /// <summary>Chat, z ktorého naposledy prišla správa.</summary>
+    /// <summary>Chat the last message came from.</summary>
     public (long chatId, string label, long userId)? LastChat { get; private set; }
 
     private async Task HandleAsync(JsonElement update, string token, TelegramConfig config)
@@ -282,7 +281,7 @@ public sealed class TelegramRemote : IDisposable
             return;
         string? callbackId = click.TryGetProperty("id", out JsonElement id) ? id.GetString() : null;
 
-        // Tlačidlá môže použiť iba nastavený ovládateľ.
+        // Only the set controller may use the buttons.
         if (FromId(click) != config.ControllerId || callbackId == null)
             return;
         // The message id is needed to edit the menu in place. A click without it is dropped
@@ -297,7 +296,7 @@ public sealed class TelegramRemote : IDisposable
             ? payload.GetString() ?? string.Empty
             : string.Empty;
 
-        // Tlačidlo zo staršej relácie – namiesto akcie ukážeme hlavné menu.
+        // Button from an older session: show the main menu instead of doing the action.
         if (!data.StartsWith(_session + ":", StringComparison.Ordinal))
         {
             await TelegramApi.AnswerCallbackAsync(token, callbackId, Loc.Get("TgRcOld"));
@@ -320,7 +319,7 @@ public sealed class TelegramRemote : IDisposable
         await TelegramApi.EditMenuAsync(token, chat, messageId, Stamp(screenText), screenKeyboard);
     }
 
-    /// <summary>Pridá k textu čas aktualizácie.</summary>
+    /// <summary>Adds the update time to the text.</summary>
     private static string Stamp(string text)
     {
         // The clock time makes every edit's text differ from the previous one. Without it,
@@ -329,7 +328,7 @@ public sealed class TelegramRemote : IDisposable
         return $"{text.TrimEnd()}\n\n🕒 {DateTime.Now:HH:mm:ss}";
     }
 
-    /// <summary>Celý callback_data pre danú akciu.</summary>
+    /// <summary>Full callback_data for the given action.</summary>
     private string Data(string action) => _session + ":0:" + action;
 
     private (string, string) Button(string text, string action) => (text, Data(action));
@@ -340,7 +339,7 @@ public sealed class TelegramRemote : IDisposable
 
     private List<string> GroupNames() => _groups().Where(g => !string.IsNullOrWhiteSpace(g)).ToList();
 
-    /// <summary>Skupina podľa kľúča: index v zozname skupín alebo "u" pre postavy bez skupiny.</summary>
+    /// <summary>Group by key: index in the group list, or "u" for ungrouped characters.</summary>
     private (string name, List<CharacterEntry> members) Group(string key)
     {
         List<string> names = GroupNames();
@@ -363,7 +362,7 @@ public sealed class TelegramRemote : IDisposable
         return all;
     }
 
-    /// <summary>Ikona stavu postavy v manažéri.</summary>
+    /// <summary>Icon for the character's state in the manager.</summary>
     private string ManagerIcon(CharacterEntry entry)
     {
         BotInstance bot = _bots.Get(entry);
@@ -373,7 +372,7 @@ public sealed class TelegramRemote : IDisposable
         return entry.StoppedByUser ? "🔴" : "⚪";
     }
 
-    /// <summary>Riadok so stavom postavy.</summary>
+    /// <summary>Line with the character's state.</summary>
     private string StateLine(CharacterEntry entry)
     {
         BotInstance bot = _bots.Get(entry);
@@ -398,7 +397,7 @@ public sealed class TelegramRemote : IDisposable
         return $"{ManagerIcon(entry)} {entry.Nick} – {line}{automation}";
     }
 
-    /// <summary>Hlavné menu.</summary>
+    /// <summary>Main menu.</summary>
     private (string text, List<List<(string, string)>> keyboard) MainScreen(string result = null)
     {
         // Client, in-game and automation counts are taken from the same snapshot of entries.
@@ -423,7 +422,7 @@ public sealed class TelegramRemote : IDisposable
         return (text.ToString(), keyboard);
     }
 
-    /// <summary>Prehľad činnosti otvorených postáv.</summary>
+    /// <summary>Overview of what the open characters are doing.</summary>
     private (string text, List<List<(string, string)>> keyboard) OverviewScreen()
     {
         List<CharacterEntry> open = _entries().Where(e => _bots.Get(e).IsRunning).ToList();
@@ -446,7 +445,7 @@ public sealed class TelegramRemote : IDisposable
         return (text.ToString(), keyboard);
     }
 
-    /// <summary>Čo postava práve robí.</summary>
+    /// <summary>What the character is doing right now.</summary>
     private string Activity(CharacterEntry entry)
     {
         BotStatus? status = _bots.Get(entry).Status;
@@ -479,7 +478,7 @@ public sealed class TelegramRemote : IDisposable
         return Loc.Get(status.BotStoppedByUser ? "TgRcActStoppedByHand" : "TgRcActIdle");
     }
 
-    /// <summary>Zoznam skupín ako tlačidlá.</summary>
+    /// <summary>List of groups as buttons.</summary>
     private (string text, List<List<(string, string)>> keyboard) GroupList(string prefix, string titleKey)
     {
         var keyboard = new List<List<(string, string)>>();
@@ -489,7 +488,7 @@ public sealed class TelegramRemote : IDisposable
         return (Loc.Get(titleKey), keyboard);
     }
 
-    /// <summary>Postavy v skupine.</summary>
+    /// <summary>Characters in the group.</summary>
     private (string text, List<List<(string, string)>> keyboard) CharacterList(string groupKey, string result)
     {
         (string name, var members) = Group(groupKey);
@@ -518,7 +517,7 @@ public sealed class TelegramRemote : IDisposable
         return (text.ToString(), keyboard);
     }
 
-    /// <summary>Detail postavy s akciami.</summary>
+    /// <summary>Character details with actions.</summary>
     private (string text, List<List<(string, string)>> keyboard) CharacterScreen(CharacterEntry entry, string result)
     {
         BotInstance bot = _bots.Get(entry);
@@ -560,7 +559,7 @@ public sealed class TelegramRemote : IDisposable
         return index >= 0 ? index.ToString() : "u";
     }
 
-    /// <summary>Skupina s hromadnými akciami.</summary>
+    /// <summary>Group with actions for all its members.</summary>
     private (string text, List<List<(string, string)>> keyboard) GroupScreen(string groupKey, string result)
     {
         (string name, var members) = Group(groupKey);
@@ -588,7 +587,7 @@ public sealed class TelegramRemote : IDisposable
         return (text.ToString(), keyboard);
     }
 
-    /// <summary>Stav automatizácií BOI, HWT a Styria.</summary>
+    /// <summary>State of the BOI, HWT and Styria automations.</summary>
     private (string text, List<List<(string, string)>> keyboard) AutomationScreen(string result)
     {
         var text = new StringBuilder();
@@ -640,7 +639,7 @@ public sealed class TelegramRemote : IDisposable
         return $"{state} – {Loc.Format("TgDetRound", progress.Round + 1, _boi.RoundCount)}, {Loc.Get("BoiPhase" + progress.Phase)}";
     }
 
-    /// <summary>Otázka na potvrdenie akcie.</summary>
+    /// <summary>Question asking to confirm an action.</summary>
     private (string text, List<List<(string, string)>> keyboard) Confirm(string question, string action, string back)
     {
         var keyboard = new List<List<(string, string)>>
@@ -651,7 +650,7 @@ public sealed class TelegramRemote : IDisposable
         return ("❓ " + question, keyboard);
     }
 
-    /// <summary>Vyberie obrazovku alebo akciu podľa stlačeného tlačidla.</summary>
+    /// <summary>Picks the screen or action for the pressed button.</summary>
     private async Task<(string text, List<List<(string, string)>> keyboard, string answer)> ChooseAsync(string data)
     {
         // The "ok:" prefix marks a confirmed click. Screen cases ignore it; only the action cases
@@ -840,7 +839,7 @@ public sealed class TelegramRemote : IDisposable
                 _boi.Message += Relay;
                 try { _boi.Start(true); }
                 finally { _boi.Message -= Relay; }
-                // Ak sa BOI nespustilo, ako chybu vrátime prvú správu, ktorú poslalo.
+                // If BOI did not start, the first message it sent is returned as the error.
                 if (!_boi.Progress.Running)
                     error = said ?? Loc.Get("TgRcNotStarted");
                 break;

@@ -6,13 +6,13 @@ using System.Text.Json.Serialization;
 namespace CalviVik.Manager.Services;
 
 /// <summary>
-/// Настройки отчётов в Telegram: чат, события и защита от спама.
-/// Ключ бота — в <see cref="TelegramStore"/>, не в этом файле.
+/// Settings for reports to Telegram: chat, events and spam protection.
+/// The bot key is kept by <see cref="TelegramStore"/>, not in the file with these settings.
 /// </summary>
 public sealed class TelegramConfig
 {
   /// <summary>
-  /// Что Бот пишет по умолчанию, если событие не настроено.
+  /// What the bot sends by default when an event is not set.
   /// </summary>
   public static readonly IReadOnlyDictionary<TelegramEvent, bool> Defaults = new Dictionary<TelegramEvent, bool>
   {
@@ -23,7 +23,7 @@ public sealed class TelegramConfig
     [TelegramEvent.StoppedUser] = false,
     [TelegramEvent.Death] = true,
     [TelegramEvent.DeathAutomation] = false,
-    // Своя категория у каждой автоматизации.
+    // Each automation has its own category.
     [TelegramEvent.BoiStarted] = true,
     [TelegramEvent.BoiRound] = true,
     [TelegramEvent.BoiFinished] = true,
@@ -48,7 +48,7 @@ public sealed class TelegramConfig
 
   public long ChatId { get; set; }
 
-  /// <summary>Заголовок чата.</summary>
+  /// <summary>Chat title.</summary>
   public string ChatTitle { get; set; } = string.Empty;
 
   public int CooldownMinutes { get; set; }
@@ -59,34 +59,34 @@ public sealed class TelegramConfig
   public Dictionary<TelegramEvent, bool> Events { get; set; } = [];
 
   /// <summary>
-  /// Персонажи, для которых пересылаются события чата.
+  /// Characters whose chat events are forwarded.
   /// </summary>
   public List<string> ChatCharacters { get; set; } = [];
 
   /// <summary>
-  /// Пересылать и свои сообщения в чате.
+  /// Forward your own chat messages too.
   /// </summary>
   public bool ChatOwnMessages { get; set; }
 
-  /// <summary>Команды из Telegram для подключённого персонажа.</summary>
+  /// <summary>Commands from Telegram for the connected character.</summary>
   public bool RemoteControl { get; set; }
 
-  /// <summary>Пользователь, которому разрешено управление. 0 — не задан.</summary>
+  /// <summary>User allowed to give commands. 0 means not set.</summary>
   public long AuthorizedUserId { get; set; }
 
   /// <summary>
-  /// Кому принадлежит чат управления. Старые конфиги хранили только ChatId:
-  /// в личных сообщениях это тот же идентификатор пользователя.
+  /// Who owns the control chat. Old configs stored only ChatId: in private messages
+  /// that is the same as the user id.
   /// </summary>
   public long ControllerId => AuthorizedUserId != 0 ? AuthorizedUserId : (ChatId > 0 ? ChatId : 0);
 
-  /// <summary>События чата 13–20 бывают общими — им нужен список персонажей.</summary>
+  /// <summary>Chat events 13–20 can be shared, so they need a list of characters.</summary>
   public static bool IsChat(TelegramEvent kind) => kind is >= TelegramEvent.ChatPrivate and <= TelegramEvent.UniqueKilled;
 
-  /// <summary>Событие включено: то, что настроено, иначе значение по умолчанию.</summary>
+  /// <summary>Whether the event is on: the set value, otherwise the default.</summary>
   public bool IsOn(TelegramEvent kind) => Events.TryGetValue(kind, out var on) ? on : Defaults.TryGetValue(kind, out var fallback) && fallback;
 
-  /// <summary>Копия для правки — изменения не задевают оригинал.</summary>
+  /// <summary>Copy for editing, so changes do not touch the original.</summary>
   public TelegramConfig Copy() => new()
   {
     Enabled = Enabled,
@@ -102,9 +102,9 @@ public sealed class TelegramConfig
 }
 
 /// <summary>
-/// Файлы настроек Telegram: Telegram.json (чат, включённые события)
-/// и Telegram.dat (ключ бота). Ключ шифруется защитой Windows для текущего
-/// пользователя и в JSON не попадает.
+/// Telegram settings files: Telegram.json (chat, enabled events) and Telegram.dat (bot key).
+/// The key is encrypted with Windows data protection for the current user and never goes into
+/// the JSON.
 /// </summary>
 public static class TelegramStore
 {
@@ -118,10 +118,10 @@ public static class TelegramStore
     Converters = { new JsonStringEnumConverter() }
   };
 
-  /// <summary>Энтропия для защиты — только добавка к ней, не настоящий секрет.</summary>
+  /// <summary>Entropy for the protection: only an extra input to it, not a real secret.</summary>
   private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("VaroshBot.Manager.Telegram.v1");
 
-  // 1 — CRYPTPROTECT_UI_FORBIDDEN: без всплывающих окон.
+  // 1 is CRYPTPROTECT_UI_FORBIDDEN: no pop-up windows.
   private const int UiForbidden = 0x1;
 
   public static string ConfigPath => Path.Combine(ConfigStore.UserDirectory, "Telegram.json");
@@ -141,7 +141,7 @@ public static class TelegramStore
     }
     catch (Exception exception) when (exception is IOException or JsonException or UnauthorizedAccessException)
     {
-      // Нет настроек Telegram — связь просто выключена.
+      // No Telegram settings: the link is simply off.
     }
 
     return new TelegramConfig();
@@ -156,7 +156,7 @@ public static class TelegramStore
     File.Move(tempPath, ConfigPath, overwrite: true);
   }
 
-  /// <summary>Ключ из файла или null: файла нет либо он не расшифровывается этой учёткой.</summary>
+  /// <summary>Key from the file, or null: no file, or this account cannot decrypt it.</summary>
   public static string? LoadToken()
   {
     try
@@ -177,7 +177,7 @@ public static class TelegramStore
   }
 
   /// <summary>
-  /// Файл ключа есть, но не расшифровывается этой учёткой.
+  /// The key file exists, but this account cannot decrypt it.
   /// </summary>
   public static bool TokenUnreadable => File.Exists(TokenPath) && LoadToken() is null;
 
@@ -242,7 +242,7 @@ public static class TelegramStore
       Marshal.FreeHGlobal(entropyBlob.Data);
       if (outputBlob.Data != IntPtr.Zero)
       {
-        _ = LocalFree(outputBlob.Data); // память выделил Windows, ей и чистить
+        _ = LocalFree(outputBlob.Data); // Windows allocated this memory, so Windows frees it
       }
     }
   }
