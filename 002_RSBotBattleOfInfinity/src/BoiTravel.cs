@@ -9,7 +9,7 @@ namespace RSBot.BattleOfInfinity;
 /// <summary>The way to the Arena Manager of the town chosen in the manager.</summary>
 internal static class BoiTravel
 {
-    /// <summary>Range of the arrival; the engines check the same 15 after travel.</summary>
+    /// <summary>Range of the arrival; the engines check it again after travel.</summary>
     internal const double ArriveRange = 15;
 
     /// <summary>A walk that comes no closer for this long has stopped.</summary>
